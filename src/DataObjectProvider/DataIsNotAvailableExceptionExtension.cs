@@ -1,0 +1,29 @@
+using System;
+using System.Data.SQLite;
+
+namespace FTM.Data.DF.DataObjectProvider
+{
+    public static class DataIsNotAvailableExceptionExtension
+    {
+        /// <summary>
+        /// True when the inner SQLiteException reports SQLITE_FULL. Any other inner exception is
+        /// handed to its own IsDiskFullError check.
+        /// </summary>
+        public static bool IsDiskFullError(this DataIsNotAvailableException dinae)
+        {
+            Boolean isDiskFullError = false;
+            Exception innerException = dinae.InnerException;
+            var sqLiteException = innerException as SQLiteException;
+            if (sqLiteException != null)
+            {
+                isDiskFullError = sqLiteException.ResultCode == SQLiteErrorCode.Full;
+            }
+            else
+            {
+                isDiskFullError = innerException.IsDiskFullError();
+            }
+
+            return isDiskFullError;
+        }
+    }
+}
