@@ -3,8 +3,6 @@ using System.Data.SQLite;
 using FTM.Data.DB.SQLite.Helpers;
 using FTM.Data.DF.Properties;
 using FTM.Data.DF.SQLiteImpl;
-using TaldaTor;
-using TaldaTor.Family;
 
 namespace FTM.Data.DF {
     public static class DatabaseManagerExtension {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
 using FTM.Data.DF.DataObjectProvider;
-using FTM.Data.DF.ImportContacts;
 using FTM.Data.DF.Sync;
 using FTM.Data.DF.Utils;
 

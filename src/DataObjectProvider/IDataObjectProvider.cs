@@ -4,13 +4,9 @@ using System.Collections.Concurrent;
 using System.Data.SQLite;
 using System.Linq;
 using System.Text;
-using FTM.Data.DF.Javascript;
 using FTM.Data.DF.DataObjects;
-using FTM.Data.DF.Shared;
 using FTM.Data.DF.Utils;
 using FTM.Data.DF.DataObjectProvider.Journal;
-using FTM.Data.DF.Cloud;
-using Sync.Data.SaveObject;
 
 namespace FTM.Data.DF.DataObjectProvider
 {

@@ -4,7 +4,6 @@ namespace FTM.Data.DF.DataObjectProvider
     using System.Collections.Generic;
     using System.Threading;
     using System.Threading.Tasks;
-    using SQLiteImpl;
 
     /// <summary>
     /// Person membership of dynamic filter groups. Colored groups also keep a color index for each

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using FTM.Data.DF.Query.Filters;
 
 namespace FTM.Data.DF.DataObjectProvider
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using FTM.Shared;
-using TaldaTor.Data;
 
 namespace FTM.Data.DF.DataObjectProvider
 {

@@ -1,6 +1,5 @@
 using System;
 using FTM.Data.DF.DataObjects;
-using FTM.Data.DF.Utils.SyncServices;
 using FTM.Shared;
 
 namespace FTM.Data.DF.DataObjectProvider

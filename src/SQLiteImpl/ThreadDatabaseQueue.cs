@@ -1,4 +1,3 @@
-using FTM.Data.DF.SQLiteImpl.SchemaDiff;
 using FTM.Data.DF.Utils;
 using FTM.Shared.Logging;
 using System;

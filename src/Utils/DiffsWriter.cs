@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
-using FTM.Shared.Log;
 
 namespace FTM.Data.DF.Utils
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Threading;
 using FTM.Data.DF.SQLiteImpl;
-using FTM.Data.SQLite;
 using Newtonsoft.Json;
 
 namespace FTM.Data.DF.Utils {

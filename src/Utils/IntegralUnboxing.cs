@@ -5,7 +5,7 @@ namespace FTM.Data.DF.Utils
     /// <summary>
     /// Provides methods to cast an boxed <see cref="System.Int64" /> number to the <see cref="System.Int64" />, <see cref="System.Int32" />, <see cref="System.Int16" />, <see cref="System.SByte" />, <see cref="System.UInt64" />, <see cref="System.UInt32" />, <see cref="System.UInt16" />, <see cref="System.Byte" />, <see cref="System.Boolean" />.
     /// </summary>
-    public class IntegralUnboxing
+    public static class IntegralUnboxing
     {
         /// <summary>
         /// Converts any of integral <paramref name="boxedVal" /> to a <see cref="System.Int64" /> number.
@@ -13,7 +13,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.Int64" /> as <see cref="System.Object" /></param>
         /// <returns><see cref="System.Int64" /> number as <see ref="System.Int64" /> structure</returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static Int64 ToInt64(object boxedVal)
+        public static Int64 ToInt64(this object boxedVal)
         {
             // Null throws ArgumentNullException. Use ToNInt64 or FromDbToNInt64 when null is
             // allowed.
@@ -44,7 +44,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.UInt64" /> as <see cref="System.Object" /></param>
         /// <returns><see cref="System.UInt64" /> number as <see ref="System.UInt64" /> structure</returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static UInt64 ToUInt64(object boxedVal)
+        public static UInt64 ToUInt64(this object boxedVal)
         {
             if (boxedVal == null)
                 throw new ArgumentNullException("'boxedVal' is null");
@@ -70,7 +70,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.Int32" /> as <see cref="System.Object" /></param>
         /// <returns><see cref="System.Int32" /> number as <see ref="System.Int32" /> structure</returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static Int32 ToInt32(object boxedVal)
+        public static Int32 ToInt32(this object boxedVal)
         {
             if (boxedVal == null)
                 throw new ArgumentNullException("'boxedVal' is null");
@@ -101,7 +101,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.UInt32" /> as <see cref="System.Object" /></param>
         /// <returns><see cref="System.UInt32" /> number as <see ref="System.UInt32" /> structure</returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static UInt32 ToUInt32(object boxedVal)
+        public static UInt32 ToUInt32(this object boxedVal)
         {
             if (boxedVal == null)
                 throw new ArgumentNullException("'boxedVal' is null");
@@ -131,7 +131,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.Int16" /> as <see cref="System.Object" /></param>
         /// <returns><see cref="System.Int16" /> number as <see ref="System.Int16" /> structure</returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static Int16 ToInt16(object boxedVal)
+        public static Int16 ToInt16(this object boxedVal)
         {
             if (boxedVal == null)
                 throw new ArgumentNullException("'boxedVal' is null");
@@ -160,7 +160,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.UInt16" /> as <see cref="System.Object" /></param>
         /// <returns><see cref="System.UInt16" /> number as <see ref="System.UInt16" /> structure</returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static UInt16 ToUInt16(object boxedVal)
+        public static UInt16 ToUInt16(this object boxedVal)
         {
             if (boxedVal == null)
                 throw new ArgumentNullException("'boxedVal' is null");
@@ -189,7 +189,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.SByte" /> as <see cref="System.Object" /></param>
         /// <returns><see cref="System.SByte" /> number as <see ref="System.SByte" /> structure</returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static SByte ToSByte(object boxedVal)
+        public static SByte ToSByte(this object boxedVal)
         {
             if (boxedVal == null)
                 throw new ArgumentNullException("'boxedVal' is null");
@@ -218,7 +218,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.Byte" /> as <see cref="System.Object" /></param>
         /// <returns><see cref="System.Byte" /> number as <see ref="System.Byte" /> structure</returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static Byte ToByte(object boxedVal)
+        public static Byte ToByte(this object boxedVal)
         {
             if (boxedVal == null)
                 throw new ArgumentNullException("'boxedVal' is null");
@@ -246,7 +246,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.Int64" /> as <see cref="System.Object" /></param>
         /// <returns>Nullable<see cref="System.Int64" /> number as <see ref="System.Int64" /> structure/></returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static Int64? ToNInt64(object boxedVal)
+        public static Int64? ToNInt64(this object boxedVal)
         {
             // Only null maps to null. DBNull.Value reaches Convert and throws
             // InvalidCastException.
@@ -262,7 +262,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.Int64" /> or DBNull.Value as <see cref="System.Object" /></param>
         /// <returns>Nullable<see cref="System.Int64" /> number as <see ref="System.Int64" /> structure/></returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static Int64? FromDbToNInt64(object boxedVal)
+        public static Int64? FromDbToNInt64(this object boxedVal)
         {
             // Both null and DBNull.Value map to null, so this fits values read from a data reader.
             if (boxedVal == null || DBNull.Value.Equals(boxedVal))
@@ -276,7 +276,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.UInt64" /> as <see cref="System.Object" /></param>
         /// <returns>Nullable<see cref="System.UInt64" /> number as <see ref="System.UInt64" /> structure/></returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static UInt64? ToNUInt64(object boxedVal)
+        public static UInt64? ToNUInt64(this object boxedVal)
         {
             if (boxedVal == null)
                 return null;
@@ -290,7 +290,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.Int32" /> or DBNull.Value as <see cref="System.Object" /></param>
         /// <returns>Nullable<see cref="System.Int32" /> number as <see ref="System.Int32" /> structure/></returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static Int32? FromDbToNInt32(object boxedVal)
+        public static Int32? FromDbToNInt32(this object boxedVal)
         {
             // As FromDbToNInt64, but wraps through ToInt32, including its low-bits fallback.
             if (boxedVal == null || DBNull.Value.Equals(boxedVal))
@@ -306,7 +306,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.Int32" /> as <see cref="System.Object" /></param>
         /// <returns>Nullable<see cref="System.Int32" /> number as <see ref="System.Int32" /> structure/></returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static Int32? ToNInt32(object boxedVal)
+        public static Int32? ToNInt32(this object boxedVal)
         {
             if (boxedVal == null)
                 return null;
@@ -320,7 +320,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.UInt32" /> as <see cref="System.Object" /></param>
         /// <returns>Nullable<see cref="System.UInt32" /> number as <see ref="System.UInt32" /> structure/></returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static UInt32? ToNUInt32(object boxedVal)
+        public static UInt32? ToNUInt32(this object boxedVal)
         {
             if (boxedVal == null)
                 return null;
@@ -333,7 +333,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.Int16" /> as <see cref="System.Object" /></param>
         /// <returns>Nullable<see cref="System.Int16" /> number as <see ref="System.Int16" /> structure/></returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static Int16? ToNInt16(object boxedVal)
+        public static Int16? ToNInt16(this object boxedVal)
         {
             if (boxedVal == null)
                 return null;
@@ -347,7 +347,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.UInt16" /> as <see cref="System.Object" /></param>
         /// <returns>Nullable<see cref="System.UInt16" /> number as <see ref="System.UInt16" /> structure/></returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static UInt32? ToNUInt16(object boxedVal)
+        public static UInt32? ToNUInt16(this object boxedVal)
         {
             if (boxedVal == null)
                 return null;
@@ -361,7 +361,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.SByte" /> as <see cref="System.Object" /></param>
         /// <returns>Nullable<see cref="System.SByte" /> number as <see ref="System.SByte" /> structure/></returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static SByte? ToNSByte(object boxedVal)
+        public static SByte? ToNSByte(this object boxedVal)
         {
             if (boxedVal == null)
                 return null;
@@ -375,7 +375,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.Byte" /> as <see cref="System.Object" /></param>
         /// <returns>Nullable<see cref="System.Byte" /> number as <see ref="System.Byte" /> structure/></returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static Byte? ToNByte(object boxedVal)
+        public static Byte? ToNByte(this object boxedVal)
         {
             if (boxedVal == null)
                 return null;
@@ -388,7 +388,7 @@ namespace FTM.Data.DF.Utils
         /// <param name="boxedVal">The boxed value of a <see cref="System.Boolean" /> as <see cref="System.Object" /></param>
         /// <returns><see cref="System.Boolean" /> value as <see ref="System.Boolean" /> structure</returns>
         /// <exception cref="System.InvalidCastException">Casting of boxed value failed.</exception>
-        public static bool ToBool(object boxedVal)
+        public static bool ToBool(this object boxedVal)
         {
             if (boxedVal == null)
                 throw new ArgumentNullException("'boxedVal' is null");

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
-using FTM.Shared.Sync.MetaData;
-using TaldaTor;
-using TaldaTor.Family;
 using Newtonsoft.Json;
 using System;
 using System.Security.Cryptography;

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.DataObjects;
-using FTM.Data.DF.DataObjectsEnumerators;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
 
 #endregion

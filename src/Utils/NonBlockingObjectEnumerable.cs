@@ -5,7 +5,6 @@ using System.Data.SQLite;
 using System.Linq;
 using FTM.Data.DF.DataObjects;
 using FTM.Data.DF.DataObjectProvider;
-using FTM.Data.DF.DataObjectProvider.StoredProc;
 
 namespace FTM.Data.DF.Utils
 {

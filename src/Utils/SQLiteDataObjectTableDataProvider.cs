@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Linq;
 using FTM.Data.DF.DataObjectProvider;
-using FTM.Data.DF.DataObjectProvider.DataObjectsDbCache;
 using FTM.Data.DF.SQLiteImpl;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
 using FTM.Data.DF.DataObjects;

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Linq;
-using MyFamily.Shared.DataObjects;
 using FTM.Shared;
 
 namespace FTM.Data.DF.Utils

@@ -4,7 +4,6 @@ using System.Transactions;
 using FTM.Data.DF.DataObjects;
 using FTM.Data.DF.SQLiteImpl.DataObjects;
 using FTM.Data.DF.DataObjectProvider;
-using FTM.Data.DF.Query;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 {

@@ -1,4 +1,3 @@
-using Sync.Data.Interfaces;
 
 using System;
 using System.Collections.Generic;

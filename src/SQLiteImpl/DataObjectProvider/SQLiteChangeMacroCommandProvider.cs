@@ -1,5 +1,4 @@
 using FTM.Shared;
-using Sync.Data.SQLite;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;

@@ -1,9 +1,7 @@
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.DataObjectProvider.Journal;
-using FTM.Data.DF.DataObjectProvider.PackageInfoDomConverters.JSON;
 using FTM.Data.DF.Models;
 using FTM.Data.DF.Utils;
-using FTM.Shared.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

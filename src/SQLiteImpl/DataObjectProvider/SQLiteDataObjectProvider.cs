@@ -10,9 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.DataObjects;
-using FTM.Data.DF.Interfaces;
 using FTM.Data.DF.SQLiteImpl.DataObjects;
-using FTM.Data.DF.SQLiteImpl.DataProviders;
 using FTM.Data.DF.Utils;
 using FTM.Shared;
 

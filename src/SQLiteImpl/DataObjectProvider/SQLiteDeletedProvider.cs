@@ -1,13 +1,7 @@
 using FTM.Data.DF.DataObjectProvider;
-using FTM.Data.DF.Model;
 using FTM.Data.DF.Properties;
-using FTM.Data.DF.Query;
-using FTM.Data.DF.Query.Condition;
 using FTM.Data.DF.Utils;
-using FTM.Model;
 using FTM.Shared;
-using FTM.Sync.Model;
-using TaldaTor.Shared.Logging;
 using System;
 using System.Collections.Generic;
 using System.Data;

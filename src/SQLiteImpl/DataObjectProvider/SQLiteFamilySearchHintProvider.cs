@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using FTM.Data.DF.DataObjectProvider;
-using FTM.Data.DF.SQLiteImpl.DataObject;
 using FTM.Data.DF.Utils;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider

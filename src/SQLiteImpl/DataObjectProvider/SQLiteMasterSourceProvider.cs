@@ -1,7 +1,4 @@
 using FTM.Data.DF.DataObjectProvider;
-using FTM.Data.DF.PropertyTypes;
-using FTM.Data.DF.PropertyValues;
-using FTM.Data.DF.PropertyValues.TextProperties;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
 using FTM.Data.DF.Utils;
 using System;

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider.Indexed;
 using FTM.Data.DF.Utils;
-using FTM.Data.DF.Utils.Extension;
 using FTM.Shared;
 
 #endregion

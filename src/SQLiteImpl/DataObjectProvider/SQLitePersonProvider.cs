@@ -10,7 +10,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-using FTM.Data.DF.CacheProvider;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.DataObjectProvider.CustomTables;
 using FTM.Data.DF.DataObjectProvider.Sorted;
@@ -18,11 +17,9 @@ using FTM.Data.DF.DataObjects;
 using FTM.Data.DF.Properties;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables;
 using FTM.Data.DF.Utils;
-using FTM.Data.DF.Utils.ComplexQuery;
 using FTM.Shared;
 
 using MyFamily.Shared;
-using MyFamily.Shared.Interfaces;
 
 using SDNDate = MyFamily.Shared.SDNDate;
 

@@ -6,7 +6,6 @@ using System.Data.SQLite;
 using System.Linq;
 using FTM.Data.DF.DataObjects;
 using FTM.Data.DF.Properties;
-using FTM.Data.DF.Query;
 using FTM.Data.DF.Utils;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider

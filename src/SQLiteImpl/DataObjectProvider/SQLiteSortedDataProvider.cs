@@ -1253,7 +1253,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         }
 
         public Task SetFilteredIds(IList<long> filteredIds,
-            FilterMode filterMode = FilterMode.KeepFilteredIds,
+            FilterMode filterMode = FilterMode.Include,
             bool emptyIdsListResetsFilter = true)
         {
             _filterMode = filterMode;
@@ -1482,7 +1482,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 }
                 else
                 {
-                    if (FilterMode == FilterMode.KeepFilteredIds)
+                    if (FilterMode == FilterMode.Include)
                     {
                         cmdSortTable.CommandText = string.Format("CREATE TEMPORARY TABLE IF NOT EXISTS {0} AS SELECT {1}.ID AS ID{4} FROM ({1}) INNER JOIN {3} ON {1}.ID = {3}.ID {2}",
                             _tempTableName,

@@ -117,7 +117,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         /// Re-sorts only when the ID set or the mode changed. Otherwise only the caches are
         /// cleared. A SQLiteException is swallowed, so the task still completes normally.
         /// </summary>
-        public Task SetFilteredIds(IList<long> filteredIds, FilterMode filterMode = FilterMode.Included, bool emptyIdsListResetsFilter = true)
+        public Task SetFilteredIds(IList<long> filteredIds, FilterMode filterMode = FilterMode.Include, bool emptyIdsListResetsFilter = true)
         {
             if (IsDisposed)
             {
@@ -917,7 +917,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                             null,
                             null, 46, 5));
                 }
-                else if (FilterMode == FilterMode.Included)
+                else if (FilterMode == FilterMode.Include)
                 {
                     cmd.CommandText = String.Format("CREATE TEMPORARY TABLE IF NOT EXISTS {0} AS {1}", _akaFactTempTableName,
                         String.Format(buildTablesSQLCommonSelText2,
@@ -1088,7 +1088,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 // part was already filtered when the AKA fact table was built.
                 if (_filteredIds.TempTableName != null)
                 {
-                    if (FilterMode == FilterMode.Included)
+                    if (FilterMode == FilterMode.Include)
                     {
                         filteredIdsClause = String.Format("INNER JOIN {0} ON {1}.ID = {0}.ID", _filteredIds.TempTableName,
                             _formattedPeopleTempTableName != null ? _formattedPeopleTempTableName : _personDataProvider.TableName);

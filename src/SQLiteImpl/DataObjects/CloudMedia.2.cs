@@ -1,5 +1,3 @@
-using FTM.Data.DF.Query.Filters;
-using FTM.Data.DF.SQLiteImpl.DataObjectProvider.CloudMediaProviderConst;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjects
 {

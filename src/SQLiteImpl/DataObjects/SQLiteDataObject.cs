@@ -5,9 +5,7 @@ using System.Linq;
 
 using FTM.Data.DF.DataObjects;
 using FTM.Data.DF.DataObjectProvider;
-using FTM.Data.DF.DataObjectService;
 using FTM.Data.DF.Utils;
-using TaldaTor.Shared.Data.DF;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjects
 {

@@ -1,5 +1,4 @@
 using FTM.Data.DF.DataObjectProvider.Journal;
-using FTM.Data.DF.DataObjectProvider.Queries;
 using FTM.Data.DF.Sync;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
 using FTM.Data.DF.Utils;

@@ -1,7 +1,6 @@
 using System.Data.SQLite;
 
 using FTM.Data.DF.SQLiteImpl;
-using FTM.Data.DF.SQLiteImpl.DataObjects.DynamicObjects;
 
 namespace FTM.Data.DF.Utils.SQLiteDatabaseComparer
 {

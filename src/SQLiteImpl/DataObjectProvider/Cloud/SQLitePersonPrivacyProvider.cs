@@ -1,4 +1,3 @@
-using FTM.Data.DF.Cloud;
 using FTM.Data.DF.Properties;
 using FTM.Data.DF.Utils;
 using System.Collections.Concurrent;

@@ -5,7 +5,6 @@ using FTM.Data.DF.Utils;
 using FTM.Shared.CloudSerialization;
 using Newtonsoft.Json;
 using MyFamily.Shared;
-using FTM.Data.DF.Log;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomFunctions
 {

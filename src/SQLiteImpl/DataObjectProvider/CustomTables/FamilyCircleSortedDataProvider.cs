@@ -148,7 +148,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables
         /// Cleared before queuing and set again at the end of the queued work, so IsReady is false
         /// as soon as this returns.
         /// </summary>
-        public Task SetFilteredIds(IList<long> filteredIds, FilterMode filterMode = FilterMode.IncludeIds, bool emptyIdsListResetsFilter = true)
+        public Task SetFilteredIds(IList<long> filteredIds, FilterMode filterMode = FilterMode.Include, bool emptyIdsListResetsFilter = true)
         {
             _filterMode = filterMode;
             IsReady_Set(false);
@@ -424,7 +424,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables
                 // CTE or Person.
                 var sourceTableName = FamilyCircleLevel <= _maxFamilyCircleLevel ? "FamilyCircleResult" : "Person";
 
-                if (FilterMode == FilterMode.IncludeIds)
+                if (FilterMode == FilterMode.Include)
                     whereClause1 = "INNER JOIN " + _tempTableWithFilteredIDs + " ON " + sourceTableName + ".ID = " + _tempTableWithFilteredIDs +
                                    ".ID";
                 else
