@@ -37,7 +37,7 @@ namespace FTM.Data.DF
         IPersonExternalProvider GetPersonExternalProvider();
         IFamilySearchHintProvider GetFamilySearchHintProvider();
         IFindMyPastHintProvider GetFindMyPastHintProvider();
-        ISyncProvider GetSyncProvider();
+        DataObjectProvider.ISyncProvider GetSyncProvider();
         IUndoProvider GetUndoProvider();
         IChangeCommandProvider GetChangeCommandProvider();
         IChangeMacroCommandProvider GetChangeMacroCommandProvider();

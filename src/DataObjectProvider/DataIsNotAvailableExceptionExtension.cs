@@ -9,7 +9,7 @@ namespace FTM.Data.DF.DataObjectProvider
         /// True when the inner SQLiteException reports SQLITE_FULL. Any other inner exception is
         /// handed to its own IsDiskFullError check.
         /// </summary>
-        public static bool IsDiskFullError(this DataIsNotAvailableException dinae)
+        public static bool IsDiskFullError(this Exception dinae)
         {
             Boolean isDiskFullError = false;
             Exception innerException = dinae.InnerException;

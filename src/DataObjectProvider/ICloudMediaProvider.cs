@@ -17,7 +17,7 @@ namespace FTM.Data.DF.DataObjectProvider
 
 		IEnumerable<CloudMedia> EnumerateAllObjects(bool useLongOperationQueue = false);
 
-		IList<(long id, bool isFile, CloudMediaState mediaState)> GetAllMediaExistanceInfo(string mediaPath, CloudMediaType mediaType, CloudMediaState? mediaState);
+		IList<(long id, bool exists, CloudMediaState state)> GetAllMediaExistanceInfo(string mediaPath, CloudMediaType mediaType, CloudMediaState? mediaState);
 
 		IList<long> GetAllExistedNotEmptyMediaIDs(string mediaPath, CloudMediaType mediaType, CloudMediaState? mediaState);
 
@@ -26,7 +26,7 @@ namespace FTM.Data.DF.DataObjectProvider
 		/// nullable too.
 		/// </summary>
 		void DeleteAll(CloudMediaState? mediaState = null);
-		void InsertOrReplace(IEnumerable<(long Id, CloudMediaType MediaType, CloudMediaState MediaState)> items);
+		void InsertOrReplace(IEnumerable<(long mediaFileId, CloudMediaType typeId, CloudMediaState state)> items);
 		void SetStateForAllMedia(CloudMediaState mediaState);
 		void SetStateForMedia(long Id, CloudMediaType MediaType, CloudMediaState mediaState);
 	}

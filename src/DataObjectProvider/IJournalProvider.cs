@@ -93,7 +93,7 @@ namespace FTM.Data.DF.DataObjectProvider
 		/// </returns>
 		List<Dictionary<string, object>> ChangesFromVersion(string version, bool includeVersionChanges = false);
 
-		(string nextCurrentVersion, string mergeVersion, List<Dictionary<string, object>> changes) ChangesFromVersionAndStartNew(string version, bool includeVersionChanges = false, string nextCurrentVersion = null);
+		(string currentVersionStart, string currentVersionStop, List<Dictionary<string, object>> changes) ChangesFromVersionAndStartNew(string version, bool includeVersionChanges = false, string nextCurrentVersion = null);
 
 		/// <summary>
 		/// Typed-record form of CurrentChanges.
@@ -106,7 +106,7 @@ namespace FTM.Data.DF.DataObjectProvider
 		/// </summary>
 		List<JournalRecord> ChangesItemsFromVersion(string version, bool includeVersionChanges = false);
 
-		(string nextCurrentVersion, string mergeVersion, List<JournalRecord> changes) ChangesItemsFromVersionAndStartNew(string version, bool includeVersionChanges = false, string nextCurrentVersion = null);
+		(string currentVersionStart, string currentVersionStop, List<JournalRecord> changes) ChangesItemsFromVersionAndStartNew(string version, bool includeVersionChanges = false, string nextCurrentVersion = null);
 
 		/// <summary>
 		/// applyingForVersion names the journal version that the merged records are applied for.

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using FTM.Data.DF.DataObjects;
 using FTM.Shared;
 using TaldaTor.Shared;
+using MyFamily.Shared;
 
 namespace FTM.Data.DF.DataObjectProvider
 {

@@ -87,7 +87,7 @@ namespace FTM.Data.DF.DataObjectProvider
         /// </summary>
         IDictionary<long, IList<string>> GetPersonsEmailFacts(Predicate<string> isEmailValid = null);
 
-        (long notFoundByIdCount, long duplicateCount, long notFoundByGuidCount) GetOrphanedReferencesData(
+        (long FactCount, long NameCount, long NoteCount) GetOrphanedReferencesData(
             IEnumerable<long> personsIds);
         /// <summary>
         /// Takes a params array, so one Guid or many can be passed. The result is keyed by Guid.

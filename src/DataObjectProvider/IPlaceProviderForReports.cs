@@ -7,7 +7,7 @@ namespace FTM.Data.DF.DataObjectProvider
 		/// <summary>
 		/// One tuple per place, each carrying the ids of the facts that use it.
 		/// </summary>
-		IEnumerable<(long placeID, string title, IEnumerable<long> placeFactIDs, long irc, string type, string fatId, bool inRoot)>
+		IEnumerable<(long id, string placeName, IEnumerable<long> personIds, long factTypeId, string factDateSimple, string factText, bool factIsPrivate)>
 			GetPlaceDataForPlaceUsageReport(IEnumerable<long> personIds);
 	}
 }

@@ -44,11 +44,12 @@ namespace FTM.Data.DF.DataObjectProvider
 				   "TagLink", //27,
 				   null,//28
 				   null,//29
-				   null,//30
-				   "PersonExternal" //31,
+				   "PersonExternal",//30
+				   null //31,
 				   ,
 				   null, //32,
-				   null //33
+				   null, //33
+				   null, null, null, null, null, null, null, null //34..41
 			   };
 
 		/// <summary>
@@ -58,7 +59,7 @@ namespace FTM.Data.DF.DataObjectProvider
 		/// <returns></returns>
 		public static string GetTableName(TableIndexes index)
 		{
-			// A null result means the index has no table of its own. Values outside 0..33 throw
+			// A null result means the index has no table of its own. Values outside 0..41 throw
 			// IndexOutOfRangeException.
 			return TablesNames[(int)index];
 		}

@@ -1659,7 +1659,7 @@ namespace FTM.Data.DF.SQLiteImpl
 			return _findMyPastHintProvider.Value;
 		}
 
-		public ISyncProvider GetSyncProvider()
+		public FTM.Data.DF.DataObjectProvider.ISyncProvider GetSyncProvider()
 		{
 			if (IsDisposed)
 			{

@@ -49,7 +49,7 @@ namespace FTM.Data.DF.SQLiteSimpleDB
         /// </summary>
         public SimpleDB(string fileName, Location loc, string pwd)
         {
-            string dir = Utils.GetAppUserSettingsRootPath();
+            string dir = FTM.Shared.Utils.GetAppUserSettingsRootPath();
             if (loc == Location.Temp)
                 dir = Path.Combine(dir, "Temp");
             _filePath = Path.Combine(dir, fileName);

@@ -21,5 +21,12 @@ namespace FTM.Data.DF.Utils
         /// The result always has Kind Utc. For example, 3600 gives one hour past the epoch.
         /// </summary>
         public static DateTime FromUnixEpochTime(Int64 unixTime) => UnixEpoch.AddSeconds(unixTime);
+
+        /// <summary>
+        /// Seconds since the epoch with their fraction (the journal's REAL Time column).
+        /// </summary>
+        public static double ToUnixEpochPreciseTime(DateTime dt) => (dt - UnixEpoch).Ticks / (double)TimeSpan.TicksPerSecond;
+
+        public static DateTime FromUnixEpochPreciseTime(double unixTime) => UnixEpoch.AddTicks((long)Math.Round(unixTime * TimeSpan.TicksPerSecond));
     }
 }

@@ -42,7 +42,7 @@ namespace FTM.Data.DF.Utils
             }
         }
 
-        public static void WriteListIntoTemporaryTable<T>(SQLiteConnection conn, IList<T> itemsToWrite, string tempTableName,
+        public static void WriteListIntoTemporaryTable<T>(this SQLiteConnection conn, IList<T> itemsToWrite, string tempTableName,
             Func<string, SQLiteCommand> commandsProvider = null, bool createIndex = false, bool createPrimaryKey = false)
         {
             using (var cmd = new SQLiteCommand(conn))
@@ -234,7 +234,7 @@ namespace FTM.Data.DF.Utils
         /// CONSTRAINT pk PRIMARY KEY (A), CONSTRAINT u UNIQUE (B))" becomes "CREATE TABLE T (A INT
         /// )".
         /// </summary>
-        internal static string GetCreationStatementWithoutConstraints(SQLiteConnection conn, string tableName)
+        internal static string GetCreationStatementWithoutConstraints(this SQLiteConnection conn, string tableName)
         {
             string creationStatement = GetCreationStatement(conn, tableName);
 
@@ -428,17 +428,22 @@ namespace FTM.Data.DF.Utils
             }
         }
 
-        internal static void InsertBunchOfItemsCachedCommands(SQLiteConnection conn, string tableName, string[] columnsName, 
-            Func<SQLiteParameter[], bool> fillRowValuesFunction, Func<string, ICacheSlot<SQLiteCommand>> commandsProvider = null, bool orReplace = false)
+        /// <summary>
+        /// usePreparedCommand false skips the command cache; useTriggers replaces through an upsert,
+        /// so update triggers fire where a REPLACE would delete silently.
+        /// </summary>
+        internal static void InsertBunchOfItemsCachedCommands(this SQLiteConnection conn, string tableName, string[] columnsName, 
+            Func<SQLiteParameter[], bool> fillRowValuesFunction, Func<string, ICacheSlot<SQLiteCommand>> commandsProvider = null, bool orReplace = false,
+            bool usePreparedCommand = true, bool useTriggers = false)
         {
-            if (commandsProvider == null)
+            if (commandsProvider == null || !usePreparedCommand)
             {
-                InsertBunchOfItems(conn, tableName, columnsName, fillRowValuesFunction, null, orReplace);
+                InsertBunchOfItems(conn, tableName, columnsName, fillRowValuesFunction, null, orReplace, useTriggers);
                 return;
             }
             using (var cachedCommandsProvider = new CachedCommandsProvider(commandsProvider))
             {
-                InsertBunchOfItems(conn, tableName, columnsName, fillRowValuesFunction, cachedCommandsProvider.GetCommand, orReplace);
+                InsertBunchOfItems(conn, tableName, columnsName, fillRowValuesFunction, cachedCommandsProvider.GetCommand, orReplace, useTriggers);
             }
         }
 
@@ -449,7 +454,7 @@ namespace FTM.Data.DF.Utils
         /// inserts.
         /// </summary>
         internal static void InsertBunchOfItems(SQLiteConnection conn, string tableName, string[] columnsName, 
-            Func<SQLiteParameter[], bool> fillRowValuesFunction, Func<string, SQLiteCommand> commandsProvider = null, bool orReplace = false)
+            Func<SQLiteParameter[], bool> fillRowValuesFunction, Func<string, SQLiteCommand> commandsProvider = null, bool orReplace = false, bool useTriggers = false)
         {
             string columnsString = string.Join(",", columnsName);
             var stringBuilder = new StringBuilder();
@@ -465,19 +470,20 @@ namespace FTM.Data.DF.Utils
 
             // With orReplace false this yields "INSERT  INTO" with two spaces, which SQLite
             // accepts.
-            var insertPrefix = "INSERT " + (orReplace ? "OR REPLACE" : "") + " INTO " + tableName + " (" + columnsString + ")";
-            var query1row = insertPrefix + " VALUES(" + subParameq + ")";
+            var insertPrefix = "INSERT " + (orReplace && !useTriggers ? "OR REPLACE" : "") + " INTO " + tableName + " (" + columnsString + ")";
+            var upsert = useTriggers ? " ON CONFLICT DO UPDATE SET " + string.Join(",", columnsName.Select(c => c + "=excluded." + c)) : "";
+            var query1row = insertPrefix + " VALUES(" + subParameq + ")" + upsert;
 
             stringBuilder = new StringBuilder();
             for (int i = 0; i < 10; i++)
             {
                 stringBuilder.Append("(" + subParameq + "),");
             }
-            string query10rows = insertPrefix + " VALUES " + stringBuilder.ToString(0, stringBuilder.Length - 1);
+            string query10rows = insertPrefix + " VALUES " + stringBuilder.ToString(0, stringBuilder.Length - 1) + upsert;
 
             // The ten groups with their trailing comma, followed by the same ten without it, give
             // 20 row groups. With 3 columns that is 60 parameters.
-            string query20rows = insertPrefix + " VALUES " + stringBuilder.ToString() + stringBuilder.ToString(0, stringBuilder.Length - 1);
+            string query20rows = insertPrefix + " VALUES " + stringBuilder.ToString() + stringBuilder.ToString(0, stringBuilder.Length - 1) + upsert;
 
             SQLiteCommand cmd20 = null;
             SQLiteCommand cmd10 = null;
@@ -730,13 +736,12 @@ namespace FTM.Data.DF.Utils
                 SyncMode = SynchronizationModes.Off,
                 Pooling = false,
                 JournalMode = SQLiteJournalModeEnum.Memory,
-                Password = password,
-                CollateSettings = FTM.Shared.Utils.GetCollateSettingsForConnectionString()
+                Password = password
             }.ConnectionString);
         }
 
 
-        public static bool IsTableExist(SQLiteConnection conn, string tableName, bool checkingTempTable = false)
+        public static bool IsTableExist(SQLiteConnection conn, string tableName, bool checkingTempTable = false, bool throwExceptionIfNotExist = false)
         {
             string fromMainDBText = "main";
             string fromTempDBText = "temp";
@@ -749,6 +754,8 @@ namespace FTM.Data.DF.Utils
             {
                 cmd.Parameters.AddWithValue("@tableName", tableName.ToLowerInvariant());
                 object obj = cmd.ExecuteScalar();
+                if (obj == null && throwExceptionIfNotExist)
+                    throw new DataIsNotAvailableException("table " + tableName + " doesn't exist");
 
                 return obj != null;
             }
@@ -779,7 +786,7 @@ namespace FTM.Data.DF.Utils
             return tables ?? new List<string>();
         }
 
-        internal static Dictionary<string, string> GetColumnNamesAndTypesOfTable(SQLiteConnection conn, string tableName)
+        internal static Dictionary<string, string> GetColumnNamesAndTypesOfTable(this SQLiteConnection conn, string tableName)
         {
             var cn = new Dictionary<string, string>();
             using (var command = new SQLiteCommand($"pragma table_info({tableName})", conn))
@@ -825,7 +832,7 @@ namespace FTM.Data.DF.Utils
                 triggerDeleteName, 2, triggerUpdateName, 3), triggerInsertName, triggerDeleteName, triggerUpdateName);
         }
 
-        public static List<string> GetListOfColumns(SQLiteConnection conn, string tableName)
+        public static List<string> GetListOfColumns(this SQLiteConnection conn, string tableName)
         {
             List<string> columns = new List<string>();
             // Ordered by cid, which is the declaration order of the columns.

@@ -222,7 +222,7 @@ namespace FTM.Data.DF.Utils
             _settingsProvider.SetValue(name, value.ToString(CultureInfo.InvariantCulture));
         }
 
-        private bool TryGetValue(string name, out int value)
+        private bool TryGetIntValue(string name, out int value)
         {
             value = 0;
 
@@ -238,7 +238,7 @@ namespace FTM.Data.DF.Utils
 
         private int? GetValueOrNull(string name)
         {
-            return TryGetValue(name, out var value) ? value : (int?)null;
+            return TryGetIntValue(name, out var value) ? value : (int?)null;
         }
 
         private bool TryGetValue(string name, out string value)

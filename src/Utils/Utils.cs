@@ -263,5 +263,52 @@ namespace FTM.Data.DF.Utils
                 collection1.OrderBy(sd => sd.ColumnName)
                     .SequenceEqual(collection2.OrderBy(sd => sd.ColumnName), new SortDescriptorNameComparer());
         }
+
+        /// <summary>
+        /// Same keys with equal values; byte arrays are compared by their bytes.
+        /// </summary>
+        public static bool ContentEquals(this IDictionary<string, object> dict, IDictionary<string, object> other)
+        {
+            if (ReferenceEquals(dict, other))
+                return true;
+            if (other == null || dict.Count != other.Count)
+                return false;
+            foreach (var pair in dict)
+            {
+                if (!other.TryGetValue(pair.Key, out var otherValue))
+                    return false;
+                if (pair.Value is byte[] bytes && otherValue is byte[] otherBytes ? !bytes.SequenceEqual(otherBytes) : !Equals(pair.Value, otherValue))
+                    return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Independent of the order of the pairs; agrees with ContentEquals.
+        /// </summary>
+        public static int GetContentHashCode(this IDictionary<string, object> dict)
+        {
+            int hashCode = 0;
+            foreach (var pair in dict)
+            {
+                var valueHash = 0;
+                if (pair.Value is byte[] bytes)
+                    foreach (var b in bytes)
+                        valueHash = unchecked(valueHash * 31 + b);
+                else
+                    valueHash = pair.Value?.GetHashCode() ?? 0;
+                hashCode = unchecked(hashCode + HashCode.Combine(pair.Key, valueHash));
+            }
+            return hashCode;
+        }
+
+        /// <summary>
+        /// Adds the pairs of other to dict, replacing the values of keys it already has.
+        /// </summary>
+        public static void Combine(this IDictionary<string, object> dict, IDictionary<string, object> other)
+        {
+            foreach (var pair in other)
+                dict[pair.Key] = pair.Value;
+        }
     }
 }

@@ -29,7 +29,7 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
         /// includeVersionChanges defaults to false.
         /// </summary>
         List<JournalRecord> ChangesItemsFromVersion(string version, bool includeVersionChanges = false);
-        (string, string, List<JournalRecord>) ChangesItemsFromVersionAndStartNew(string version, bool includeVersionChanges = false, string nextCurrentVersion = null);
+        (string currentVersionStart, string currentVersionStop, List<JournalRecord> changes) ChangesItemsFromVersionAndStartNew(string version, bool includeVersionChanges = false, string nextCurrentVersion = null);
         /// <summary>
         /// Takes the same sync ID, merged version and fork ID that the setters above record.
         /// </summary>

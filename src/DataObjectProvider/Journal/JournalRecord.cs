@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using FTM.Data.DF.Utils;
 
 namespace FTM.Data.DF.DataObjectProvider.Journal
 {

@@ -71,7 +71,7 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
         /// Returns the version before and the version after starting the new one, together with the
         /// changes read from the given version.
         /// </summary>
-        public (string oldVersion, string newVersion, List<Dictionary<string, object>> changes) ChangesFromVersionAndStartNew(string version, bool includeVersionChanges = false, string nextCurrentVersion = null)
+        public (string currentVersionStart, string currentVersionStop, List<Dictionary<string, object>> changes) ChangesFromVersionAndStartNew(string version, bool includeVersionChanges = false, string nextCurrentVersion = null)
         {
             return _journalProvider.ChangesFromVersionAndStartNew(version, includeVersionChanges, nextCurrentVersion);
         }
@@ -81,7 +81,7 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
             return ((ITreeVaultJournalExtension)_journalProvider).ChangesItemsFromVersion(version, includeVersionChanges);
         }
 
-        public (string oldVersion, string newVersion, List<JournalRecord> changes) ChangesItemsFromVersionAndStartNew(string version, bool includeVersionChanges = false, string nextCurrentVersion = null)
+        public (string currentVersionStart, string currentVersionStop, List<JournalRecord> changes) ChangesItemsFromVersionAndStartNew(string version, bool includeVersionChanges = false, string nextCurrentVersion = null)
         {
             return ((ITreeVaultJournalExtension)_journalProvider).ChangesItemsFromVersionAndStartNew(version, includeVersionChanges, nextCurrentVersion);
         }

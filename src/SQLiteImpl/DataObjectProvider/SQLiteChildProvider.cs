@@ -260,7 +260,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 			// nature is passed twice, once for each '?' in the two halves of the UNION.
 			// Relationship and Person are listed as dependents because their tables are joined in
 			// the selection.
-			var sortedDataProv = new SQLiteSortedWithSelectionDataProvider(sourceTableName, this, sorter, DatabaseManager.AsyncPurposeDatabaseQueue, new List<IDataObjectProvider> { DatabaseManager.RelationshipProvider, DatabaseManager.PersonProvider }, nature, nature) as ISortedDataProvider;
+			var sortedDataProv = new SQLiteSortedWithSelectionDataProvider(sourceTableName, this, sorter, DatabaseManager.AsyncPurposeDatabaseQueue, new List<IDataObjectProvider> { DatabaseManager.RelationshipProvider, DatabaseManager.PersonProvider }, nature, nature);
 			return sortedDataProv.Sort().ContinueWith<ISortedDataProvider>(t => 
 			{
 				if (t.Status == TaskStatus.Faulted)

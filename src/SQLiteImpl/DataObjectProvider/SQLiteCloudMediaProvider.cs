@@ -14,7 +14,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
     /// Provider for the Cloud_Media table, which records which media files and original media are
     /// queued or synced to cloud storage and in what state.
     /// </summary>
-    internal class SQLiteCloudMediaProvider: ISQLiteCloudMediaProvider
+    internal class SQLiteCloudMediaProvider: ISQLiteCloudMediaProvider, INonBlockingEnumProvider<CloudMedia>
     {
         [ThreadStatic]
         private static ISQLiteCommandCache _commandCache;
@@ -116,7 +116,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         /// The column count is queried once per provider instance and then reused, whichever queue
         /// is asked for on later calls.
         /// </summary>
-        public int GerColumnsCount(bool useLongOperationQueue)
+        public int GetColumnsCount(bool useLongOperationQueue)
         {
             if(_columnsCount == null)
             {

@@ -228,7 +228,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         /// Rows with a NULL source are excluded by the query, and empty sources by the check below.
         /// Duplicates are kept, each with its own status.
         /// </summary>
-        public IEnumerable<(string InvSource, int Status)> GetInvitationSources(int? sourceType)
+        public IEnumerable<(string InvitationSource, int status)> GetInvitationSources(int? sourceType)
         {
             List<(string, int)> invitationSources = new List<(string, int)>();
             ExecuteCommandSync((conn) => 

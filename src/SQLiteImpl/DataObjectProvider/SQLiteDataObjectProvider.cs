@@ -332,6 +332,11 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         }
 
         /// <summary>
+        /// Number of sort indexes this provider keeps for its sorted views.
+        /// </summary>
+        public int NumberOfSortedObjects => _cachedIndexes.Count;
+
+        /// <summary>
         /// Max id in table.In case if table contains AUTOINCREMENT this property will return the last value even if it was deleted from table.
         /// </summary>
         public long MaxID
@@ -2985,17 +2990,17 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
             return journalAllowed;
         }
 
-        protected void AddOperationToJournal(Journal.OperationType operationType, long id, IDictionary<string, object> initialValues)
+        protected void AddOperationToJournal(Journal.OperationType operationType, long id, IDictionary<string, object> initialValues = null)
         {
             AddOperationToJournal(TableName, operationType, id, initialValues);
         }
 
-        protected virtual void AddOperationToJournal(string tableName, Journal.OperationType operationType, long id, IDictionary<string, object> initialValues)
+        protected virtual void AddOperationToJournal(string tableName, Journal.OperationType operationType, long id, IDictionary<string, object> initialValues = null)
         {
             _databaseManager.JournalProvider.AddOperation(tableName, operationType, id, initialValues);
         }
 
-        protected void AddTableOperationToJournal(string tableName, Journal.OperationType operationType, IDictionary<string, object> initialValues)
+        protected void AddTableOperationToJournal(string tableName, Journal.OperationType operationType, IDictionary<string, object> initialValues = null)
         {
             _databaseManager.JournalProvider.AddOperation(tableName, operationType, 0, initialValues);
         }

@@ -10,7 +10,7 @@ using System.Threading;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 {
-    internal class SQLiteDeletedProvider : SQLiteDataObjectProvider, IDeletedProvider
+    internal class SQLiteDeletedProvider : SQLiteDataObjectProvider, IDeletedProvider, ISlimDataObjectProvider
     {
         /// <summary>
         /// Floor value returned when no deletion date exists.

@@ -219,7 +219,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
     /// <summary>
     /// Lists the person list table of every item whose IncludeID is 1, paired with that item's ID.
     /// </summary>
-    public List<(string TablePath, long PersonId)> GenerateListOfFilterItemsSetTable()
+    public List<(string tableName, long keyRecord)> GenerateListOfFilterItemsSetTable()
     {
       List<(string, long)> lst = new List<(string, long)>();
       this.ExecuteCommandSync((Action<SQLiteConnection>) (conn =>

@@ -53,7 +53,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
         protected override IDictionary<string, object> DefaultValues()
         {
-            return new Dictionary<string, object>() { { "ID", 0 }, { "FMP_PersonID", "" }, { "Status", (int) SearchServiceMatchStatusType.Excluded } };
+            return new Dictionary<string, object>() { { "ID", 0 }, { "FMP_PersonID", "" }, { "Status", (int) SearchServiceMatchStatusType.Ignored } };
         }
 
         /// <summary>
@@ -303,12 +303,12 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
         public bool AcceptMatchForPerson(string matchID, long personID)
         {
-            return InsertOrUpdateMathForPerson(matchID, personID, (int) SearchServiceMatchStatusType.Included);
+            return InsertOrUpdateMathForPerson(matchID, personID, (int) SearchServiceMatchStatusType.Accepted);
         }
 
         public bool IgnoreMatchForPerson(string matchID, long personID)
         {
-            return InsertOrUpdateMathForPerson(matchID, personID, (int) SearchServiceMatchStatusType.Excluded);
+            return InsertOrUpdateMathForPerson(matchID, personID, (int) SearchServiceMatchStatusType.Ignored);
         }
 
         /// <summary>

@@ -431,7 +431,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                             if (rdr.HasRows)
                             {
                                 rdr.Read();
-                                ret = _sqliteDataProvider.CreateDataObjectFromSQLReader(rdr);
+                                ret = _sqliteDataProvider.CreateDataObjectFromSQLReader(rdr, false);
                             }
                         }
                     }
@@ -487,7 +487,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                         {
                             while (rdr.Read())
                             {
-                                ret.Add(_sqliteDataProvider.CreateDataObjectFromSQLReader(rdr));
+                                ret.Add(_sqliteDataProvider.CreateDataObjectFromSQLReader(rdr, false));
                             }
                         }
                     }

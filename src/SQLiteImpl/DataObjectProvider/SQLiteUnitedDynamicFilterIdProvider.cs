@@ -229,7 +229,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
             return commandTask;
         }
 
-        public Task<List<(long resultSetID, long indexInDatabaseTable)>> GetColorsForPersonAsync(
+        public Task<List<(long ID, long ColorIndex)>> GetColorsForPersonAsync(
             long personID, CancellationToken ct = default)
         {
             List<(long resultSetID, long indexInDatabaseTable)> colors = null;
@@ -261,7 +261,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
             return commandTask;
         }
 
-        public List<(long resultSetID, long indexInDatabaseTable)> GetColorsForPerson(long personID)
+        public List<(long ID, long ColorIndex)> GetColorsForPerson(long personID)
         {
             List<(long resultSetID, long indexInDatabaseTable)> colors = null;
             ExecuteCommandSync(delegate (SQLiteConnection conn)

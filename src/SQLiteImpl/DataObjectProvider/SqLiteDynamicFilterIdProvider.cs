@@ -12,7 +12,7 @@ using SQLiteParameter = System.Data.SQLite.SQLiteParameter;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 {
-    internal class SqLiteDynamicFilterIdProvider: SQLiteDataObjectProvider, IDynamicFilterIdProvider
+    internal class SqLiteDynamicFilterIdProvider: SQLiteDataObjectProvider, IDynamicFilterIdProvider, ISlimDataObjectProvider
     {
         #region definitions and constructors
 

@@ -710,10 +710,10 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
 
                 if (IsJournalAllowed())
                 {
-                    ids = EnumerateIdsByQuery($"SELECT ID FROM {TableName} WHERE FtmId = ?", new string[] { ftmID.Value.ToString() }).ToList();
+                    ids = EnumerateIdsByQuery($"SELECT ID FROM {TableName} WHERE FtmMediaId = ?", new string[] { ftmID.Value.ToString() }).ToList();
                 }
 
-                string cmd = "UPDATE " + TableName + " SET AmtId = @amtID WHERE FtmId = @ftmId";
+                string cmd = "UPDATE " + TableName + " SET AmtId = @amtID WHERE FtmMediaId = @ftmId";
 
                 using (ICacheSlot<SQLiteCommand> cacheSlot = GetSQLiteCommand(cmd))
                 {
@@ -805,7 +805,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
             try
             {
                 return urlPath.Replace("https:/gate.vendor.example", "https://gate.vendor.example")
-                            .Replace("https://gate.vendor.example", FTM.Shared.Utils.Ancestry_API_URL ?? "");
+                            .Replace("https://gate.vendor.example", FTM.Shared.Utils.ApiUrl ?? "");
             }
             catch
             {

@@ -17,7 +17,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
     /// passes a null connection, the actions return early and results keep their defaults: null,
     /// false or Guid.Empty.
     /// </summary>
-    abstract class SQLSyncProvider : ISyncProvider
+    abstract class SQLSyncProvider : FTM.Data.DF.Sync.ISyncProvider
     {
         private IDatabaseQueue _dbQueue;
         private readonly ISQLiteJournalProvider _journalProvider;
@@ -436,12 +436,12 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
             return updated;
         }
 
-        protected void AddOperationToJournal(OperationType operationType, long id, IDictionary<string, object> initialValues)
+        protected void AddOperationToJournal(OperationType operationType, long id, IDictionary<string, object> initialValues = null)
         {
             AddOperationToJournal(TableName, operationType, id, initialValues);
         }
 
-        protected void AddOperationToJournal(string tableName, OperationType operationType, long id, IDictionary<string, object> initialValues)
+        protected void AddOperationToJournal(string tableName, OperationType operationType, long id, IDictionary<string, object> initialValues = null)
         {
             _journalProvider.AddOperation(tableName, operationType, id, initialValues);
         }
@@ -481,7 +481,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
         /// before the next command. Parameters.Clear is reached only after the last row has been
         /// read.
         /// </summary>
-        protected IEnumerable<long> EnumerateIdsByQuery(string query, IEnumerable<object> parameters = null)
+        protected IEnumerable<long> EnumerateIdsByQuery(string query, params object[] parameters)
         {
             using (var cacheSlot = GetSQLiteCommand(query))
             {

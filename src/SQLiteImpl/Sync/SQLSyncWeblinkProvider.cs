@@ -39,7 +39,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
                     command.Object.ExecuteNonQuery();
                 }
             },
-                operationErrorMessage: nameof(SQLSyncWeblinkProvider) + "::" + nameof(DeleteItemsByOwner) + " has been failed");
+                exceptionDescription: nameof(SQLSyncWeblinkProvider) + "::" + nameof(DeleteItemsByOwner) + " has been failed");
         }
     }
 }

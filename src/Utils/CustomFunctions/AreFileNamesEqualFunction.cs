@@ -25,10 +25,11 @@ namespace FTM.Data.DF.Utils.CustomFunctions
                 path1 != null && path2 == null)
                 return false;
 
+            // Backslashes count as separators on every platform, as in stored "~\" media paths.
             string fileName1 = null;
             try
             {
-                fileName1 = Path.GetFileName(path1);
+                fileName1 = Path.GetFileName(path1.Replace('\\', Path.DirectorySeparatorChar));
             }
             catch
             {
@@ -38,7 +39,7 @@ namespace FTM.Data.DF.Utils.CustomFunctions
             string fileName2 = null;
             try
             {
-                fileName2 = Path.GetFileName(path2);
+                fileName2 = Path.GetFileName(path2.Replace('\\', Path.DirectorySeparatorChar));
             }
             catch
             {

@@ -163,7 +163,7 @@ namespace FTM.Data.DF.Utils.Media
             return _mediaFileDataObject?["FileHash"] is string;
         }
 
-        public (string PathToMediaDirectory, string FileName) GetWritePathFile()
+        public (string pathToDirectory, string fileName) GetWritePathFile()
         {
             return GetPathFileToMedia();
         }

@@ -16,7 +16,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.ChangeCommand
     /// <summary>
     /// ChangeCommand provider with diferred INSERT operations for change commands
     /// </summary>
-    public class SQLiteDeferredChangeCommandProvider: ISQLiteDeferredChangeCommandProvider
+    public class SQLiteDeferredChangeCommandProvider: ISQLiteDeferredChangeCommandProvider, ISlimDataObjectProvider, ISQLDisposable
     {
         private readonly ISQLiteDatabaseManager _databaseManager;
         private readonly SQLiteChangeCommandProvider _changeCommandProvider;
@@ -151,9 +151,9 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.ChangeCommand
             return commandList;
         }
 
-        public bool RemoveDeleted()
+        public bool RemoveDeleted(int? limit, System.Threading.CancellationToken ct)
         {
-            return _changeCommandProvider.RemoveDeleted();
+            return _changeCommandProvider.RemoveDeleted(limit, ct);
         }
 
         #endregion

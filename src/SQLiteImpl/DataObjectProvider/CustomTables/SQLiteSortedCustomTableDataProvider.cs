@@ -631,7 +631,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables
         /// Needs at least one pair, and every column name must be non-blank. Otherwise the call
         /// throws before any task starts.
         /// </summary>
-        public Task<List<long>> FindAllIdx(params (string columnName, string predicateValue)[] parameters)
+        public Task<List<long>> FindAllIdx(params (string columnName, string predicateString)[] parameters)
         {
             if (parameters == null || parameters.Length == 0 || parameters.Any(a => string.IsNullOrWhiteSpace(a.columnName)))
                 throw new ArgumentException(nameof(parameters));

@@ -1,0 +1,69 @@
+using System.Data.SQLite;
+using FTM.Data.DF;
+using FTM.Data.DF.DataObjectProvider;
+using FTM.Data.DF.SQLiteImpl;
+
+namespace BackEnd.Tests;
+
+public class TreeDatabaseTests
+{
+	[Fact]
+	public void NewFileGetsSchemaAndSeedAndReopens()
+	{
+		using var tree = new TempTree();
+		using (IDatabaseManager manager = tree.Open())
+		{
+			Assert.True(manager.GetFactTypeProvider().ContainsObject(1));
+			Assert.True(manager.GetSettingsProvider().TryGetValue("HomePerson", out string home));
+			Assert.Equal("1", home);
+			Assert.False(manager.IsReadOnly);
+		}
+		using (IDatabaseManager reopened = tree.Open(createNewIfAbsend: false))
+			Assert.True(reopened.GetCategoryProvider().GetCount() > 0);
+	}
+
+	[Fact]
+	public void MissingFileWithoutCreateThrows()
+	{
+		using var tree = new TempTree();
+		Assert.Throws<FileNotFoundException>(() => tree.Open("absent.db", createNewIfAbsend: false));
+	}
+
+	[Fact]
+	public void OtherSchemaVersionIsRefused()
+	{
+		using var tree = new TempTree();
+		tree.Open("old.db").Dispose();
+		using (var conn = new SQLiteConnection("Data Source=" + tree.PathOf("old.db")))
+		{
+			conn.Open();
+			using var cmd = new SQLiteCommand("PRAGMA user_version = 20100101", conn);
+			cmd.ExecuteNonQuery();
+		}
+		Assert.Throws<NotSupportedException>(() => tree.Open("old.db"));
+	}
+
+	[Fact]
+	public void PasswordProtectedFileNeedsItsPassword()
+	{
+		using var tree = new TempTree();
+		tree.Open("secret.db", "s3cret").Dispose();
+		Assert.ThrowsAny<Exception>(() => tree.Open("secret.db", "wrong", false));
+		using IDatabaseManager manager = tree.Open("secret.db", "s3cret", false);
+		Assert.True(manager.GetFactTypeProvider().ContainsObject(1));
+	}
+
+	[Fact]
+	public void InMemoryAndReadOnlyFiles()
+	{
+		using (var memory = new SQLiteDatabaseManager(":memory:", null))
+			Assert.True(memory.GetFactTypeProvider().ContainsObject(1));
+
+		using var tree = new TempTree();
+		tree.Open().Dispose();
+		File.SetAttributes(tree.PathOf("tree.db"), FileAttributes.ReadOnly);
+		using IDatabaseManager manager = tree.Open(createNewIfAbsend: false);
+		Assert.True(manager.IsReadOnly);
+		Assert.True(manager.GetFactTypeProvider().ContainsObject(1));
+	}
+}
