@@ -48,7 +48,8 @@ public class TreeDatabaseTests
 	{
 		using var tree = new TempTree();
 		tree.Open("secret.db", "s3cret").Dispose();
-		Assert.ThrowsAny<Exception>(() => tree.Open("secret.db", "wrong", false));
+		var wrong = Assert.Throws<DataIsNotAvailableException>(() => tree.Open("secret.db", "wrong", false));
+		Assert.Equal(SQLiteErrorCode.NotADb, Assert.IsType<SQLiteException>(wrong.InnerException).ResultCode);
 		using IDatabaseManager manager = tree.Open("secret.db", "s3cret", false);
 		Assert.True(manager.GetFactTypeProvider().ContainsObject(1));
 	}

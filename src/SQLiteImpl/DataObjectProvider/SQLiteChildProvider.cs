@@ -240,7 +240,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 		public Task<ISortedDataProvider> GetRelationshipsWithParentByNature(int nature, bool sortByChildName, bool isAscending = true)
 		{
 			var sourceTableName =
-			"SELECT ROW_NUMBER() OVER(ORDER BY RowID) as ID, * FROM (" +
+			"SELECT ROW_NUMBER() OVER() as ID, * FROM (" +
 			"SELECT " + TableName + ".ID as RelationID, Relationship.Person1ID as ParentID, ChildPerson.FullNameReversed as ChildFullNameReversed, ParentPerson.FullNameReversed as ParentFullNameReversed, 1 as NatureId FROM " + TableName +
 			" JOIN Relationship ON Relationship.ID = " + TableName + ".RelationshipID" +
 			" JOIN Person ChildPerson ON " + TableName + ".PersonID = ChildPerson.ID" +

@@ -114,6 +114,7 @@ namespace FTM.Data.DF.Utils.Media
                 return;
 
             _mediaFileDataObject["FileHash"] = hash;
+            _mediaFileDataObject.Save();
         }
 
         private string GetFullPathToMedia(bool byUpload)

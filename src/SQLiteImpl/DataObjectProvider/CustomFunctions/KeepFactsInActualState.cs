@@ -250,7 +250,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomFunctions
                 string pathExt = FileUtils.GetExtension(fileName);
                 string id = string.Format("({0})", mediaOriginalID);
 
-               return path + "\\" + path1 + id + pathExt;
+               return Path.Combine(path, path1 + id + pathExt);
             }
             return fileName;
         }
