@@ -115,7 +115,7 @@ namespace FTM.Shared
         public const string Other = "Other";
         public const string Stories = "Stories";
         public const string AlbumWALKTalkies = "Talkies";
-        public const string DefaultReportExt = ".pdf";
+        public const string DefaultReportExt = ".json";
         public const string DefaultWatermark = "Default";
     }
 

@@ -1820,8 +1820,8 @@ namespace FTM.Data.DF.SQLiteImpl
 						foreach (var tableId in Enum.GetValues(typeof (TableIndexes)))
 						{
 							var tableName = TableAndIndexAssociativity.GetTableName((TableIndexes) tableId);
-							// Enum members with no mapped table are skipped.
-							if (null != tableName)
+							// Enum members with no mapped table are skipped; FactType is trimmed below.
+							if (null != tableName && TableIndexes.FactType != (TableIndexes) tableId)
 							{
 								cmd.CommandText = string.Format("DELETE FROM {0}", tableName);
 								cmd.ExecuteNonQuery();

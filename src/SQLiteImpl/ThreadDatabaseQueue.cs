@@ -183,7 +183,6 @@ namespace FTM.Data.DF.SQLiteImpl
                 catch (Exception e)
                 {
                     tcs.SetException(e);
-                    throw;
                 }
             }).Start();
 

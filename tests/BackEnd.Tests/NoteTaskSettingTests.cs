@@ -1,5 +1,4 @@
 using FTM.Data.DF;
-using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.DataObjects;
 using FTM.Data.DF.Utils;
 
@@ -14,48 +13,159 @@ public class NoteTaskSettingTests
 		return d;
 	}
 
+	static void Change(IDataObject o, string column, object value)
+	{
+		o[column] = value;
+		o.Save();
+	}
+
 	[Fact]
-	public void Scratch()
+	public void NotesAreStoredFoundByCategoryChangedAndDeleted()
 	{
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
-		long person = m.GetPersonProvider().CreateObjectWithData(D());
-		m.GetPersonProvider().Commit();
 		var notes = m.GetNoteProvider();
-		long n = notes.CreateObjectWithData(D("LinkID", person, "LinkTableID", 5L, "NoteText", "hello", "Category", "Research"));
+		long research = notes.CreateObjectWithData(D("LinkID", 1L, "LinkTableID", 5L, "NoteText", "see census", "Category", "Research"));
+		long plain = notes.CreateObjectWithData(D("LinkID", 2L, "LinkTableID", 5L, "NoteText", "born at home"));
+
+		Assert.Equal(research, notes.GetFirstNoteWithCategory(1, 5, "Research", false).ID);
+		Assert.Null(notes.GetFirstNoteWithCategory(2, 5, "Research", false));
+		Assert.Equal(plain, notes.GetFirstNoteWithCategory(2, 5, "Research", true).ID);
+		Change(notes.GetObject(plain), "NoteText", "born in London");
 		notes.Commit();
-		Console.WriteLine("note " + notes.GetObject(n)["CreateDate"] + " " + notes.GetFirstNoteWithCategory(person, 5, "Research", false)?.ID + " spell " + notes.GetNoteInfoForSpellCheck().Count);
+		Assert.Contains(Tuple.Create(plain, "born in London"), notes.GetNoteInfoForSpellCheck());
+		notes.GetObject(research).Remove();
+		notes.Commit();
+		Assert.Equal(1, notes.GetCount());
+	}
+
+	[Fact]
+	public void TasksWithCategoriesAreStoredFoundChangedAndDeleted()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
 		var tasks = m.GetTaskProvider();
-		long t = tasks.CreateObjectWithData(D("LinkID", person, "LinkTableID", 5L, "TaskText", "find census"));
-		var cats = m.GetCategoryProvider();
-		long tag = cats.CreateObjectWithData(D("Name", "ToDo"));
-		var catLinks = m.GetCategoryLinkProvider();
-		catLinks.CreateObjectWithData(D("TagID", tag, "LinkID", t, "LinkTableID", 9L));
-		catLinks.Commit();
-		Console.WriteLine($"tag {tag} tasks by tag " + string.Join(",", tasks.GetTaskIdsByTagId(tag)) + " tags " + cats.GetTagsLinkedToObject(t, 9).Count + " uniq " + cats.GetUniqueNameSortedTagsLinkedToTable(9).Count + " spell " + tasks.GetTaskInfoForSpellCheck().Count);
-		var web = m.GetWebLinkProvider();
-		long w = web.CreateObjectWithData(D("LinkID", person, "LinkTableID", 5L, "Url", "https://example.org", "Title", "ex"));
-		web.Commit();
-		Console.WriteLine("web " + web.GetObject(w)["Url"]);
-		var hist = m.GetHistoryListProvider();
-		long h1 = hist.CreateObjectWithData(D("ObjectID", person, "ActionTitle", "Edit"));
-		long h2 = hist.CreateObjectWithData(D("ObjectID", person, "ActionTitle", "Add"));
-		hist.Commit();
-		Console.WriteLine("hist " + hist.RemoveTopHistoryItem() + " " + hist.ContainsObject(h1) + hist.ContainsObject(h2));
+		var categories = m.GetCategoryProvider();
+		var categoryLinks = m.GetCategoryLinkProvider();
+		long task = tasks.CreateObjectWithData(D("LinkID", 1L, "LinkTableID", 5L, "TaskText", "find census"));
+		long other = tasks.CreateObjectWithData(D("TaskText", "visit archive"));
+		long tag = categories.CreateObjectWithData(D("Name", "To do"));
+		long link = categoryLinks.CreateObjectWithData(D("TagID", tag, "LinkID", task, "LinkTableID", 9L));
+		categoryLinks.Commit();
+
+		Assert.True(tag > 100);
+		Assert.Equal(new[] { task }, tasks.GetTaskIdsByTagId(tag));
+		Assert.Equal(new[] { tag }, categories.GetTagsLinkedToObject(task, 9).Select(o => o.ID));
+		Assert.Equal(new[] { tag }, categories.GetUniqueNameSortedTagsLinkedToTable(9).Select(o => o.ID));
+		Change(tasks.GetObject(other), "TaskText", "visit church");
+		tasks.Commit();
+		Assert.Contains(Tuple.Create(other, "visit church"), tasks.GetTaskInfoForSpellCheck());
+		categoryLinks.GetObject(link).Remove();
+		categoryLinks.Commit();
+		Assert.Empty(tasks.GetTaskIdsByTagId(tag));
+		tasks.GetObject(task).Remove();
+		tasks.Commit();
+		Assert.False(tasks.ContainsObject(task));
+	}
+
+	[Fact]
+	public void WebLinksAndHistoryListAreStoredChangedAndDeleted()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var webLinks = m.GetWebLinkProvider();
+		long web = webLinks.CreateObjectWithData(D("LinkID", 1L, "LinkTableID", 5L, "Url", "https://example.org", "Title", "Home"));
+		Change(webLinks.GetObject(web), "Url", "https://example.net");
+		webLinks.Commit();
+		Assert.Equal(web, webLinks.GetObjectIDByFilter("Url = ?", "https://example.net"));
+		webLinks.GetObject(web).Remove();
+		webLinks.Commit();
+		Assert.Equal(0, webLinks.GetCount());
+
+		var history = m.GetHistoryListProvider();
+		long first = history.CreateObjectWithData(D("ObjectID", 1L, "ActionTitle", "Edit"));
+		long second = history.CreateObjectWithData(D("ObjectID", 1L, "ActionTitle", "Add"));
+		history.Commit();
+		Assert.True(history.RemoveTopHistoryItem());
+		Assert.Equal((false, true), (history.ContainsObject(first), history.ContainsObject(second)));
+		Assert.True(history.RemoveTopHistoryItem());
+		Assert.False(history.RemoveTopHistoryItem());
+	}
+
+	[Fact]
+	public void StickyNotesAreStoredChangedAndDeleted()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var stickyNotes = m.GetStickyNoteProvider();
+		stickyNotes.EnsureCreated();
+		long note = stickyNotes.CreateObjectWithData(D("PersonID", 7L, "Text", "check dates", "CreatorEmail", "a@b.c"));
+		long archived = stickyNotes.CreateObjectWithData(D("PersonID", 8L, "ProcessingStatus", 1L));
+		stickyNotes.Commit();
+		Assert.Equal(new long[] { 7 }, stickyNotes.GetStickyNotePersonIDs(false, false));
+		Change(stickyNotes.GetObject(note), "IsDeleted", true);
+		stickyNotes.Commit();
+		Assert.Equal(new long[] { 8 }, stickyNotes.GetStickyNotePersonIDs(true, false));
+		stickyNotes.GetObject(archived).Remove();
+		stickyNotes.Commit();
+		Assert.Equal(1, stickyNotes.GetCount());
+	}
+
+	[Fact]
+	public void SettingsAreReadByNameChangedRemovedAndKeptOnReopen()
+	{
+		using var tree = new TempTree();
+		using (IDatabaseManager m = tree.Open())
+		{
+			var settings = m.GetSettingsProvider();
+			settings.SetValue("Color", "red");
+			settings.SetValue("Color", "blue");
+			Assert.True(settings.TryGetValue("Color", out string color));
+			Assert.Equal("blue", color);
+			settings.SetValue("Gone", "x");
+			settings.RemoveValue("Gone");
+			Assert.False(settings.TryGetValue("Gone", out _));
+
+			var treeVault = new TreeVaultSettingsLight(settings);
+			int changed = 0;
+			treeVault.TreeVaultChanged += () => changed++;
+			treeVault.TreeVaultIncludeMedia = true;
+			treeVault.TreeVaultIncludeMedia = true;
+			treeVault.LastMachine = "desk";
+			Assert.Equal(1, changed);
+		}
+		using (IDatabaseManager reopened = tree.Open(createNewIfAbsend: false))
+		{
+			var settings = reopened.GetSettingsProvider();
+			Assert.True(settings.TryGetValue("Color", out string color));
+			Assert.Equal("blue", color);
+			Assert.True(settings.TryGetValue("TreeVaultSyncMedia", out string media));
+			Assert.Equal("1", media);
+			var treeVault = new TreeVaultSettingsLight(settings);
+			Assert.Equal((true, true, "desk"), (treeVault.TreeVaultIncludeMedia, treeVault.TreeVaultMediaStartSyncing, treeVault.LastMachine));
+		}
+	}
+
+	[Fact]
+	public void SyncVersionUpdatesAreHeldWhileSuspendedAndChangesRaiseTheEvent()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
 		var settings = m.GetSettingsProvider();
-		settings.SetValue("Color", "red");
-		settings.TryGetValue("Color", out string c); Console.WriteLine("setting " + c);
-		settings.SetValue("Color", "blue");
-		settings.TryGetValue("Color", out c); Console.WriteLine("setting " + c + " sync " + settings.GetSyncVersion());
-		settings.RemoveValue("Color");
-		Console.WriteLine("removed " + settings.TryGetValue("Color", out c));
-		var tv = new TreeVaultSettingsLight(settings);
-		tv.TreeVaultIncludeMedia = true;
-		Console.WriteLine("tv " + tv.TreeVaultIncludeMedia + tv.TreeVaultMediaStartSyncing + " " + (settings.TryGetValue("TreeVaultSyncMedia", out c) ? c : "-"));
-		var sticky = m.GetStickyNoteProvider();
-		sticky.EnsureCreated();
-		long s = sticky.CreateObjectWithData(D("PersonID", person));
-		sticky.Commit();
-		Console.WriteLine("sticky " + sticky.ContainsObject(s));
+		long version = settings.GetSyncVersion();
+		settings.SuspendUpdateSyncVersion();
+		settings.SuspendUpdateSyncVersion();
+		settings.SetValue("SyncVersion", (version + 5).ToString());
+		Assert.Equal((version, version + 5), (settings.GetSyncVersion(), settings.GetLatestSyncVersion()));
+		settings.ResumeUpdateSyncVersion();
+		Assert.Equal(version, settings.GetSyncVersion());
+		settings.ResumeUpdateSyncVersion();
+		Assert.Equal(version + 5, settings.GetSyncVersion());
+
+		DateTime? changedAt = null;
+		settings.LatestDateTimeLocalChanged += (_, e) => changedAt = e.Value;
+		m.GetWebLinkProvider().CreateObjectWithData(D("Url", "https://example.org"));
+		m.GetWebLinkProvider().Commit();
+		Assert.InRange(changedAt.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
 	}
 }

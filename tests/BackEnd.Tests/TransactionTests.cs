@@ -6,9 +6,10 @@ using FTM.Data.DF.Utils;
 
 namespace BackEnd.Tests;
 
-public class TransactionTests
+/// <summary>Small helpers for the transaction, backup, compare and maintenance tests.</summary>
+static class Maint
 {
-	static long AddPerson(IDatabaseManager m, string name)
+	public static long AddPerson(IDatabaseManager m, string name)
 	{
 		long id = m.GetPersonProvider().CreateObjectWithData(new Dictionary<string, object>());
 		m.GetPersonProvider().Commit();
@@ -18,82 +19,102 @@ public class TransactionTests
 		return id;
 	}
 
-	static string Scalar(IDatabaseManager m, string sql)
+	public static string Sql(IDatabaseManager m, string sql)
 	{
-		string r = null;
-		((SQLiteDatabaseManager)m).DatabaseQueue.ExecuteSync(c => { using var cmd = new SQLiteCommand(sql, c); r = Convert.ToString(cmd.ExecuteScalar()); });
-		return r;
+		string result = null;
+		((SQLiteDatabaseManager)m).DatabaseQueue.ExecuteSync(c =>
+		{
+			using var cmd = new SQLiteCommand(sql, c);
+			result = Convert.ToString(cmd.ExecuteScalar());
+		});
+		return result;
 	}
+}
 
+public class TransactionTests
+{
 	[Fact]
-	public void Scratch2()
-	{
-		using var tree = new TempTree();
-		using var m = tree.Open();
-		Console.WriteLine("mode " + Scalar(m, "PRAGMA journal_mode"));
-		using (m.EnableWalMode())
-			Console.WriteLine("mode in " + Scalar(m, "PRAGMA journal_mode"));
-		Console.WriteLine("mode after " + Scalar(m, "PRAGMA journal_mode"));
-		var q = ((SQLiteDatabaseManager)m).DatabaseQueue;
-		using (var t = m.BeginTransaction())
-		{
-			q.ExecuteSync(c =>
-			{
-				using (var sp = c.CreateSavePoint())
-				{
-					new SQLiteCommand("INSERT INTO Note(NoteText) VALUES('kept')", c).ExecuteNonQuery();
-					sp.Commit();
-				}
-				using (var sp = c.CreateSavePoint())
-					new SQLiteCommand("INSERT INTO Note(NoteText) VALUES('dropped')", c).ExecuteNonQuery();
-			});
-			t.Commit();
-		}
-		Console.WriteLine("notes " + Scalar(m, "SELECT group_concat(NoteText) FROM Note"));
-		try
-		{
-			using (var t = m.BeginTransaction())
-			{
-				((ICheckedTransaction)t).EnableCheckForeignKeysBeforeCommit(true, (int)TableIndexes.Relationship);
-				m.GetRelationshipProvider().CreateObjectWithData(new Dictionary<string, object> { { "Person1ID", 999L } });
-				t.Commit();
-			}
-		}
-		catch (Exception e) { Console.WriteLine("FK " + e.GetType() + " " + e.Message + " " + e.InnerException?.Message); }
-		Console.WriteLine("rels " + Scalar(m, "SELECT count(*) FROM Relationship"));
-		try
-		{
-			using (var t = m.BeginTransaction())
-			{
-				m.GetRelationshipProvider().CreateObjectWithData(new Dictionary<string, object> { { "Person1ID", 999L } });
-				t.Commit();
-			}
-		}
-		catch (Exception e) { Console.WriteLine("FK2 " + e.GetType() + " " + e.Message + " " + e.InnerException?.Message); }
-		Console.WriteLine("rels " + Scalar(m, "SELECT count(*) FROM Relationship"));
-	}
-
-	[Fact]
-	public void Scratch()
+	public void CommitKeepsEditsAndRollbackOrDisposeDropsThem()
 	{
 		using var tree = new TempTree();
 		using (var m = tree.Open())
 		{
+			using (var t = m.BeginTransaction()) { Maint.AddPerson(m, "Ada /Lovelace/"); t.Commit(); }
+			using (var t = m.BeginTransaction()) { Maint.AddPerson(m, "Bob /Smith/"); t.Rollback(); }
+			using (m.BeginTransaction()) Maint.AddPerson(m, "Cy /Young/");
+		}
+		using var reopened = tree.Open(createNewIfAbsend: false);
+		Assert.Equal("Ada Lovelace", Maint.Sql(reopened, "SELECT group_concat(FullName) FROM Person"));
+	}
+
+	[Fact]
+	public void WalModeIsSwitchedOnAndBackOff()
+	{
+		using var tree = new TempTree();
+		using (var m = tree.Open())
+		{
+			using (m.EnableWalMode())
+				Assert.Equal("wal", Maint.Sql(m, "PRAGMA journal_mode"));
+			Assert.Equal("memory", Maint.Sql(m, "PRAGMA journal_mode"));
+		}
+		using var memory = new SQLiteDatabaseManager(":memory:", null);
+		memory.EnableWalMode().Dispose();
+		Assert.Equal("memory", Maint.Sql(memory, "PRAGMA journal_mode"));
+	}
+
+	[Fact]
+	public void SavePointCommitsOrRollsBackOnlyItsPart()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		using (var t = m.BeginTransaction())
+		{
+			m.DatabaseQueue.ExecuteSync(c =>
+			{
+				void Insert(string text) => new SQLiteCommand($"INSERT INTO Note(NoteText) VALUES('{text}')", c).ExecuteNonQuery();
+				Insert("outer");
+				using (var kept = c.CreateSavePoint())
+				{
+					Insert("kept");
+					using (c.CreateSavePoint()) Insert("inner dropped");
+					kept.Commit();
+				}
+				using (c.CreateSavePoint()) Insert("dropped");
+			});
+			t.Commit();
+		}
+		Assert.Equal("outer,kept", Maint.Sql(m, "SELECT group_concat(NoteText) FROM Note"));
+	}
+
+	[Fact]
+	public void ForeignKeyCheckRefusesCommitWithBrokenLink()
+	{
+		using var tree = new TempTree();
+		using (var m = tree.Open())
+		{
+			long ada = Maint.AddPerson(m, "Ada /Lovelace/");
+			var rels = m.GetRelationshipProvider();
 			using (var t = m.BeginTransaction())
 			{
-				AddPerson(m, "A /B/");
+				((ICheckedTransaction)t).EnableCheckForeignKeysBeforeCommit(true, (int)TableIndexes.Relationship);
+				rels.CreateObjectWithData(new Dictionary<string, object> { { "Person1ID", 999L } });
+				var e = Assert.Throws<DataIsNotAvailableException>(t.Commit);
+				Assert.Equal("Foreign key check failed.", e.Message);
+			}
+			Assert.Equal("0", Maint.Sql(m, "SELECT count(*) FROM Relationship"));
+			using (var t = m.BeginTransaction())
+			{
+				((ICheckedTransaction)t).EnableCheckForeignKeysBeforeCommit(true, null);
+				rels.CreateObjectWithData(new Dictionary<string, object> { { "Person1ID", ada } });
 				t.Commit();
 			}
-			Console.WriteLine("after commit " + m.GetPersonProvider().GetCount());
-			using (var t = m.BeginTransaction())
-			{
-				AddPerson(m, "C /D/");
-				Console.WriteLine("inside " + m.GetPersonProvider().GetCount());
-				t.Rollback();
-			}
-			Console.WriteLine("after rollback " + m.GetPersonProvider().GetCount());
+			Assert.Equal("1", Maint.Sql(m, "SELECT count(*) FROM Relationship"));
 		}
-		using (var m = tree.Open(createNewIfAbsend: false))
-			Console.WriteLine("reopened " + m.GetPersonProvider().GetCount());
+		// A link left broken with enforcement off is found by the check of its own table only.
+		using var unchecked_ = new SQLiteDatabaseManager(tree.PathOf("tree.db"), null, false, foreignkeys: false);
+		Maint.Sql(unchecked_, "INSERT INTO Relationship(Person1ID) VALUES(999)");
+		Assert.Throws<DataIsNotAvailableException>(() => unchecked_.ThrowIfForeignKeyConstraintFailed(TableIndexes.Relationship));
+		Assert.Throws<DataIsNotAvailableException>(() => unchecked_.ThrowIfForeignKeyConstraintFailed(null));
+		unchecked_.ThrowIfForeignKeyConstraintFailed(TableIndexes.Fact);
 	}
 }

@@ -90,7 +90,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     using (var cachedCommand = GetSQLiteCommand(command))
                     {
                         cachedCommand.Object.Parameters.Add(new SQLiteParameter("@hidden", isHiddenDbValue));
-                        cachedCommand.Object.Parameters.Add(new SQLiteParameter("@id", id));
+                        cachedCommand.Object.Parameters.Add(new SQLiteParameter("@Id", id));
 
                         int affected = cachedCommand.Object.ExecuteNonQuery();
 
@@ -129,7 +129,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
                     using (var cachedCommand = GetSQLiteCommand(command))
                     {
-                        cachedCommand.Object.Parameters.Add(new SQLiteParameter("@id", id));
+                        cachedCommand.Object.Parameters.Add(new SQLiteParameter("@Id", id));
 
                         int affected = cachedCommand.Object.ExecuteNonQuery();
 

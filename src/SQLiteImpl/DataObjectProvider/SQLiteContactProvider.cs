@@ -179,9 +179,9 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     {
                         idList.Append(",");
                     }
-                    // A null source is written as an empty entry. Embedded double quotes are
-                    // doubled.
-                    idList.Append("\"" + (source ?? string.Empty).Replace("\"", "\"\"") + "\"");
+                    // A null source is written as an empty entry. Embedded single quotes are
+                    // doubled (double-quoted text would be read as a column name).
+                    idList.Append("'" + (source ?? string.Empty).Replace("'", "''") + "'");
                 }
 
                 var filter = $"WHERE {Tables.Contact.InvitationSource} IN ({idList})";

@@ -1954,7 +1954,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     foreach (var item in _pendingChangesBackBuffer)
                     {
                         CommitItem(conn, cmdMngr, item.Key, item.Value);
-                        _databaseManager.ChangeCommandProvider.CommitCommandsForObject((int)TableDefinitions.TableIndexByName(TableName).Value, item.Key, true);
+                        _databaseManager.ChangeCommandProvider.CommitCommandsForObject((int)TableDefinitions.TableIndexByName(TableName).GetValueOrDefault(), item.Key, true);
                     }
                     // The cached maxima are raised inside the transaction block, before tr.Commit
                     // has confirmed the write.
@@ -1985,7 +1985,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 {
                     foreach (var item in _pendingChangesBackBuffer)
                     {
-                        _databaseManager.ChangeCommandProvider.DeleteCommandsForObject((int)TableDefinitions.TableIndexByName(TableName).Value, item.Key);
+                        _databaseManager.ChangeCommandProvider.DeleteCommandsForObject((int)TableDefinitions.TableIndexByName(TableName).GetValueOrDefault(), item.Key);
                     }
                     // Despite its name, a true result here is what triggers
                     // UpdateLatestDateTimeLocalChanges below. The value is taken before Clear,

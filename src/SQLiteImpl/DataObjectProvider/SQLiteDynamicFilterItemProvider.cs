@@ -76,7 +76,14 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
     public int AddDynamicFilterItem(int FilterID, string json, string sql, int operationID, int includeID, int includeFilter, int parent)
     {
-      return 0;
+      // The item goes last among its parent's items.
+      long id = this.CreateObjectWithData(new Dictionary<string, object>()
+      {
+        {"FilterID", FilterID}, {"FilterJson", json}, {"FilterSQL", sql}, {"OperationID", operationID}, {"IncludeID", includeID},
+        {"IncludeFilter", includeFilter}, {"OrderNum", this.NextOrderNum(FilterID, parent)}, {"ParentItem", parent}
+      });
+      this.Commit();
+      return (int) id;
     }
 
     /// <summary>

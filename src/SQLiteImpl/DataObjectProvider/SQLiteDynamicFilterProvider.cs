@@ -44,15 +44,38 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
     #region IDynamicFilterProvider
     int IDynamicFilterProvider.AddDynamicFilter(string name, DynamicFilterType type, Color? color, bool frozen)
     {
-      return 0;
+      // The colour is kept as its ARGB number; no colour leaves Colors empty (an uncoloured filter).
+      long id = CreateObjectWithData(new Dictionary<string, object>
+      {
+        {"Name", name}, {"Type", (int)type}, {"Colors", color?.ToArgb().ToString()}, {"IsFrozen", frozen}
+      });
+      Commit();
+      return (int)id;
     }
 
     void IDynamicFilterProvider.Froze(int filterID)
     {
+      SetFilterFlag(filterID, "IsFrozen", true);
     }
 
     void IDynamicFilterProvider.Unfroze(int filterID)
     {
+      SetFilterFlag(filterID, "IsFrozen", false);
+    }
+
+    private void SetFilterFlag(int filterID, string column, bool value)
+    {
+      ExecuteCommandSync(conn =>
+      {
+        if (conn == null) return;
+        DoCommitIfRequired(conn, DatabaseManager.DatabaseQueue as ISQLiteCommandCacheManager);
+        using (var cacheCommand = this.GetSQLiteCommand($"update {TableName} set {column} = @value where ID = @id"))
+        {
+          cacheCommand.Object.Parameters.AddWithValue("value", value);
+          cacheCommand.Object.Parameters.AddWithValue("id", filterID);
+          cacheCommand.Object.ExecuteNonQuery();
+        }
+      });
     }
     #endregion IDynamicFilterProvider
 
@@ -244,6 +267,8 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
       // result for this filter.
       idProvider.DeleteAllRecords(filterID, filterColored);
       idProvider.InsertPersonGroupList(filterID, filterColored, personIDs.ConvertAll(i => (long)i));
+      // The stored result is current again until InvalidateFilters marks it stale.
+      SetFilterFlag(filterID, "ResultSetIsReady", true);
     }
 
     public IEnumerable<long> GetDynamicFilterPersons(int filterID)

@@ -436,7 +436,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                               $"AND Fact.Preferred == 1)";
                 }
 
-                string sql = $"SELECT {columnName} FROM {TableName} {joinSql} {akaJoin} ORDER BY {columnName}";
+                string sql = $"SELECT {columnName} FROM {TableName} {joinSql} {akaJoin} ORDER BY {columnName}{(ascending ? "" : " DESC")}";
                 ExecuteCommandSync(conn =>
                 {
                     if (conn == null)

@@ -149,7 +149,7 @@ namespace FTM.Data.DF.Utils.Media
                 return (null, null);
 
             if (!FileUtils.IsMediaInMediaFolder(path))
-                path = FileUtils.GetMediaFullPath(_pathToMediaDirectory, FileUtils.GetMediaPathInMediaFolder(path));
+                path = FileUtils.GetMediaPathInMediaFolder(path);
 
             return (_pathToMediaDirectory, FileUtils.GetValidatedFilePath(path.Substring("~\\".Length), FileUtils.IllegalChars));
         }

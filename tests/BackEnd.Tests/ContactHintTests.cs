@@ -1,0 +1,172 @@
+using System.Data.SQLite;
+using FTM.Data.DF;
+using FTM.Data.DF.DataObjectProvider;
+using FTM.Data.DF.SQLiteImpl;
+using FTM.Data.DF.Utils;
+
+namespace BackEnd.Tests;
+
+public class ContactHintTests
+{
+	static Dictionary<string, object> D(params object[] kv)
+	{
+		var d = new Dictionary<string, object>();
+		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
+		return d;
+	}
+
+	static long NewPerson(IDatabaseManager m)
+	{
+		long id = m.GetPersonProvider().CreateObjectWithData(D());
+		m.GetPersonProvider().Commit();
+		return id;
+	}
+
+	[Fact]
+	public void ContactsWithTheirDetails()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		long person = NewPerson(m);
+		var details = m.GetContactDetailProvider();
+		var contacts = m.GetContactProvider();
+		long d1 = details.CreateObjectWithData(D("GivenName", "Ada", "PersonID", person, "GuestID", "g1", "Thumbnail", new byte[] { 1 }));
+		long d2 = details.CreateObjectWithData(D("GivenName", "Lone"));
+		details.Commit();
+		long c1 = contacts.CreateObjectWithData(D("InvitationSource", "ada@x.org", "Status", 1, "ContactDetailID", d1, "GuestID", "g1"));
+		contacts.Commit();
+
+		Assert.Equal("ada@x.org", contacts.GetObject(c1)["InvitationSource"]);
+		Assert.Equal(new[] { person }, contacts.GetPersonIDs());
+		Assert.Equal(1, contacts.InvitedGuestCount());
+		Assert.Equal(new[] { c1 }, contacts.GetGroupsAndIDs(null)["g1"]);
+		Assert.Equal(new[] { d2 }, details.GetIDsWithoutSources());
+		Assert.Equal(new[] { d1 }, details.GetContactIdsWithThumbnails());
+
+		var detail = details.GetObject(d1);
+		detail["GivenName"] = "Augusta";
+		detail.Save();
+		details.Commit();
+		Assert.Equal("Augusta", details.GetObject(d1)["GivenName"]);
+
+		contacts.GetObject(c1).Remove();
+		contacts.Commit();
+		Assert.False(contacts.ContainsInvitationSource("ada@x.org"));
+		Assert.Equal(2, details.GetIDsWithoutSources().Count);
+	}
+
+	[Fact]
+	public void InvitationStatusAndHiddenContacts()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var contacts = m.GetContactProvider();
+		long shown = contacts.CreateObjectWithData(D("InvitationSource", "Ada@x.org", "InvitationSourceType", 1, "Status", 1, "GuestID", "g1", "AuthorID", "A"));
+		long hidden = contacts.CreateObjectWithData(D("InvitationSource", "hid@x.org", "InvitationSourceType", 1, "Status", 1, "Hidden", 1));
+		long notInvited = contacts.CreateObjectWithData(D("InvitationSource", "bob@x.org", "Status", 0, "Hidden", 1));
+		contacts.Commit();
+
+		Assert.Equal(new[] { "hid@x.org" }, contacts.GetHiddenInvitedGuestsSources(null));
+		Assert.Empty(contacts.GetHiddenInvitedGuestsSources(2));
+		Assert.True(contacts.ContainsInvitationSource("ADA@X.ORG"));
+
+		contacts.SetInvitedStatusForEmails(new[] { "bob@x.org" }, 1, 3);
+		Assert.Equal(1L, contacts.GetObject(notInvited)["Status"].ToInt64());
+		Assert.Equal(3L, contacts.GetObject(notInvited)["InvitationSourceType"].ToInt64());
+
+		contacts.StopSharingForEmail("ADA@x.org");
+		var stopped = contacts.GetObject(shown);
+		Assert.Equal(0L, stopped["Status"].ToInt64());
+		Assert.True(stopped["AuthorID"] is null or DBNull);
+		Assert.Equal("Ada@x.org", stopped["InvitationSource"]);
+		Assert.Equal(1L, contacts.GetObject(hidden)["Status"].ToInt64());
+
+		contacts.StopSharingAll();
+		Assert.Empty(contacts.GetHiddenInvitedGuestsSources(null));
+	}
+
+	[Fact]
+	public void AWNodesWithMedia()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var nodes = m.GetAWNodeProvider();
+		var media = m.GetAWNodeMediaProvider();
+		long root = nodes.CreateObjectWithData(D("ObjectType", "Root"));
+		long page = nodes.CreateObjectWithData(D("ParentID", root, "ObjectType", "Page", "Payload", "{}"));
+		nodes.Commit();
+		long file = media.CreateObjectWithData(D("NodeID", page, "FileName", "p.png"));
+		media.Commit();
+		Assert.Equal(root, nodes.GetObject(page)["ParentID"].ToInt64());
+		Assert.Equal("p.png", media.GetObject(file)["FileName"]);
+
+		var node = nodes.GetObject(page);
+		node["Payload"] = "{\"a\":1}";
+		node.Save();
+		nodes.Commit();
+		Assert.Equal("{\"a\":1}", nodes.GetObject(page)["Payload"]);
+
+		media.GetObject(file).Remove();
+		media.Commit();
+		Assert.False(media.ContainsObject(file));
+		Assert.Equal(2, nodes.GetCount());
+	}
+
+	[Fact]
+	public void ExternalPersonIds()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		long p1 = NewPerson(m), p2 = NewPerson(m);
+		var ext = m.GetPersonExternalProvider();
+		long e1 = ext.CreateObjectWithData(D("PersonID", p1, "ProviderID", 3, "ExternalID", "X-1"));
+		ext.CreateObjectWithData(D("PersonID", p2, "ProviderID", 4, "ExternalID", "Y-2"));
+		Assert.Equal("X-1", ext.GetExternalId(3, (int)p1));
+		Assert.Null(ext.GetExternalId(4, (int)p1));
+
+		var o = ext.GetObject(e1);
+		o["ExternalID"] = "X-9";
+		o.Save();
+		ext.Commit();
+		Assert.Equal("X-9", ext.GetExternalId(3, (int)p1));
+
+		ext.Flush(3);
+		Assert.Null(ext.GetExternalId(3, (int)p1));
+		Assert.Equal("Y-2", ext.GetExternalId(4, (int)p2));
+	}
+
+	[Theory]
+	[InlineData("FamilySearchMatches", "PersonID", "FSPersonID")]
+	[InlineData("FindMyPastMatches", "ID", "FMP_PersonID")]
+	public void HintsAcceptedAndIgnored(string table, string personColumn, string matchColumn)
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		ISearcheServiceHint hints = table == "FindMyPastMatches" ? m.GetFindMyPastHintProvider() : m.GetFamilySearchHintProvider();
+		long status(string match)
+		{
+			long r = 0;
+			m.DatabaseQueue.ExecuteSync(c => { using var cmd = new SQLiteCommand($"SELECT Status FROM {table} WHERE {personColumn} = 1 AND {matchColumn} = '{match}'", c); r = cmd.ExecuteScalar().ToInt64(); });
+			return r;
+		}
+
+		Assert.True(hints.AcceptMatchForPerson("M1", 1));
+		Assert.True(hints.IgnoreMatchForPerson("M2", 1));
+		Assert.True(hints.IgnoreMatchForPerson("M3", 2));
+		Assert.Equal((2L, 1L), (status("M1"), status("M2")));
+		Assert.Equal(SearchServiceMatchStatusType.Accepted, hints.StatusForMatch("M1", 1));
+		Assert.Equal(SearchServiceMatchStatusType.None, hints.StatusForMatch("M1", 2));
+		Assert.Equal(new[] { "M1" }, hints.GetAcceptedListForPerson(1));
+		Assert.Equal(new[] { "M2" }, hints.GetIgnoreListForPerson(1));
+
+		Assert.True(hints.IgnoreMatchForPerson("M1", 1));
+		Assert.Equal(SearchServiceMatchStatusType.Ignored, hints.StatusForMatch("M1", 1));
+		Assert.Equal(2, hints.GetAllMatchesForPerson(1).Count);
+
+		hints.RemoveMatchForPerson("M1", 1);
+		Assert.Equal(new[] { "M2" }, hints.GetAllMatchesForPerson(1));
+		hints.RemoveMatchesForPerson(1);
+		Assert.Empty(hints.GetAllMatchesForPerson(1));
+		Assert.Single(hints.GetAllMatchesForPerson(2));
+	}
+}

@@ -1,0 +1,112 @@
+using FTM.Data.DF;
+using FTM.Shared;
+using MyFamily.Shared;
+
+namespace BackEnd.Tests;
+
+public class PeopleTests
+{
+	static Dictionary<string, object> D(params object[] kv)
+	{
+		var d = new Dictionary<string, object>();
+		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
+		return d;
+	}
+
+	// A person with a name fact, and a sex, birth and death fact when given (years sort by DateSort1).
+	static long Person(IDatabaseManager m, string name, string sex = null, int birth = 0, int death = 0)
+	{
+		long id = m.GetPersonProvider().CreateObjectWithData(D());
+		var facts = m.GetFactProvider();
+		facts.CreateObjectWithData(D("LinkID", id, "LinkTableID", 5L, "FactTypeID", 1L, "Text", name));
+		if (sex != null) facts.CreateObjectWithData(D("LinkID", id, "LinkTableID", 5L, "FactTypeID", 48L, "Text", sex));
+		foreach (var (type, year) in new[] { (2L, birth), (3L, death) })
+			if (year != 0)
+				facts.CreateObjectWithData(D("LinkID", id, "LinkTableID", 5L, "FactTypeID", type, "Date", year.ToString(),
+					"DateSort1", SDNDate.Encode(year, 1, 1, DateModifier.None)));
+		facts.Commit();
+		return id;
+	}
+
+	static List<string> Duplicates(IDatabaseManager m, bool soundex)
+	{
+		var found = new List<string>();
+		var task = m.GetPersonProvider().QuickFindDuplicates(new QuickSearchParameters { UseSoundex = soundex, CompareBirthDates = true, BirthYearDelta = 1 },
+			(a, b) => { found.Add(a + "-" + b); return true; });
+		task.Start();
+		task.Wait();
+		return found;
+	}
+
+	[Fact]
+	public void PeopleAreAddedListedAndWalkedThroughTheirFamily()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var people = m.GetPersonProvider();
+		long father = Person(m, "John /Smith/", "M", 1900, 1970);
+		long mother = Person(m, "Mary /Jones/", "F", 1902);
+		long child = Person(m, "Ann /Smith/", "F", 1990);
+		long rel = m.GetRelationshipProvider().CreateObjectWithData(D("Person1ID", father, "Person2ID", mother));
+		m.GetChildProvider().CreateObjectWithData(D("PersonID", child, "RelationshipID", rel));
+		m.GetChildProvider().Commit();
+
+		var john = people.GetObject(father);
+		Assert.Equal(("John Smith", "Smith, John", 0L, "1900", 1900L, "1970"),
+			((string)john["FullName"], (string)john["FullNameReversed"], Convert.ToInt64(john["Sex"]), (string)john["BirthDate"],
+				Convert.ToInt64(john["BirthDateYear"]), (string)john["DeathDate"]));
+		Assert.Equal(new[] { father, mother, child }, people.GetAllIDs().OrderBy(i => i));
+		Assert.Equal(father, people.GetFirstPerson());
+		Assert.Equal(mother, people.GetFirstPerson(father));
+		Assert.Equal(new Dictionary<string, int> { { "Jones", 1 }, { "Smith", 2 } }, people.GetPersonFamilyNameUsage());
+		Assert.Equal(new[] { 1990, 1902, 1900 }, people.GetAllSortedBirthDateYears(false));
+		Assert.Equal(new[] { father, mother, child }, people.GetAncestorsByRootPersonId(child).OrderBy(i => i));
+		Assert.Equal(new[] { father, child }, people.GetDescendantsByRootPersonId(father).OrderBy(i => i));
+		Assert.Equal(new[] { child }, people.GetAllDescendants(mother));
+		// John has died and Mary was born more than 110 years ago.
+		Assert.Equal(new[] { child }, people.GetIsLivingPersonIds());
+	}
+
+	[Fact]
+	public void PersonRowFollowsEditsAndRemovalsOfItsFacts()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var people = m.GetPersonProvider();
+		var facts = m.GetFactProvider();
+		long id = Person(m, "Jean /de Vries/ Jr.", "F", 1950, 2000);
+		var p = people.GetObject(id);
+		Assert.Equal(("Jean", "de Vries", "Jr.", 1L), ((string)p["GivenName"], (string)p["FamilyName"], (string)p["NameSuffix"], Convert.ToInt64(p["Sex"])));
+
+		foreach (var (type, column, value) in new[] { (1L, "Text", "Anna /Berg/"), (48L, "Text", "unknown"), (2L, "Date", "1951") })
+		{
+			var fact = facts.GetObjectByFilter("LinkID = ? AND FactTypeID = ?", id, type);
+			fact[column] = value;
+			if (type == 2) fact["DateSort1"] = SDNDate.Encode(1951, 1, 1, DateModifier.None);
+			fact.Save();
+		}
+		facts.GetObjectByFilter("LinkID = ? AND FactTypeID = 3", id).Remove();
+		facts.Commit();
+
+		p = people.GetObject(id);
+		Assert.Equal(("Anna Berg", "Berg, Anna", 2L, "1951", 1951L, null, 9999L),
+			((string)p["FullName"], (string)p["FullNameReversed"], Convert.ToInt64(p["Sex"]), (string)p["BirthDate"],
+				Convert.ToInt64(p["BirthDateYear"]), p["DeathDate"] as string, Convert.ToInt64(p["DeathDateYear"])));
+		Assert.Contains(id, people.GetIsLivingPersonIds());
+	}
+
+	[Fact]
+	public void QuickFindDuplicatesMatchesSameNameOrSoundAndNearBirthYear()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		long john = Person(m, "John /Smith/", "M", 1900);
+		long same = Person(m, "John /Smith/", "M", 1901);
+		long sound = Person(m, "Jon /Smyth/", "M", 1900);
+		Person(m, "John /Smith/", "M", 1903);
+		Person(m, "John /Smith/", "F", 1900);
+
+		Assert.Equal(new[] { $"{john}-{same}" }, Duplicates(m, false));
+		Assert.Equal(new[] { $"{john}-{same}", $"{john}-{sound}", $"{same}-{sound}" }, Duplicates(m, true).OrderBy(s => s));
+	}
+}
