@@ -1,34 +1,37 @@
-using System.Data.SQLite;
 using FTM.Data.DF;
-using FTM.Data.DF.SQLiteImpl;
 
 namespace BackEnd.Tests;
 
 public class BackupTests
 {
 	[Fact]
-	public void Scratch()
+	public void FullBackupCopiesTreeWithProgress()
 	{
 		using var tree = new TempTree();
 		using (var m = tree.Open())
 		{
-			long id = m.GetPersonProvider().CreateObjectWithData(new Dictionary<string, object>());
-			m.GetPersonProvider().Commit();
-			m.GetFactProvider().CreateObjectWithData(new Dictionary<string, object>
-				{ { "LinkID", id }, { "LinkTableID", 5L }, { "FactTypeID", 1L }, { "Text", "Ada /Lovelace/" } });
+			long ada = Maint.AddPerson(m, "Ada /Lovelace/");
+			// Left uncommitted in its provider: the backup commits it first.
+			m.GetNoteProvider().CreateObjectWithData(new Dictionary<string, object> { { "LinkID", ada }, { "LinkTableID", 5L }, { "NoteText", "pending" } });
 			var progress = new List<int>();
 			m.FullBackupTo(tree.PathOf("copy.db"), p => { progress.Add(p); return true; });
-			Console.WriteLine("progress " + string.Join(",", progress));
-			m.FullBackupTo(tree.PathOf("copy2.db"), p => p < 50);
-			Console.WriteLine("cancelled exists " + File.Exists(tree.PathOf("copy2.db")));
-			m.FullBackupTo(tree.PathOf("copy3.db"));
-			try { m.FullBackupTo(tree.PathOf("nodir/copy.db")); } catch (Exception e) { Console.WriteLine(e.GetType()); }
+			Assert.Equal(100, progress.Last());
+			Assert.Equal(progress.OrderBy(p => p), progress);
 		}
-		foreach (var n in new[] { "copy.db", "copy3.db" })
-		using (var c = tree.Open(n, createNewIfAbsend: false))
-		{
-			var p = c.GetPersonProvider();
-			Console.WriteLine(n + " count " + p.GetCount() + " " + p.GetObject(1)["FullName"]);
-		}
+		using IDatabaseManager copy = tree.Open("copy.db", createNewIfAbsend: false);
+		Assert.Equal(1, copy.GetPersonProvider().GetCount());
+		Assert.Equal("Ada Lovelace", copy.GetPersonProvider().GetObject(1)["FullName"]);
+		Assert.Equal("pending", Maint.Sql(copy, "SELECT NoteText FROM Note"));
+	}
+
+	[Fact]
+	public void CancelledOrMisdirectedBackupLeavesNoFile()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		Maint.AddPerson(m, "Ada /Lovelace/");
+		m.FullBackupTo(tree.PathOf("cancelled.db"), p => p < 50);
+		Assert.False(File.Exists(tree.PathOf("cancelled.db")));
+		Assert.Throws<DirectoryNotFoundException>(() => m.FullBackupTo(tree.PathOf("absent/copy.db")));
 	}
 }

@@ -1,47 +1,69 @@
-using System.Data.SQLite;
 using System.IO.Compression;
 using FTM.Data.DF;
-using FTM.Data.DF.SQLiteImpl;
+using Newtonsoft.Json.Linq;
 
 namespace BackEnd.Tests;
 
+#pragma warning disable CS0618 // CompareWithFile is marked obsolete
 public class CompareTests
 {
-	static long AddPerson(IDatabaseManager m, string name)
+	/// <summary>Reads the gzip JSON report as "type table column id original|compared" lines, and deletes it.</summary>
+	static List<string> Report(string path)
 	{
-		long id = m.GetPersonProvider().CreateObjectWithData(new Dictionary<string, object>());
-		m.GetPersonProvider().Commit();
-		m.GetFactProvider().CreateObjectWithData(new Dictionary<string, object>
-			{ { "LinkID", id }, { "LinkTableID", 5L }, { "FactTypeID", 1L }, { "Text", name } });
-		m.GetFactProvider().Commit();
-		return id;
+		Assert.EndsWith(".json", path);
+		string json;
+		using (var gz = new GZipStream(File.OpenRead(path), CompressionMode.Decompress))
+			json = new StreamReader(gz).ReadToEnd();
+		File.Delete(path);
+		return JArray.Parse(json).Select(r => $"{r["rt"]} {r["tn"]} {r["an"]} {r["rid"]} {r["lv"]}|{r["rv"]}").ToList();
+	}
+
+	/// <summary>A tree with Ada and a copy where she is renamed and Charles is added.</summary>
+	static IDatabaseManager TreeAndChangedCopy(TempTree tree)
+	{
+		var m = tree.Open();
+		Maint.AddPerson(m, "Ada /Lovelace/");
+		m.FullBackupTo(tree.PathOf("copy.db"));
+		Assert.Null(m.CompareWithFile(tree.PathOf("copy.db"), null, null, null));
+		using (var copy = tree.Open("copy.db", createNewIfAbsend: false))
+		{
+			var fact = copy.GetFactProvider().GetObject(1);
+			fact["Text"] = "Ada /Byron/";
+			fact.Save();
+			copy.GetFactProvider().Commit();
+			Maint.AddPerson(copy, "Charles /Babbage/");
+		}
+		return m;
 	}
 
 	[Fact]
-	public void Scratch()
+	public void ComparisonReportsChangedNameAndExtraPerson()
 	{
 		using var tree = new TempTree();
-		using var m = tree.Open();
-		AddPerson(m, "Ada /Lovelace/");
-		m.FullBackupTo(tree.PathOf("copy.db"));
-		var r = m.CompareWithFile(tree.PathOf("copy.db"), null, null, null);
-		Console.WriteLine("same: " + (r ?? "null"));
-		using (var c = tree.Open("copy.db", createNewIfAbsend: false))
-		{
-			var f = c.GetFactProvider().GetObject(1);
-			f["Text"] = "Ada /Byron/"; f.Save();
-			c.GetFactProvider().Commit();
-			AddPerson(c, "Charles /Babbage/");
-		}
-		using (var c = tree.Open("copy.db", createNewIfAbsend: false))
-			Console.WriteLine("copy fact " + c.GetFactProvider().GetObject(1)["Text"] + " / " + c.GetPersonProvider().GetObject(1)["FullName"]);
-		r = m.CompareWithFile(tree.PathOf("copy.db"), null, null, null);
-		Console.WriteLine("diff: " + r);
-		using (var gz = new GZipStream(File.OpenRead(r), CompressionMode.Decompress))
-			Console.WriteLine(new StreamReader(gz).ReadToEnd());
-		r = m.CompareWithFile(tree.PathOf("copy.db"), null, new[] { "Person" }, new[] { "FullName", "FullNameReversed", "GivenName", "FamilyName" });
-		Console.WriteLine("diff2: " + r);
-		using (var gz = new GZipStream(File.OpenRead(r), CompressionMode.Decompress))
-			Console.WriteLine(new StreamReader(gz).ReadToEnd());
+		using var m = TreeAndChangedCopy(tree);
+		var report = Report(m.CompareWithFile(tree.PathOf("copy.db"), null, null, null));
+		Assert.Contains("4 Fact Text 1 \"Ada /Lovelace/\"|\"Ada /Byron/\"", report);
+		Assert.Contains("4 Person FullName 1 \"Ada Lovelace\"|\"Ada Byron\"", report);
+		Assert.Contains(report, r => r.StartsWith("3 Person  2 |") && r.Contains("Charles Babbage"));
+		Assert.Contains(report, r => r.StartsWith("3 Fact  2 |"));
+	}
+
+	[Fact]
+	public void ComparisonHonoursTablesColumnsAndMediaFileNames()
+	{
+		using var tree = new TempTree();
+		using var m = TreeAndChangedCopy(tree);
+		var names = new[] { "GivenName", "FamilyName", "FullName", "FullNameReversed" };
+		var report = Report(m.CompareWithFile(tree.PathOf("copy.db"), null, new[] { "Person" }, names));
+		Assert.Equal("3 Person  2 |", Assert.Single(report)[..13]);
+		Assert.Null(m.CompareWithFile(tree.PathOf("copy.db"), null, new[] { "Note" }, null));
+
+		Maint.Sql(m, "INSERT INTO MediaFile(ID, FileName) VALUES(1, 'a/photo.jpg')");
+		using (var copy = tree.Open("copy.db", createNewIfAbsend: false))
+			Maint.Sql(copy, "INSERT INTO MediaFile(ID, FileName) VALUES(1, 'b/photo.jpg')");
+		string[] media = { "MediaFile" }, uid = { "UID" };
+		Assert.Null(m.CompareWithFile(tree.PathOf("copy.db"), null, media, uid));
+		Assert.Equal("4 MediaFile FileName 1 \"a/photo.jpg\"|\"b/photo.jpg\"",
+			Assert.Single(Report(m.CompareWithFile(tree.PathOf("copy.db"), null, media, uid, compareOnlyFileNameOfMedia: false))));
 	}
 }

@@ -1,77 +1,148 @@
 using System.Data.SQLite;
+using System.Drawing;
 using FTM.Data.DF;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.SQLiteImpl;
-using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
-using System.Drawing;
+using FTM.Data.DF.Utils;
 
 namespace BackEnd.Tests;
 
 public class DynamicFilterTests
 {
-	static long AddPerson(IDatabaseManager m, string name)
+	const long PersonMask = 1L << 5;
+
+	static long Person(IDatabaseManager m, string name)
 	{
-		var people = m.GetPersonProvider();
-		long id = people.CreateObjectWithData(new Dictionary<string, object>());
-		people.Commit();
-		var facts = m.GetFactProvider();
-		facts.CreateObjectWithData(new Dictionary<string, object> { { "LinkID", id }, { "LinkTableID", 5L }, { "FactTypeID", 1L }, { "Text", name } });
-		facts.Commit();
+		long id = m.GetPersonProvider().CreateObjectWithData(new Dictionary<string, object>());
+		m.GetFactProvider().CreateObjectWithData(new Dictionary<string, object> { { "LinkID", id }, { "LinkTableID", 5L }, { "FactTypeID", 1L }, { "Text", name } });
+		m.GetFactProvider().Commit();
 		return id;
 	}
 
+	// A filter over family names starting with L, less anyone called Ann; its first item depends on Person.
+	static int LFilter(IDatabaseManager m, Color? color)
+	{
+		int filter = m.GetDynamicFilterProvider().AddDynamicFilter("L", DynamicFilterType.Regular, color, false);
+		var items = m.GetDynamicFilterItemProvider();
+		var item = items.GetObject(items.AddDynamicFilterItem(filter, "{}", "SELECT ID FROM Person WHERE FamilyName LIKE 'L%'", 0, 0, 1, 0));
+		item["TableDependencyMask"] = PersonMask;
+		item.Save();
+		items.AddDynamicFilterItem(filter, "{}", "SELECT ID FROM Person WHERE GivenName = 'Ann'", 0, 0, 0, 0);
+		items.Commit();
+		return filter;
+	}
+
+	static void Rename(IDatabaseManager m, long person, string name)
+	{
+		var fact = m.GetFactProvider().GetObjectByFilter("LinkID = ? AND FactTypeID = 1", person);
+		fact["Text"] = name;
+		fact.Save();
+		m.GetFactProvider().Commit();
+	}
+
+	static T Scalar<T>(SQLiteDatabaseManager m, string sql)
+	{
+		object value = null;
+		m.DatabaseQueue.ExecuteSync(conn => { using var cmd = new SQLiteCommand(sql, conn); value = cmd.ExecuteScalar(); });
+		return (T)Convert.ChangeType(value, typeof(T));
+	}
+
 	[Fact]
-	public void Explore()
+	public void ColouredFilterListsItsPeopleAndIsRefreshedAfterAnEdit()
 	{
 		using var tree = new TempTree();
 		using var m = tree.Open();
-		long ada = AddPerson(m, "Ada /Lovelace/");
-		long bob = AddPerson(m, "Bob /Smith/");
-		long ann = AddPerson(m, "Ann /Lee/");
+		long ada = Person(m, "Ada /Lovelace/"), bob = Person(m, "Bob /Smith/"), ann = Person(m, "Ann /Lee/");
 		var filters = m.GetDynamicFilterProvider();
-		var items = m.GetDynamicFilterItemProvider();
-		int f = filters.AddDynamicFilter("L people", DynamicFilterType.Regular, Color.Red, false);
-		int i1 = items.AddDynamicFilterItem(f, "{}", "SELECT ID FROM Person WHERE FamilyName LIKE 'L%'", 0, 0, 1, 0);
-		int i2 = items.AddDynamicFilterItem(f, "{}", "SELECT ID FROM Person WHERE GivenName = 'Ann'", 0, 0, 0, 0);
-		var it = ((SQLiteDataObjectProvider)items).GetObject(i1); it["TableDependencyMask"] = 1L << 5; it.Save(); items.Commit();
-		Console.WriteLine($"f={f} items {i1},{i2} order {((SQLiteDataObjectProvider)items).GetObject(i2)["OrderNum"]}");
-		Console.WriteLine("persons from filter: " + string.Join(",", filters.GetPersonsFromFilter(f)));
-		Console.WriteLine("invalid color before: " + filters.GetInvalidColorFilter());
-		filters.RefreshFilter(f, true);
-		Console.WriteLine("dyn persons: " + string.Join(",", filters.GetDynamicFilterPersons(f)));
-		Console.WriteLine("invalid color after: " + filters.GetInvalidColorFilter());
-		var colors = filters.GetColorsForPerson(ada);
-		Console.WriteLine("colors: " + string.Join(";", colors?.Select(c => $"{c.ItemID}/{c.Colors}/{c.ColorIndex}/{c.ItemIsFrozen}/{c.ItemIsReady}") ?? new string[0]));
-		filters.Froze(f);
-		Console.WriteLine("invalidate frozen: " + filters.InvalidateFilters(1L << 5, false));
-		filters.Unfroze(f);
-		Console.WriteLine("invalidate unfrozen other mask: " + filters.InvalidateFilters(1L << 6, false));
-		m.GetPersonProvider().GetObject(ada).Remove(); m.GetPersonProvider().Commit();
-		Console.WriteLine("persons from filter after delete: " + string.Join(",", filters.GetPersonsFromFilter(f)) + " stored " + string.Join(",", filters.GetDynamicFilterPersons(f)));
-		Console.WriteLine("invalidate unfrozen: " + filters.InvalidateFilters(1L << 5, false));
-		Console.WriteLine("invalid color: " + filters.GetInvalidColorFilter());
-		filters.RefreshFilter(f, true);
-		Console.WriteLine("dyn persons: " + string.Join(",", filters.GetDynamicFilterPersons(f)) + " colors ada " + (filters.GetColorsForPerson(ada)?.Count.ToString() ?? "null"));
-		var ids = ((IDynamicFilterIdProviderFactory)m).GetDynamicFilterIdProvider();
-		Console.WriteLine("ids count: " + ids.GetCount(f));
-		var q = ((SQLiteDatabaseManager)m).DatabaseQueue;
-		string broken = "{\"Type\":24,\"SchemaVersion\":1,\"Name\":\"My \"best\" filter\"}";
-		int bi = items.AddDynamicFilterItem(f, broken, null, 0, 0, 1, 0);
-		int gi = items.AddDynamicFilterItem(f, "{\"Type\":24,\"SchemaVersion\":1,\"Name\":\"fine\"}", null, 0, 0, 1, 0);
-		q.ExecuteSync(conn => {
-			FTM.Data.DF.Utils.FilterJsonNameFixer.FixDynamicFilterItems(conn, CancellationToken.None);
-			using var c = new SQLiteCommand("SELECT ID, FilterJson FROM DynamicFilterItem WHERE ID >= " + bi, conn);
-			using var r = c.ExecuteReader(); while (r.Read()) Console.WriteLine("json " + r.GetInt64(0) + ": " + r.GetString(1));
-			using var d = new SQLiteCommand("DROP TABLE DynamicFilterResultSet; CREATE TABLE DynamicFilterResultSet(ID INTEGER PRIMARY KEY, DynamicFilterID INTEGER NOT NULL REFERENCES DynamicFilter(ID), PersonID INTEGER NOT NULL REFERENCES Person(ID), ColorIndex INTEGER NOT NULL DEFAULT 0, UID TEXT); INSERT INTO DynamicFilterResultSet (DynamicFilterID, PersonID) VALUES (1, 2), (1, 2), (1, 3);", conn);
-			d.ExecuteNonQuery();
+		int filter = LFilter(m, Color.Red);
+
+		Assert.Equal(new[] { (int)ada }, filters.GetPersonsFromFilter(filter));
+		Assert.Equal(filter, filters.GetInvalidColorFilter());
+		filters.RefreshFilter(filter, true);
+		Assert.Equal(new[] { ada }, filters.GetDynamicFilterPersons(filter));
+		Assert.Null(filters.GetInvalidColorFilter());
+		var colour = Assert.Single(filters.GetColorsForPerson(ada));
+		Assert.Equal((filter, Color.Red.ToArgb().ToString(), true), (colour.ItemID, colour.Colors, colour.ItemIsReady));
+		Assert.Null(filters.GetColorsForPerson(bob));
+
+		Rename(m, bob, "Bob /Lamb/");
+		Assert.Equal(1, filters.InvalidateFilters(PersonMask, false));
+		Assert.Equal(filter, filters.GetInvalidColorFilter());
+		filters.RefreshFilter(filter, true);
+		Assert.Equal(new[] { ada, bob }, filters.GetDynamicFilterPersons(filter).Order());
+		Assert.Equal(2, m.GetDynamicFilterIdProvider().GetCount(filter));
+	}
+
+	[Fact]
+	public void FrozenFilterStaysValidAndADeletedPersonLeavesOnRefresh()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		long ada = Person(m, "Ada /Lovelace/"), al = Person(m, "Al /Lee/");
+		var filters = m.GetDynamicFilterProvider();
+		int filter = LFilter(m, Color.Blue);
+		filters.RefreshFilter(filter, true);
+
+		filters.Froze(filter);
+		Assert.Equal(0, filters.InvalidateFilters(PersonMask, false));
+		Assert.True(Assert.Single(filters.GetColorsForPerson(al)).ItemIsFrozen);
+		filters.Unfroze(filter);
+		Assert.Equal(0, filters.InvalidateFilters(PersonMask << 1, false));
+
+		m.GetPersonProvider().GetObject(al).Remove();
+		m.GetPersonProvider().Commit();
+		Assert.Equal(new[] { (int)ada }, filters.GetPersonsFromFilter(filter));
+		Assert.Equal(new[] { ada, al }, filters.GetDynamicFilterPersons(filter).Order());
+		Assert.Equal(1, filters.InvalidateFilters(PersonMask, false));
+		filters.RefreshFilter(filter, true);
+		Assert.Equal(new[] { ada }, filters.GetDynamicFilterPersons(filter));
+		Assert.Null(filters.GetColorsForPerson(al));
+	}
+
+	[Fact]
+	public void GroupColourIndexesAreUpdatedByDifference()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		var ids = m.GetDynamicFilterIdProvider();
+		var changed = new List<long>();
+		ids.ContentHasBeenChanged += (_, e) => changed.AddRange(e.PersonsID);
+		ids.InsertPersonGroupListWithColorIndex(3, false, new[] { Tuple.Create(5L, 1L), Tuple.Create(7L, 0L) });
+		changed.Clear();
+
+		ids.UpdatePersonGroupListWithColorIndex(3, false, new[] { Tuple.Create(5L, 2L), Tuple.Create(7L, 0L) });
+		Assert.Equal(new[] { 5L, 5L }, changed);
+		Assert.Equal(new[] { Tuple.Create(5L, 2L), Tuple.Create(7L, 0L) }, ids.PersonsWithColorIndex(3).OrderBy(p => p.Item1));
+		Assert.Equal((0L, 1L), (ids.GetCount(3, 1), ids.GetCount(3, 2)));
+		Assert.Equal(new[] { (3L, 2L) }, ids.GetColorsForPerson(5));
+		ids.UpdatePersonGroupListWithColorIndex(3, false, new[] { Tuple.Create(5L, 2L), Tuple.Create(7L, 0L) });
+		Assert.Equal(2, changed.Count);
+	}
+
+	[Fact]
+	public void OldResultSetAndBrokenFilterNamesAreRepaired()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		long bob = Person(m, "Bob /Smith/"), ann = Person(m, "Ann /Lee/");
+		int filter = m.GetDynamicFilterProvider().AddDynamicFilter("old", DynamicFilterType.Regular, null, false);
+		m.DatabaseQueue.ExecuteSync(conn =>
+		{
+			using var cmd = new SQLiteCommand("DROP TABLE IF EXISTS DynamicFilterResultSet; CREATE TABLE DynamicFilterResultSet(ID INTEGER PRIMARY KEY, " +
+				"DynamicFilterID INTEGER NOT NULL REFERENCES DynamicFilter(ID), PersonID INTEGER NOT NULL REFERENCES Person(ID), ColorIndex INTEGER NOT NULL DEFAULT 0, UID TEXT); " +
+				$"INSERT INTO DynamicFilterResultSet (DynamicFilterID, PersonID) VALUES ({filter}, {bob}), ({filter}, {bob}), ({filter}, {ann});", conn);
+			cmd.ExecuteNonQuery();
 		});
 		m.FixDynamicFilterResultSet();
-		q.ExecuteSync(conn => {
-			using var c = new SQLiteCommand("SELECT count(*) FROM pragma_foreign_key_list('DynamicFilterResultSet'); ", conn);
-			Console.WriteLine("fks: " + c.ExecuteScalar());
-			using var c2 = new SQLiteCommand("SELECT group_concat(DynamicFilterID || ':' || PersonID) FROM DynamicFilterResultSet; ", conn);
-			Console.WriteLine("rows: " + c2.ExecuteScalar());
-		});
-		Console.WriteLine("ids f1: " + string.Join(",", ids.Persons(1)) + " f7 " + string.Join(",", ids.Persons(7)));
+		Assert.Equal(0, Scalar<int>(m, "SELECT count(*) FROM pragma_foreign_key_list('DynamicFilterResultSet')"));
+		Assert.Equal(new[] { bob, ann }, m.GetDynamicFilterProvider().GetDynamicFilterPersons(filter));
+
+		const string header = "{\"Type\":24,\"SchemaVersion\":1,\"Name\":";
+		var items = m.GetDynamicFilterItemProvider();
+		int broken = items.AddDynamicFilterItem(filter, header + "\"My \"best\" filter\"}", null, 0, 0, 1, 0);
+		int good = items.AddDynamicFilterItem(filter, header + "\"fine\"}", null, 0, 0, 1, 0);
+		m.DatabaseQueue.ExecuteSync(conn => FilterJsonNameFixer.FixDynamicFilterItems(conn, CancellationToken.None));
+		Assert.Equal(header + "\"My \\\"best\\\" filter\"}", Scalar<string>(m, $"SELECT FilterJson FROM DynamicFilterItem WHERE ID = {broken}"));
+		Assert.Equal(header + "\"fine\"}", Scalar<string>(m, $"SELECT FilterJson FROM DynamicFilterItem WHERE ID = {good}"));
 	}
 }

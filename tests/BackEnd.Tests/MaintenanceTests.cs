@@ -1,61 +1,56 @@
-using System.Data.SQLite;
-using FTM.Data.DF;
-using FTM.Data.DF.SQLiteImpl;
-
 namespace BackEnd.Tests;
 
 public class MaintenanceTests
 {
-	static long AddPerson(IDatabaseManager m, string name)
-	{
-		long id = m.GetPersonProvider().CreateObjectWithData(new Dictionary<string, object>());
-		m.GetPersonProvider().Commit();
-		m.GetFactProvider().CreateObjectWithData(new Dictionary<string, object>
-			{ { "LinkID", id }, { "LinkTableID", 5L }, { "FactTypeID", 1L }, { "Text", name } });
-		m.GetFactProvider().Commit();
-		return id;
-	}
-	static string Scalar(SQLiteDatabaseManager m, string sql)
-	{
-		string r = null;
-		m.DatabaseQueue.ExecuteSync(c => { using var cmd = new SQLiteCommand(sql, c); r = Convert.ToString(cmd.ExecuteScalar()); });
-		return r;
-	}
-
 	[Fact]
-	public void Scratch()
+	public void CleanDatabaseLeavesEmptyTreeWithBuiltInRows()
 	{
 		using var tree = new TempTree();
 		using var m = tree.Open();
-		AddPerson(m, "Ada /Lovelace/");
-		m.GetNoteProvider().CreateObjectWithData(new Dictionary<string, object> { { "LinkID", 1L }, { "LinkTableID", 5L }, { "NoteText", "n" } });
+		long ada = Maint.AddPerson(m, "Ada /Lovelace/");
+		m.GetNoteProvider().CreateObjectWithData(new Dictionary<string, object> { { "LinkID", ada }, { "LinkTableID", 5L }, { "NoteText", "n" } });
+		long hobby = m.GetFactTypeProvider().CreateObjectWithData(new Dictionary<string, object> { { "Name", "Hobby" } });
 		m.Commit();
-		foreach (var t in new[] { "Person", "Fact", "FactType", "Setting", "Tag", "Note" })
-			Console.WriteLine(t + " " + Scalar(m, "SELECT count(*) FROM " + t));
+		string builtInTypes = Maint.Sql(m, "SELECT group_concat(ID) FROM FactType WHERE ID <= 999");
+		Maint.Sql(m, "DELETE FROM Tag WHERE ID = 2");
+
 		m.CleanDatabase();
-		Console.WriteLine("--- cleaned");
-		foreach (var t in new[] { "Person", "Fact", "FactType", "Setting", "Tag", "Note" })
-			Console.WriteLine(t + " " + Scalar(m, "SELECT count(*) FROM " + t));
-		Console.WriteLine("count " + m.GetPersonProvider().GetCount());
-		try { AddPerson(m, "Bob /Smith/"); Console.WriteLine("added " + m.GetPersonProvider().GetObject(m.GetPersonProvider().GetCount() > 0 ? 1 : 0)?["FullName"]); } catch (Exception e) { Console.WriteLine(e); }
-		Console.WriteLine("idx " + Scalar(m, "SELECT count(*) FROM sqlite_master WHERE type='index'"));
-		m.DatabaseQueue.ExecuteSync(c => { foreach (var n in new[]{"IX_Person_FullName"}) {} });
-		m.IndexTables();
-		Console.WriteLine("idx2 " + Scalar(m, "SELECT count(*) FROM sqlite_master WHERE type='index'"));
+
+		Assert.Equal("0", Maint.Sql(m, "SELECT (SELECT count(*) FROM Person) + (SELECT count(*) FROM Fact) + (SELECT count(*) FROM Note)"));
+		Assert.Equal(builtInTypes, Maint.Sql(m, "SELECT group_concat(ID) FROM FactType"));
+		Assert.True(hobby >= 1000);
+		Assert.Equal("11", Maint.Sql(m, "SELECT count(*) FROM Tag"));
+		Assert.Equal("Bob Smith", m.GetPersonProvider().GetObject(Maint.AddPerson(m, "Bob /Smith/"))["FullName"]);
 	}
+
 	[Fact]
-	public void Scratch2()
+	public void IndexTablesRecreatesDroppedIndexes()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		const string count = "SELECT count(*) FROM sqlite_master WHERE type = 'index'";
+		string indexes = Maint.Sql(m, count);
+		Maint.Sql(m, "DROP INDEX IX_Person_FamilyName");
+		m.IndexTables();
+		Assert.Equal(indexes, Maint.Sql(m, count));
+		Assert.Equal("1", Maint.Sql(m, "SELECT count(*) FROM sqlite_master WHERE name = 'IX_Person_FamilyName'"));
+	}
+
+	[Fact]
+	public void CompactingRemovesSoftDeletedCommands()
 	{
 		using var tree = new TempTree();
 		using var m = tree.Open();
 		var macros = m.GetChangeMacroCommandProvider();
-		long a = macros.CreateObjectWithData(new Dictionary<string, object> { { "Title", "a" } });
-		long b = macros.CreateObjectWithData(new Dictionary<string, object> { { "Title", "b" } });
+		long kept = macros.CreateObjectWithData(new Dictionary<string, object> { { "Title", "kept" } });
+		long gone = macros.CreateObjectWithData(new Dictionary<string, object> { { "Title", "gone" } });
 		macros.Commit();
-		Scalar(m, $"INSERT INTO ChangeCommand(ChangeMacroCommandID, Title) VALUES ({a}, 'a1'), ({b}, 'b1')");
-		macros.SetDeleted((int)a);
-		Console.WriteLine(Scalar(m, "SELECT group_concat(Title) FROM ChangeMacroCommand") + " / " + Scalar(m, "SELECT group_concat(Title) FROM ChangeCommand"));
+		Maint.Sql(m, $"INSERT INTO ChangeCommand(ChangeMacroCommandID, Title) VALUES ({kept}, 'kept 1'), ({gone}, 'gone 1')");
+		Assert.True(macros.SetDeleted((int)gone));
+
 		m.CompactDatabase();
-		Console.WriteLine(Scalar(m, "SELECT group_concat(Title) FROM ChangeMacroCommand") + " / " + Scalar(m, "SELECT group_concat(Title) FROM ChangeCommand"));
+
+		Assert.Equal("kept", Maint.Sql(m, "SELECT group_concat(Title) FROM ChangeMacroCommand"));
+		Assert.Equal("kept 1", Maint.Sql(m, "SELECT group_concat(Title) FROM ChangeCommand"));
 	}
 }

@@ -1,46 +1,84 @@
 using System.Data;
 using FTM.Data.DF.SQLiteSimpleDB;
 using FTM.Data.DF.Utils;
-using FTM.Shared;
 
 namespace BackEnd.Tests;
 
 public class SimpleDatabaseTests
 {
-	[Fact]
-	public void Scratch()
-	{
-		string id = "test_" + Guid.NewGuid().ToString("N"), file = id + ".db";
-		Console.WriteLine(SimpleDBFactory.RegisterDatabase(id, file, SimpleDB.Location.Temp, "pw"));
-		Console.WriteLine(SimpleDBFactory.RegisterDatabase(id, "x.db", SimpleDB.Location.Temp, null));
-		var db = SimpleDBFactory.DatabaseWithId(id);
-		Console.WriteLine(ReferenceEquals(db, SimpleDBFactory.DatabaseWithId(id)));
-		db.CheckTableDescription("_persons", new[] { new SimpleDB.ColumnDesc("xref", "TEXT PRIMARY KEY"), new SimpleDB.ColumnDesc("gedcom", "TEXT") });
-		db.Query("INSERT INTO _persons VALUES('I1', 'g1')");
-		db.CheckTableDescription("_persons", new[] { new SimpleDB.ColumnDesc("xref", "TEXT PRIMARY KEY"), new SimpleDB.ColumnDesc("flags", "INTEGER") });
-		db.Query("UPDATE _persons SET flags = 3");
-		using (var r = db.QueryResponse("SELECT * FROM _persons"))
-			foreach (IDataRecord row in r) Console.WriteLine(row["xref"] + " " + row["gedcom"] + " " + row["flags"]);
-		SimpleDBFactory.DisposeDatabaseObject(id);
-		string path = Path.Combine(FTM.Shared.Utils.GetAppUserSettingsRootPath(), "Temp", file);
-		Console.WriteLine(path + " " + File.Exists(path));
-		var db2 = SimpleDBFactory.DatabaseWithId(id);
-		Console.WriteLine(!ReferenceEquals(db, db2));
-		using (var r = db2.QueryResponse("SELECT count(*) FROM _persons"))
-			foreach (IDataRecord row in r) Console.WriteLine("rows " + row[0]);
-		SimpleDBFactory.DisposeDatabaseObject(id);
-		File.Delete(path);
+	static readonly SimpleDB.ColumnDesc Xref = new("xref", "TEXT PRIMARY KEY"), Gedcom = new("gedcom", "TEXT"), Flags = new("flags", "INTEGER");
 
-		using (var d = new SQLiteDictionary<int[]>())
+	static List<string> Rows(SimpleDB db, string sql)
+	{
+		using var response = db.QueryResponse(sql);
+		return response.Select(r => string.Join(" ", Enumerable.Range(0, r.FieldCount).Select(i => r[i]))).ToList();
+	}
+
+	/// <summary>Registers a fresh database id in the Temp location; the file is removed at the end.</summary>
+	static void WithDatabase(Action<string, string> test)
+	{
+		string id = "tests_" + Guid.NewGuid().ToString("N");
+		string path = Path.Combine(FTM.Shared.Utils.GetAppUserSettingsRootPath(), "Temp", id + ".db");
+		Assert.True(SimpleDBFactory.RegisterDatabase(id, id + ".db", SimpleDB.Location.Temp, "pw"));
+		try { test(id, path); }
+		finally { SimpleDBFactory.DisposeDatabaseObject(id); File.Delete(path); }
+	}
+
+	[Fact]
+	public void RegisteredDatabaseWritesReadsAndReopens() => WithDatabase((id, path) =>
+	{
+		var db = SimpleDBFactory.DatabaseWithId(id);
+		Assert.Same(db, SimpleDBFactory.DatabaseWithId(id));
+		db.CheckTableDescription("_persons", new[] { Xref, Gedcom });
+		db.Query("INSERT INTO _persons VALUES('I1', 'g1')");
+		Assert.Equal(new[] { "I1 g1" }, Rows(db, "SELECT * FROM _persons"));
+		Assert.True(File.Exists(path));
+
+		SimpleDBFactory.DisposeDatabaseObject(id);
+		var reopened = SimpleDBFactory.DatabaseWithId(id);
+		Assert.NotSame(db, reopened);
+		Assert.Equal(new[] { "I1 g1" }, Rows(reopened, "SELECT * FROM _persons"));
+	});
+
+	[Fact]
+	public void RegistrationAndTableDescriptionRules() => WithDatabase((id, path) =>
+	{
+		Assert.False(SimpleDBFactory.RegisterDatabase(id, "other.db", SimpleDB.Location.Temp, null));
+		Assert.Null(SimpleDBFactory.DatabaseWithId("never registered " + id));
+		var db = SimpleDBFactory.DatabaseWithId(id);
+		db.CheckTableDescription("_persons", new[] { Xref, Gedcom });
+		db.Query("INSERT INTO _persons VALUES('I1', 'g1')");
+		db.CheckTableDescription("_persons", new[] { Xref, Flags });
+		db.Query("UPDATE _persons SET flags = 3");
+		Assert.Equal(new[] { "I1 g1 3" }, Rows(db, "SELECT xref, gedcom, flags FROM _persons"));
+	});
+
+	[Fact]
+	public void DictionaryStoresReadsEnumeratesAndRemoves()
+	{
+		using (var dict = new SQLiteDictionary<object>())
 		{
-			d["a"] = new[] { 1, 2 };
-			d.Add("b", new[] { 3 });
-			d["a"] = new[] { 5 };
-			Console.WriteLine(d.Count + " " + string.Join(",", d["a"]) + " " + d.ContainsKey("b") + " " + string.Join(",", d.Keys) + " " + string.Join(";", d.Select(kv => kv.Key + "=" + string.Join(",", kv.Value))));
-			Console.WriteLine(d.Remove("b") + " " + d.Remove("b") + " " + d.TryGetValue("b", out _) + " " + d.Count);
+			dict["a"] = new List<int> { 1, 2 };
+			dict.Add("b", "text");
+			dict["b"] = 7L;
+			Assert.Equal(2, dict.Count);
+			Assert.Equal(new List<int> { 1, 2 }, dict["a"]);
+			Assert.Equal(7L, dict["b"]);
+			Assert.Equal(new[] { "a", "b" }, dict.Keys.Order());
+			Assert.Equal(new[] { "a", "b" }, dict.Select(kv => kv.Key).Order());
+			Assert.True(dict.Remove("a"));
+			Assert.False(dict.Remove("a"));
+			Assert.False(dict.TryGetValue("a", out _));
+			Assert.Throws<KeyNotFoundException>(() => dict["a"]);
+			Assert.Equal(new object[] { 7L }, dict.Values);
 		}
-		string dp = Path.Combine(Path.GetTempPath(), id + ".dic");
-		using (var d = new SQLiteDictionary<string>(dp, null)) { d["k"] = "v"; }
-		Console.WriteLine("exists after dispose " + File.Exists(dp));
+		// A throwaway store: its file goes with it.
+		string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dic");
+		using (var dict = new SQLiteDictionary<string>(path, null))
+		{
+			dict["k"] = "v";
+			Assert.True(File.Exists(path));
+		}
+		Assert.False(File.Exists(path));
 	}
 }

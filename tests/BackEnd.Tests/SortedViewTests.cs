@@ -1,8 +1,5 @@
 using FTM.Data.DF;
 using FTM.Data.DF.DataObjectProvider;
-using FTM.Data.DF.DataObjects;
-using FTM.Data.DF.DataObjectProvider.Sorted;
-using FTM.Data.DF.SQLiteImpl;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
 using FTM.Shared.SortedList;
 
@@ -10,90 +7,122 @@ namespace BackEnd.Tests;
 
 public class SortedViewTests
 {
-	static long AddPerson(IDatabaseManager m, string name)
+	static readonly SortDescriptor[] FamilyThenGiven = { new("FamilyName", true), new("GivenName", true) };
+
+	static long Person(IDatabaseManager m, string name)
 	{
-		var people = m.GetPersonProvider();
-		long id = people.CreateObjectWithData(new Dictionary<string, object>());
-		people.Commit();
-		var facts = m.GetFactProvider();
-		facts.CreateObjectWithData(new Dictionary<string, object> { { "LinkID", id }, { "LinkTableID", 5L }, { "FactTypeID", 1L }, { "Text", name } });
-		facts.Commit();
+		long id = m.GetPersonProvider().CreateObjectWithData(new Dictionary<string, object>());
+		m.GetFactProvider().CreateObjectWithData(new Dictionary<string, object> { { "LinkID", id }, { "LinkTableID", 5L }, { "FactTypeID", 1L }, { "Text", name } });
+		m.GetFactProvider().Commit();
 		return id;
 	}
 
-	static string Names(IList<IDataObject> objs) => string.Join("|", objs.Select(o => o.TryGetValue("FullName", out var v) ? v : o.ID));
-
 	static void Rename(IDatabaseManager m, long person, string name)
 	{
-		var facts = m.GetFactProvider();
-		var f = ((SQLiteDataObjectProvider)facts).GetObjectByFilter("LinkID = ? AND FactTypeID = 1", person);
-		f["Text"] = name; f.Save(); facts.Commit();
+		var fact = m.GetFactProvider().GetObjectByFilter("LinkID = ? AND FactTypeID = 1", person);
+		fact["Text"] = name;
+		fact.Save();
+		m.GetFactProvider().Commit();
 	}
 
+	static Task<IUpdatableSortedDataProvider> Sorted(IDataObjectProvider provider, IEnumerable<SortDescriptor> by) =>
+		((SQLiteDataObjectProvider)provider).GetSorted(by);
+
 	[Fact]
-	public async Task Explore()
+	public async Task PeopleSortByFamilyThenGivenNameAndAreFoundByPrefix()
 	{
 		using var tree = new TempTree();
 		using var m = tree.Open();
-		long ada = AddPerson(m, "Ada /Lovelace/");
-		long bob = AddPerson(m, "Bob /Smith/");
-		long ann = AddPerson(m, "Ann /Lee/");
-		long al = AddPerson(m, "Al /Lovelace/");
-		var by = new[] { new SortDescriptor("FamilyName", true), new SortDescriptor("GivenName", true) };
+		long bob = Person(m, "Bob /Smith/"), ann = Person(m, "Ann /Lee/"), al = Person(m, "Al /Lovelace/"), ada = Person(m, "Ada /Lovelace/");
+
+		using var sorted = await Sorted(m.GetPersonProvider(), FamilyThenGiven);
+		Assert.Equal(new[] { ann, ada, al, bob }, sorted.GetOrderedIDs());
+		Assert.Equal(new[] { "Ada Lovelace", "Al Lovelace" }, sorted.FetchRange(1, 2).Select(p => p["FullName"]));
+		Assert.Equal(3, sorted.GetIndexByObjectId(bob));
+		Assert.Equal((1L, 2L), (sorted.FindFirstIndex("FamilyName", "Lo"), sorted.FindNextIndex("FamilyName", "Lo", 2)));
+		Assert.Equal(new[] { ada, al }, await sorted.FindAllIdx("FamilyName", "Lo"));
+	}
+
+	[Fact]
+	public async Task SortedPeopleAreNarrowedAndFollowEdits()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		long bob = Person(m, "Bob /Smith/"), ann = Person(m, "Ann /Lee/"), ada = Person(m, "Ada /Lovelace/");
+		using var sorted = await Sorted(m.GetPersonProvider(), FamilyThenGiven);
+
+		await sorted.SetFilteredIds(new List<long> { bob, ada });
+		Assert.Equal(new[] { ada, bob }, sorted.GetOrderedIDs());
+		await sorted.SetFilteredIds(new List<long> { bob }, FilterMode.Exclude);
+		Assert.Equal(new[] { ann, ada }, sorted.GetOrderedIDs());
+		await sorted.SetFilteredIds(new List<long>());
+		Assert.Equal(3, sorted.Count);
+
+		Rename(m, ann, "Ann /Zulu/");
+		sorted.UpdateRecord(ann);
+		Assert.Equal(new[] { ada, bob, ann }, sorted.GetOrderedIDs());
+		long abe = Person(m, "Abe /Adams/");
+		await sorted.Update();
+		Assert.Equal(new[] { abe, ada, bob, ann }, sorted.GetOrderedIDs());
+
+		using var byFormat = await Sorted(m.GetPersonProvider(), new[] { new SortDescriptor("FullName", false, "FORMAT_PERSON_NAME", "{GivenName}", null) });
+		Assert.Equal(new[] { bob, ann, ada, abe }, byFormat.GetOrderedIDs());
+		Assert.Equal(2, byFormat.FindFirstIndex("FullName", "Ad"));
+	}
+
+	[Fact]
+	public async Task PersonListShowsAlternateNamesAndRejectsNameParts()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		long bob = Person(m, "Bob /Smith/"), ann = Person(m, "Ann /Lee/");
+		m.GetFactProvider().CreateObjectWithData(new Dictionary<string, object> { { "LinkID", bob }, { "LinkTableID", 5L }, { "FactTypeID", 46L }, { "Text", "Rob /Adams/" }, { "Preferred", 1 } });
 		var people = m.GetPersonProvider();
-		try {
-		using var sorted = await ((SQLiteDataObjectProvider)people).GetSorted(by);
-		Console.WriteLine("GetSorted count " + sorted.Count + ": " + Names(sorted.FetchRange(0, 10)));
-		Console.WriteLine("idx ada " + sorted.GetIndexByObjectId(ada) + " first Lo " + sorted.FindFirstIndex("FamilyName", "Lo") + " all: " + string.Join(",", await sorted.FindAllIdx("FamilyName", "Lo")));
-		Rename(m, ann, "Ann /Zulu/"); sorted.UpdateRecord(ann);
-		Console.WriteLine("person now: " + people.GetObject(ann)["FullName"] + " / " + people.GetObject(ann)["FamilyName"]);
-		Console.WriteLine("upd: " + Names(sorted.FetchRange(0, 10)));
-		Rename(m, ann, "Ann /Lee/"); await sorted.Update();
-		Console.WriteLine("Update: " + Names(sorted.FetchRange(0, 10)));
-		await sorted.SetFilteredIds(new List<long> { ada, bob });
-		Console.WriteLine("filtered " + sorted.Count + ": " + Names(sorted.FetchRange(0, 10)));
-		} catch (Exception e) { Console.WriteLine("GetSorted: " + e); }
-		try {
-		using var sp = await people.GetSortedPeopleWithAKAEntities(new[] { new SortDescriptor("FullNameReversed", true) });
-		Console.WriteLine("AKA count " + sp.Count + ": " + Names(sp.FetchRange(0, 10)));
-		Console.WriteLine("idx ada " + sp.GetIndexByObjectId(ada) + " first Lo " + sp.FindFirstIndex("FamilyName", "Lo") + " all: " + string.Join(",", await sp.FindAllIdx("FamilyName", "Lo")));
-		Rename(m, bob, "Aaron /Adams/");
-		sp.UpdateRecord(bob);
-		Console.WriteLine("after update: " + Names(sp.FetchRange(0, 10)));
-		await sp.SetFilteredIds(new List<long> { ada, bob });
-		Console.WriteLine("filtered " + sp.Count + ": " + Names(sp.FetchRange(0, 10)));
-		AddPerson(m, "Zed /Aa/");
-		await sp.Update();
-		Console.WriteLine("after Update " + sp.Count + ": " + Names(sp.FetchRange(0, 10)));
-		} catch (Exception e) { Console.WriteLine("AKA: " + e); }
-		try {
-		using var sources = await m.GetSourceProvider().CreatePreparedSourceTextList(new Dictionary<int, string> { { 1, "Zeta" }, { 2, "alpha" }, { 3, "Beta" } });
-		Console.WriteLine("sources " + sources.Count + ": " + string.Join("|", sources.FetchRange(0, 10).Select(o => o.ID + "=" + o["formattedText"])) + " first B " + sources.FindFirstIndex("formattedText", "B%") + " idx3 " + sources.GetIndexByObjectId(3));
-		} catch (Exception e) { Console.WriteLine("Sources: " + e); }
-		try {
-		using var fs = await ((SQLiteDataObjectProvider)people).GetSorted(new[] { new SortDescriptor(true, "FORMAT_PERSON_NAME", "{GivenName}") });
-		Console.WriteLine("formatted: " + Names(fs.FetchRange(0, 10)) + " find Bo " + fs.FindFirstIndex("Formatted_FORMAT_PERSON_NAME", "Bo") + " all " + string.Join(",", await fs.FindAllIdx("Formatted_FORMAT_PERSON_NAME", "A")));
-		Rename(m, ann, "Zoe /Lee/"); fs.UpdateRecord(ann);
-		Console.WriteLine("formatted upd: " + Names(fs.FetchRange(0, 10)));
-		using var fp = await people.GetSortedPeopleWithAKAEntities(new[] { new SortDescriptor("FullName", true, "FORMAT_PERSON_NAME", "{FamilyName} {GivenName}", null) });
-		Console.WriteLine("person formatted: " + string.Join(",", fp.GetOrderedIDs()));
-		} catch (Exception e) { Console.WriteLine("Formatted: " + e); }
-		try {
+		await Assert.ThrowsAsync<ArgumentException>(() => people.GetSortedPeopleWithAKAEntities(FamilyThenGiven));
+
+		using var sorted = await people.GetSortedPeopleWithAKAEntities(new[] { new SortDescriptor("FullNameReversed", true) });
+		Assert.Equal(new[] { bob, ann, bob }, sorted.GetOrderedIDs());
+		Assert.Equal((true, false), (sorted.IsAKARecord(0), sorted.IsAKARecord(2)));
+		Assert.Equal(2, sorted.GetIndexByPersonId(bob, considerAka: false));
+		Rename(m, ann, "Ann /Zulu/");
+		sorted.UpdateRecord(ann);
+		Assert.Equal(new[] { bob, bob, ann }, sorted.GetOrderedIDs());
+		await sorted.SetFilteredIds(new List<long> { ann });
+		Assert.Equal(new[] { ann }, sorted.GetOrderedIDs());
+	}
+
+	[Fact]
+	public async Task OtherTablesFamilyCircleAndCustomTablesSort()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
 		var places = m.GetPlaceProvider();
-		foreach (var n in new[]{"Paris","London","Berlin","Lyon"}) places.CreateObjectWithData(new Dictionary<string, object>{{"Name", n}});
+		foreach (var name in new[] { "Paris", "Lyon", "Berlin", "London" })
+			places.CreateObjectWithData(new Dictionary<string, object> { { "Name", name } });
 		places.Commit();
-		using var ps = await ((SQLiteDataObjectProvider)places).GetSorted(new[]{ new SortDescriptor("Name", true)}, "Name LIKE ?", "L%");
-		Console.WriteLine("places " + ps.Count + ": " + string.Join("|", ps.FetchRange(0,10).Select(o => o["Name"])) + " idxLyon " + ps.FindFirstIndex("Name","Ly"));
-		} catch (Exception e) { Console.WriteLine("Places: " + e); }
-		try {
-		var rel = m.GetRelationshipProvider();
-		long r = rel.CreateObjectWithData(new Dictionary<string, object> { { "Person1ID", ada }, { "Person2ID", al } });
-		rel.Commit();
-		var ch = m.GetChildProvider();
-		ch.CreateObjectWithData(new Dictionary<string, object> { { "RelationshipID", r }, { "PersonID", ann } });
-		ch.Commit();
-		using var fc = await ((IPersonProviderExtended)people).GetFamilyCirclePeople(ada, 1, new SortDescriptor("Name", true));
-		Console.WriteLine("fc " + fc.Count + " max " + fc.MaxFamilyCircleLevel + ": " + string.Join("|", fc.FetchRange(0, 10).Select(o => o["Id"] + "=" + o["Name"] + "/" + o["Age"])));
-		} catch (Exception e) { Console.WriteLine("FC: " + e); }
+		using (var sorted = await ((SQLiteDataObjectProvider)places).GetSorted(new[] { new SortDescriptor("Name", true) }, "Name LIKE ?", "L%"))
+		{
+			Assert.Equal(new[] { "London", "Lyon" }, sorted.FetchRange(0, 5).Select(p => p["Name"]));
+			Assert.Equal(1, sorted.FindFirstIndex("Name", "Ly"));
+		}
+
+		long ada = Person(m, "Ada /Lovelace/"), al = Person(m, "Al /Lovelace/"), ann = Person(m, "Ann /Lee/"), bob = Person(m, "Bob /Smith/");
+		long couple = m.GetRelationshipProvider().CreateObjectWithData(new Dictionary<string, object> { { "Person1ID", ada }, { "Person2ID", al } });
+		m.GetRelationshipProvider().Commit();
+		m.GetChildProvider().CreateObjectWithData(new Dictionary<string, object> { { "RelationshipID", couple }, { "PersonID", ann } });
+		m.GetChildProvider().Commit();
+		using (var circle = await ((IPersonProviderExtended)m.GetPersonProvider()).GetFamilyCirclePeople(ada, 1, new SortDescriptor("Name", true)))
+		{
+			Assert.Equal(new[] { ann, ada }, circle.GetOrderedIDs());
+			Assert.Equal(2, circle.MaxFamilyCircleLevel);
+			await circle.SetFamilyCircleLevel(circle.MaxFamilyCircleLevel);
+			Assert.Equal(new[] { ann, ada, al, bob }, circle.GetOrderedIDs());
+			await circle.SetFilteredIds(new List<long> { bob, ada });
+			Assert.Equal(new[] { ada, bob }, circle.GetOrderedIDs());
+		}
+
+		using var texts = await m.GetSourceProvider().CreatePreparedSourceTextList(new Dictionary<int, string> { { 1, "Zeta" }, { 2, "alpha" }, { 3, "Beta" } });
+		Assert.Equal((1L, 2L), (texts.FindFirstIndex("formattedText", "b%"), texts.GetIndexByObjectId(1)));
+		Assert.Equal(new long[] { 3, 1 }, await texts.FindAllIdx("formattedText", "%ET%"));
 	}
 }

@@ -39,12 +39,18 @@ public class TransactionTests
 		using var tree = new TempTree();
 		using (var m = tree.Open())
 		{
-			using (var t = m.BeginTransaction()) { Maint.AddPerson(m, "Ada /Lovelace/"); t.Commit(); }
+			using (var t = m.BeginTransaction())
+			{
+				Maint.AddPerson(m, "Ada /Lovelace/");
+				m.GetNoteProvider().CreateObjectWithData(new Dictionary<string, object> { { "NoteText", "pending" } });
+				t.Commit();
+			}
 			using (var t = m.BeginTransaction()) { Maint.AddPerson(m, "Bob /Smith/"); t.Rollback(); }
 			using (m.BeginTransaction()) Maint.AddPerson(m, "Cy /Young/");
 		}
 		using var reopened = tree.Open(createNewIfAbsend: false);
 		Assert.Equal("Ada Lovelace", Maint.Sql(reopened, "SELECT group_concat(FullName) FROM Person"));
+		Assert.Equal("pending", Maint.Sql(reopened, "SELECT group_concat(NoteText) FROM Note"));
 	}
 
 	[Fact]
@@ -111,10 +117,10 @@ public class TransactionTests
 			Assert.Equal("1", Maint.Sql(m, "SELECT count(*) FROM Relationship"));
 		}
 		// A link left broken with enforcement off is found by the check of its own table only.
-		using var unchecked_ = new SQLiteDatabaseManager(tree.PathOf("tree.db"), null, false, foreignkeys: false);
-		Maint.Sql(unchecked_, "INSERT INTO Relationship(Person1ID) VALUES(999)");
-		Assert.Throws<DataIsNotAvailableException>(() => unchecked_.ThrowIfForeignKeyConstraintFailed(TableIndexes.Relationship));
-		Assert.Throws<DataIsNotAvailableException>(() => unchecked_.ThrowIfForeignKeyConstraintFailed(null));
-		unchecked_.ThrowIfForeignKeyConstraintFailed(TableIndexes.Fact);
+		using var loose = new SQLiteDatabaseManager(tree.PathOf("tree.db"), null, false, foreignkeys: false);
+		Maint.Sql(loose, "INSERT INTO Relationship(Person1ID) VALUES(999)");
+		Assert.Throws<DataIsNotAvailableException>(() => loose.ThrowIfForeignKeyConstraintFailed(TableIndexes.Relationship));
+		Assert.Throws<DataIsNotAvailableException>(() => loose.ThrowIfForeignKeyConstraintFailed(null));
+		loose.ThrowIfForeignKeyConstraintFailed(TableIndexes.Fact);
 	}
 }

@@ -183,7 +183,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
                     using (var cachedCommand = GetSQLiteCommand(command))
                     {
-                        cachedCommand.Object.Parameters.Add(new SQLiteParameter("@id", macroCommandId));
+                        cachedCommand.Object.Parameters.Add(new SQLiteParameter("@Id", macroCommandId));
                         actionsCount = cachedCommand.Object.ExecuteScalar().ToInt64();
                     }
                 });

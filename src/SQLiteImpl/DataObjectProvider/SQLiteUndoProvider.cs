@@ -4,6 +4,8 @@ using FTM.Shared;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using FTM.Data.DF.Utils;
+using FTM.Shared.CloudSerialization;
+using Newtonsoft.Json;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 {
@@ -17,6 +19,9 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         /// Serializes the existence check and re-creation among savers using this instance.
         /// </summary>
         private readonly object _tableLock = new object();
+
+        // Dates, GUIDs and byte arrays come back as they went in.
+        private static readonly JsonSerializerSettings _valuesSettings = new JsonSerializerSettings { Converters = { new ValuesDataConverter() } };
 
         public override string TableName => "UndoObjects";
 
@@ -113,12 +118,12 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
         private static byte[] ConvertDictionaryToBinary(IDictionary<string, object> objectData)
         {
-            return SerializationUtils.SerializeToBytes(objectData);
+            return SerializationUtils.SerializeToBytes(objectData, _valuesSettings);
         }
 
         private static IDictionary<string, object> ConverBinaryToDictionary(byte[] objBytes)
         {
-            return SerializationUtils.Deserialize<IDictionary<string, object>>(objBytes);
+            return SerializationUtils.Deserialize<IDictionary<string, object>>(objBytes, _valuesSettings);
         }
     }
 }

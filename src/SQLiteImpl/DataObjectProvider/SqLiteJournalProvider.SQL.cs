@@ -56,7 +56,7 @@ partial class SqLiteJournalProvider {
 		_updateCommand.Value.Parameters["version"].Value = version;
 		_updateCommand.Value.Parameters["internalVersion"].Value = internalVersion;
 		_updateCommand.Value.Parameters["Type"].Value = operationType;
-		_updateCommand.Value.Parameters["TableName"].Value = tableName;
+		_updateCommand.Value.Parameters["tableName"].Value = tableName;
 		string valuesDataStr = !isTheValuesRaw ? SerializeDictionary(tableName, dicValuesData) : SerializeDictionary(dicValuesData);
 		_updateCommand.Value.Parameters["ValuesData"].Value = valuesDataStr;
 		_updateCommand.Value.Parameters["id"].Value = id;

@@ -1221,7 +1221,7 @@ public partial class SqLiteJournalProvider : ISQLiteJournalProvider, ITreeVaultJ
 				var versions = GetInternalAndCurrentJournalVersions();
 				var iv = versions.internalVersion;
 				var jv = versions.journalVersion;
-				var time = DateTimeConverter.ConvertToUnixTime(DateTime.Now);
+				var time = SQLiteDateTimeConverter.ToUnixEpochPreciseTime(DateTime.UtcNow);
 				command.Parameters.Add(new SQLiteParameter() { Value = jv });
 				command.Parameters.Add(new SQLiteParameter() { Value = iv });
 				command.Parameters.Add(new SQLiteParameter() { Value = time });
