@@ -60,6 +60,7 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
 
 		public void ApplyMergedChanges(IEnumerable<JournalRecord> changes, string nextCurrentVersion = null)
         {
+            _journalProvider.ApplyMergedChanges(changes, nextCurrentVersion);
         }
 
         public List<Dictionary<string, object>> ChangesFromVersion(string version, bool includeVersionChanges = false)

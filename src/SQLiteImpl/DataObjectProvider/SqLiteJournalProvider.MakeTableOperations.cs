@@ -147,6 +147,10 @@ partial class SqLiteJournalProvider {
 				}
 			});
 		}
+		// ExecuteSync wraps every exception, so the ArgumentException arrives as its inner one.
+		catch (DataIsNotAvailableException exception) when (exception.InnerException is ArgumentException) {
+			System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(exception.InnerException);
+		}
 		catch (Exception exception) when (exception is not ArgumentException) {
 			throw new DataIsNotAvailableException("", exception);
 		}

@@ -1,0 +1,94 @@
+using FTM.Data.DF;
+using FTM.Data.DF.DataObjects;
+using FTM.Data.DF.DataObjectProvider.Journal;
+
+namespace BackEnd.Tests;
+
+public class ChangeTrackingTests
+{
+	static Dictionary<string, object> D(params object[] kv)
+	{
+		var d = new Dictionary<string, object>();
+		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
+		return d;
+	}
+
+	// A person with a name fact; returns (person, fact).
+	static (long, long) Named(IDatabaseManager m, string name)
+	{
+		long id = m.GetPersonProvider().CreateObjectWithData(D());
+		m.GetPersonProvider().Commit();
+		long fact = m.GetFactProvider().CreateObjectWithData(D("LinkID", id, "LinkTableID", 5L, "FactTypeID", 1L, "Text", name));
+		m.GetFactProvider().Commit();
+		return (id, fact);
+	}
+
+	static void Change(IDataObject o, string column, object value)
+	{
+		o[column] = value;
+		o.Save();
+	}
+
+	[Fact]
+	public void TrackedEditsBecomeAMacroCommandWithOneCommandPerChangedRow()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var people = m.GetPersonProvider();
+		long old = people.CreateObjectWithData(D());
+		people.Commit();
+
+		m.StartTrackingDBChanges();
+		var (ada, fact) = Named(m, "Ada /Lovelace/");
+		Change(m.GetFactProvider().GetObject(fact), "Text", "Ada /King/");
+		m.GetFactProvider().Commit();
+		people.GetObject(old).Remove();
+		people.Commit();
+		m.StopTrackingDBChanges(false, true, "Rename", "Ada renamed");
+
+		var macros = m.GetChangeMacroCommandProvider();
+		Assert.Equal(1, macros.GetCount());
+		var macro = macros.EnumerateAllObjects().Single();
+		Assert.Equal(("Rename", "Ada renamed"), ((string)macro["Title"], (string)macro["Description"]));
+		var commands = m.GetChangeCommandProvider().GetCommandsForMacroCommand(Convert.ToInt64(macro["ID"]));
+		// Person insert, fact insert, person name columns, fact edit, person name columns, person delete.
+		Assert.Equal(new long[] { 5, 2, 5, 2, 5, 5 }, commands.Select(c => Convert.ToInt64(c["TableID"])));
+		Assert.Equal(new long[] { 1, 2, 3, 4, 5, 6 }, commands.Select(c => Convert.ToInt64(c["OrderNumber"])));
+		Assert.Contains($"\"ID\":{ada},", (string)commands[0]["NewValues"]);
+		Assert.Equal("{}", (string)commands[0]["OldValues"]);
+		Assert.Equal(($"{{\"ID\":{fact},\"Text\":\"Ada /Lovelace/\"}}", $"{{\"ID\":{fact},\"Text\":\"Ada /King/\"}}"),
+			((string)commands[3]["OldValues"], (string)commands[3]["NewValues"]));
+		Assert.Contains("\"FullName\":\"Ada King\"", (string)commands[4]["NewValues"]);
+		Assert.Equal("{}", (string)commands[5]["NewValues"]);
+		Assert.Contains($"\"ID\":{old},", (string)commands[5]["OldValues"]);
+	}
+
+	[Fact]
+	public void JournalFlagCopiesTrackedRowsAndWithoutFlagsNothingIsRecorded()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var journal = m.GetJournalProvider();
+		journal.StartJournaling(Guid.NewGuid(), "v1");
+		// The name columns are set by SQL, not by a provider: only the copied tracked rows hold them.
+		bool JournalHasName(string fullName) => journal.ChangesItemsFromVersion("v1", true).Any(r =>
+			r.TableName == "Person" && r.OperationType == OperationType.Update && r.ValuesData.TryGetValue("FullName", out var n) && (string)n == fullName);
+
+		m.StartTrackingDBChanges();
+		Named(m, "Ada /Lovelace/");
+		m.StopTrackingDBChanges(true, false, null, null);
+		Assert.True(JournalHasName("Ada Lovelace"));
+		Assert.Equal(0, m.GetChangeMacroCommandProvider().GetCount());
+
+		m.StartTrackingDBChanges();
+		Named(m, "Bob /Brown/");
+		m.StopTrackingDBChanges(false, false, "t", "d");
+		Assert.False(JournalHasName("Bob Brown"));
+
+		// Edits after Stop are not tracked, so a later empty session makes no macro command.
+		Named(m, "Cy /Gray/");
+		m.StartTrackingDBChanges();
+		m.StopTrackingDBChanges(false, true, "t", "d");
+		Assert.Equal((0L, 0L), (m.GetChangeMacroCommandProvider().GetCount(), m.GetChangeCommandProvider().GetCount()));
+	}
+}

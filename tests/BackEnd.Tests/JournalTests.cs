@@ -1,0 +1,212 @@
+using System.Data.SQLite;
+using FTM.Data.DF;
+using FTM.Data.DF.DataObjectProvider.Journal;
+using FTM.Data.DF.Utils;
+using FTM.Data.DF.Utils.DbAnalyzer;
+
+namespace BackEnd.Tests;
+
+public class JournalTests
+{
+	static Dictionary<string, object> D(params object[] kv)
+	{
+		var d = new Dictionary<string, object>();
+		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
+		return d;
+	}
+
+	static long AddPerson(IDatabaseManager m)
+	{
+		long id = m.GetPersonProvider().CreateObjectWithData(D());
+		m.GetPersonProvider().Commit();
+		return id;
+	}
+
+	static void Edit(IDatabaseManager m, long id, string column, object value)
+	{
+		var o = m.GetPersonProvider().GetObject(id);
+		o[column] = value;
+		o.Save();
+		m.GetPersonProvider().Commit();
+	}
+
+	static void Delete(IDatabaseManager m, long id)
+	{
+		m.GetPersonProvider().GetObject(id).Remove();
+		m.GetPersonProvider().Commit();
+	}
+
+	static List<(OperationType, long)> PersonRows(IEnumerable<JournalRecord> records) =>
+		records.Where(r => r.TableName == "Person").Select(r => (r.OperationType, r.Id)).ToList();
+
+	[Fact]
+	public void JournalListsInsertedUpdatedAndDeletedRowsSinceAVersion()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		long edited = AddPerson(m), gone = AddPerson(m);
+		var journal = m.GetJournalProvider();
+		Assert.Equal(Guid.Empty.ToString(), journal.StartJournaling(Guid.NewGuid(), "v1"));
+		Assert.True(journal.IsJournaling);
+		Assert.False(journal.HasChangesFromVersion("v1", true));
+
+		long added = AddPerson(m);
+		Edit(m, edited, "Private", 1L);
+		Delete(m, gone);
+
+		Assert.True(journal.HasChangesFromVersion("v1", true));
+		Assert.False(journal.HasChangesFromVersion("v1"));
+		var raw = journal.ChangesFromVersion("v1", true).Where(r => (string)r["TableName"] == "Person").ToList();
+		Assert.Equal(new object[] { OperationType.Insert, OperationType.Update, OperationType.Delete }, raw.Select(r => r["Type"]));
+		Assert.Equal(new object[] { added, edited, gone }, raw.Select(r => r["OID"]));
+		var items = journal.ChangesItemsFromVersion("v1", true);
+		Assert.Equal(new[] { (OperationType.Insert, added), (OperationType.Update, edited), (OperationType.Delete, gone) }, PersonRows(items));
+		var values = items.Where(r => r.TableName == "Person").Select(r => r.ValuesData).ToList();
+		Assert.Equal(added, values[0]["ID"]);
+		Assert.IsType<Guid>(values[0]["PersonGUID"]);
+		Assert.Equal(D("ID", edited, "Private", 1L), values[1]);
+		Assert.Empty(values[2]);
+
+		var (start, stop, changes) = journal.ChangesItemsFromVersionAndStartNew("v1", true, "v2");
+		Assert.Equal(("v1", "v2", items.Count), (start, stop, changes.Count));
+		Assert.Equal(("v2", 2L), (journal.CurrentJournalVersion, journal.InternalVersion));
+		Assert.Equal(new[] { "v1", "v2" }, journal.Versions);
+		Edit(m, added, "Sex", 1L);
+		var later = journal.ChangesItemsFromVersion("v1").Single(r => r.TableName == "Person");
+		Assert.Equal(("v2", OperationType.Update, added), (later.Version, later.OperationType, later.Id));
+		// Nothing after v2: the version stays open and nothing is read.
+		Assert.Equal(("v2", "v2", null), journal.ChangesItemsFromVersionAndStartNew("v2", false, "v3"));
+
+		journal.FinishJournaling();
+		Assert.False(journal.IsJournalExist());
+		Assert.Null(journal.Versions);
+	}
+
+	[Fact]
+	public void TreeVaultJournalAppliesMergedChangesToAnotherTree()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager a = tree.Open("a.db"), b = tree.Open("b.db");
+		ITreeVaultJournalProvider ja = a.GetTreeVaultJournalProvider(), jb = b.GetTreeVaultJournalProvider();
+		ja.StartJournaling(Guid.NewGuid(), "a1");
+		jb.StartJournaling(Guid.NewGuid(), "b1");
+		Assert.True(ja.IsJournaling);
+		long ada = AddPerson(a);
+		a.GetFactProvider().CreateObjectWithData(D("LinkID", ada, "LinkTableID", 5L, "FactTypeID", 1L, "Text", "Ada /Lovelace/"));
+		a.GetFactProvider().Commit();
+		Assert.True(ja.HasChangesFromVersion("a1", true));
+		var (_, stop, changes) = ja.ChangesItemsFromVersionAndStartNew("a1", true, "a2");
+		Assert.Equal("a2", stop);
+
+		Assert.Throws<ArgumentException>(() => jb.ApplyMergedChanges(changes, "unknown"));
+		jb.ApplyMergedChanges(changes, "b1");
+		var person = b.GetPersonProvider().GetObject(ada);
+		Assert.Equal((a.GetPersonProvider().GetObject(ada)["PersonGUID"], "Ada Lovelace"), (person["PersonGUID"], (string)person["FullName"]));
+		Assert.Equal(1, b.GetFactProvider().GetCount());
+		Assert.Contains(jb.ChangesItemsFromVersion("b1", true), r => r.TableName == "Fact" && r.OperationType == OperationType.Insert);
+
+		ja.FinishJournaling();
+		Assert.False(ja.IsJournalExist());
+	}
+
+	[Fact]
+	public void RowOperationsWithinOneVersionCollapse()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		long kept = AddPerson(m);
+		var journal = m.GetJournalProvider();
+		journal.StartJournaling(Guid.NewGuid(), "v1");
+
+		long temporary = AddPerson(m);
+		Delete(m, temporary);
+		Edit(m, kept, "Private", 1L);
+		Edit(m, kept, "Sex", 1L);
+		long added = AddPerson(m);
+		Edit(m, added, "Sex", 1L);
+		long spansVersions = AddPerson(m);
+		journal.StartNewJournalVersion("v2");
+		Delete(m, spansVersions);
+
+		var raw = journal.ChangesFromVersion("v1", true).Where(r => (string)r["TableName"] == "Person")
+			.Select(r => ((OperationType)r["Type"], (long)r["OID"])).ToList();
+		// Inserted and deleted in v1: no rows. Two updates: one merged row. Insert then update: two rows.
+		Assert.Equal(new[] { (OperationType.Update, kept), (OperationType.Insert, added), (OperationType.Update, added),
+			(OperationType.Insert, spansVersions), (OperationType.Delete, spansVersions) }, raw);
+		var items = journal.ChangesItemsFromVersion("v1", true);
+		// The typed records also drop a row inserted in one version and deleted in a later one.
+		Assert.Equal(new[] { (OperationType.Update, kept), (OperationType.Insert, added), (OperationType.Update, added) }, PersonRows(items));
+		Assert.Equal(D("ID", kept, "Sex", 1L, "Private", 1L), items.First(r => r.TableName == "Person").ValuesData);
+	}
+
+	[Fact]
+	public void SettingsTheJournalIgnoresAreNotRecorded()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var journal = m.GetJournalProvider();
+		journal.StartJournaling(Guid.NewGuid(), "v1");
+		var settings = m.GetSettingsProvider();
+		settings.SetValue("LastMachine", "box");
+		settings.SetValue("MyKey", "1");
+		settings.SetValue("LastMachine", "other box");
+
+		var rows = journal.ChangesItemsFromVersion("v1", true).Where(r => r.TableName == "Setting").ToList();
+		Assert.Equal("MyKey", (string)Assert.Single(rows).ValuesData["Name"]);
+	}
+
+	[Fact]
+	public void JournalAnalyzerRepairsBrokenRowsOrDropsAnUnusableJournal()
+	{
+		using var tree = new TempTree();
+		using (IDatabaseManager m = tree.Open())
+		{
+			var journal = m.GetTreeVaultJournalProvider();
+			journal.StartJournaling(Guid.NewGuid(), "v1");
+			AddPerson(m);
+			journal.StartNewJournalVersion("v2");
+			AddPerson(m);
+		}
+		using (IDatabaseManager m = tree.Open("cloud.db"))
+			m.GetJournalProvider().StartJournaling(Guid.NewGuid(), "c1");
+
+		using var conn = new SQLiteConnection("Data Source=" + tree.PathOf("tree.db"));
+		conn.Open();
+		List<string> Rows(SQLiteConnection c)
+		{
+			using var cmd = new SQLiteCommand("SELECT Version || ':' || InternalVersion FROM Journal ORDER BY rowid", c);
+			using var reader = cmd.ExecuteReader();
+			var list = new List<string>();
+			while (reader.Read()) list.Add(reader.IsDBNull(0) ? null : reader.GetString(0));
+			return list;
+		}
+		void Run(SQLiteConnection c, string sql) { using var cmd = new SQLiteCommand(sql, c); cmd.ExecuteNonQuery(); }
+
+		// A broken row takes the version of the good row before it.
+		Assert.Equal(new[] { "v1:1", "v1:1", "v2:2", "v2:2" }, Rows(conn));
+		Run(conn, "UPDATE Journal SET Version = NULL, InternalVersion = NULL WHERE rowid = 3");
+		JournalAnalyzer.ValidateAndFixJournal(conn);
+		Assert.Equal(new[] { "v1:1", "v1:1", "v1:1", "v2:2" }, Rows(conn));
+		// With no good row at all the journal is dropped.
+		Run(conn, "UPDATE Journal SET Version = ''");
+		JournalAnalyzer.ValidateAndFixJournal(conn);
+		Assert.False(conn.IsTableExist("Journal", false) || conn.IsTableExist("Versions", false));
+
+		// A journal started for the cloud has no tree-vault sync id and is dropped.
+		using var cloud = new SQLiteConnection("Data Source=" + tree.PathOf("cloud.db"));
+		cloud.Open();
+		JournalAnalyzer.ValidateAndFixJournal(cloud);
+		Assert.False(cloud.IsTableExist("Journal", false));
+	}
+
+	[Fact]
+	public void DictionarySerializerWritesRowValuesAsJsonAndReadsThemBack()
+	{
+		var row = D("ID", 3L, "PersonGUID", Guid.NewGuid(), "CreateDate", new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc),
+			"GivenName", "O'Neil \"Jr\" a/b\n", "Private", true, "Title", null);
+		string json = DataObjectDictionarySerializer.SerializeDictionary("Person", row);
+		Assert.StartsWith("{\"ID\":3,\"PersonGUID\":\"base64:", json);
+		Assert.Equal(row, DataObjectDictionarySerializer.DeserializeDictionary("Person", json));
+		Assert.Equal("{}", DataObjectDictionarySerializer.SerializeDictionary("Person", new Dictionary<string, object>()));
+	}
+}
