@@ -1,9 +1,14 @@
 using System.Collections.Generic;
 using System.Data.SQLite;
 using FTM.Data.DF.DataObjects;
+using FTM.Data.DF.Query;
+using FTM.Data.DF.Query.Filters;
 using FTM.Data.DF.SQLiteImpl;
 using FTM.Data.DF.SQLiteImpl.DataObjects;
+using FTM.Data.DF.Utils.SQLiteCachedEnumerator;
+using FTM.Data.DF.SQLiteImpl.DataObjectProvider.CloudMediaProviderConst;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
+using FTM.Data.DF.SQLiteImpl.Sync.DataObjectProvider;
 
 namespace FTM.Data.DF.DataObjectProvider
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 
+using FTM.Data.DF.Query.Filters;
 
 namespace FTM.Data.DF.DataObjectProvider
 {

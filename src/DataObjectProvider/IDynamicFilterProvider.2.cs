@@ -4,8 +4,10 @@ using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 
+using FTM.Data.DF.Query.Filters;
 using FTM.Data.DF.SQLiteImpl;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
+using FTM.Data.DF.SQLiteImpl.DataObjectProvider.DynamicFilter;
 
 namespace FTM.Data.DF.DataObjectProvider
 {

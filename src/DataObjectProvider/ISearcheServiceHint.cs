@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using FTM.Shared;
+using TaldaTor.Data;
 
 namespace FTM.Data.DF.DataObjectProvider
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using FTM.Shared.Log;
 
 namespace FTM.Data.DF.Utils
 {

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.DataObjects;
+using FTM.Data.DF.DataObjectsEnumerators;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
 
 #endregion

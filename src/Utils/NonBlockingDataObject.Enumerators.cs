@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using FTM.Data.DF.DataObjects;
+using FTM.Data.DF.DataObjectsEnumerators;
 using FTM.Data.DF.SQLiteImpl;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
 

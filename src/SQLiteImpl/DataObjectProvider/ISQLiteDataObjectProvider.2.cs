@@ -6,6 +6,7 @@ using FTM.Data.DF.DataObjects;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.SQLiteImpl.DataObjects;
 using FTM.Data.DF.Utils;
+using FTM.Shared.Log;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 {

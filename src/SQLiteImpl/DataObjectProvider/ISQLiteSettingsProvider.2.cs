@@ -4,6 +4,7 @@ using System.Transactions;
 using FTM.Data.DF.DataObjects;
 using FTM.Data.DF.SQLiteImpl.DataObjects;
 using FTM.Data.DF.DataObjectProvider;
+using FTM.Data.DF.Query;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 {

@@ -1,3 +1,4 @@
+using Sync.Data.Interfaces;
 
 using System;
 using System.Collections.Generic;

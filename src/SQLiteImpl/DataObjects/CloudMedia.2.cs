@@ -1,3 +1,5 @@
+using FTM.Data.DF.Query.Filters;
+using FTM.Data.DF.SQLiteImpl.DataObjectProvider.CloudMediaProviderConst;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjects
 {

@@ -2,8 +2,12 @@ using System.Data.SQLite;
 using System.Transactions;
 
 using FTM.Data.DF.SQLiteImpl.DataObjects;
+using FTM.Data.DF.SQLiteImpl.DataObjects.DynamicObjects;
+using FTM.Data.DF.SQLiteImpl.Journaling;
 using FTM.Data.DF.Sync;
 using FTM.Data.DF.Sync.DataObjects;
+using FTM.Data.DF.Query;
+using FTM.Data.DF.Journaling;
 using FTM.Data.DF.Utils;
 
 namespace FTM.Data.DF.SQLiteImpl.Sync

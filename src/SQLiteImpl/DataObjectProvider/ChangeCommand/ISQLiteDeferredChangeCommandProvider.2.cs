@@ -1,5 +1,7 @@
 using System.Data.SQLite;
 
+using FTM.Data.DF.SQLiteImpl.DataObjects.Dynamic;
+using FTM.Data.DF.Query;
 using FTM.Shared.Commands;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Shared;

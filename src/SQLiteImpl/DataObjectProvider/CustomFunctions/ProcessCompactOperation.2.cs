@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using FTM.Data.DF.Utils;
 using FTM.Shared.CloudSerialization;
+using FTM.Shared.CloudSerializationExtension;
 using Newtonsoft.Json;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomFunctions

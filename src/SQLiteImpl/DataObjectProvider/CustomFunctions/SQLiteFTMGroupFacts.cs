@@ -6,6 +6,7 @@ using FTM.Shared;
 using FTM.Shared.CloudSerialization;
 using FTM.Data.DF.DataObjectProvider.Journal;
 using FTM.Data.DF.Utils;
+using FTM.Shared.USN;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomFunctions
 {
