@@ -1,4 +1,5 @@
 using FTM.Data.DF;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
@@ -10,9 +11,9 @@ public class BackupTests
 		using var tree = new TempTree();
 		using (var m = tree.Open())
 		{
-			long ada = Maint.AddPerson(m, "Ada /Lovelace/");
+			long ada = Person(m, "Ada /Lovelace/");
 			// Left uncommitted in its provider: the backup commits it first.
-			m.GetNoteProvider().CreateObjectWithData(new Dictionary<string, object> { { "LinkID", ada }, { "LinkTableID", 5L }, { "NoteText", "pending" } });
+			m.GetNoteProvider().CreateObjectWithData(D("LinkID", ada, "LinkTableID", 5L, "NoteText", "pending"));
 			var progress = new List<int>();
 			m.FullBackupTo(tree.PathOf("copy.db"), p => { progress.Add(p); return true; });
 			Assert.Equal(100, progress.Last());
@@ -21,7 +22,7 @@ public class BackupTests
 		using IDatabaseManager copy = tree.Open("copy.db", createNewIfAbsend: false);
 		Assert.Equal(1, copy.GetPersonProvider().GetCount());
 		Assert.Equal("Ada Lovelace", copy.GetPersonProvider().GetObject(1)["FullName"]);
-		Assert.Equal("pending", Maint.Sql(copy, "SELECT NoteText FROM Note"));
+		Assert.Equal("pending", Sql(copy, "SELECT NoteText FROM Note"));
 	}
 
 	[Fact]
@@ -29,7 +30,7 @@ public class BackupTests
 	{
 		using var tree = new TempTree();
 		using var m = tree.Open();
-		Maint.AddPerson(m, "Ada /Lovelace/");
+		Person(m, "Ada /Lovelace/");
 		m.FullBackupTo(tree.PathOf("cancelled.db"), p => p < 50);
 		Assert.False(File.Exists(tree.PathOf("cancelled.db")));
 		Assert.Throws<DirectoryNotFoundException>(() => m.FullBackupTo(tree.PathOf("absent/copy.db")));

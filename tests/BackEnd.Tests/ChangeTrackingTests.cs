@@ -1,55 +1,29 @@
 using FTM.Data.DF;
-using FTM.Data.DF.DataObjects;
 using FTM.Data.DF.DataObjectProvider.Journal;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class ChangeTrackingTests
 {
-	static Dictionary<string, object> D(params object[] kv)
-	{
-		var d = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-		return d;
-	}
-
-	// A person with a name fact; returns (person, fact).
-	static (long, long) Named(IDatabaseManager m, string name)
-	{
-		long id = m.GetPersonProvider().CreateObjectWithData(D());
-		m.GetPersonProvider().Commit();
-		long fact = m.GetFactProvider().CreateObjectWithData(D("LinkID", id, "LinkTableID", 5L, "FactTypeID", 1L, "Text", name));
-		m.GetFactProvider().Commit();
-		return (id, fact);
-	}
-
-	static void Change(IDataObject o, string column, object value)
-	{
-		o[column] = value;
-		o.Save();
-	}
-
 	[Fact]
 	public void TrackedEditsBecomeAMacroCommandWithOneCommandPerChangedRow()
 	{
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
-		var people = m.GetPersonProvider();
-		long old = people.CreateObjectWithData(D());
-		people.Commit();
+		long old = Person(m);
 
 		m.StartTrackingDBChanges();
-		var (ada, fact) = Named(m, "Ada /Lovelace/");
-		Change(m.GetFactProvider().GetObject(fact), "Text", "Ada /King/");
-		m.GetFactProvider().Commit();
-		people.GetObject(old).Remove();
-		people.Commit();
+		long ada = Person(m, "Ada /Lovelace/");
+		Rename(m, ada, "Ada /King/");
+		Delete(m.GetPersonProvider(), old);
 		m.StopTrackingDBChanges(false, true, "Rename", "Ada renamed");
 
 		var macros = m.GetChangeMacroCommandProvider();
 		Assert.Equal(1, macros.GetCount());
 		var macro = macros.EnumerateAllObjects().Single();
 		Assert.Equal(("Rename", "Ada renamed"), ((string)macro["Title"], (string)macro["Description"]));
+		long fact = m.GetFactProvider().GetObjectIDByFilter("LinkID = ?", ada);
 		var commands = m.GetChangeCommandProvider().GetCommandsForMacroCommand(Convert.ToInt64(macro["ID"]));
 		// Person insert, fact insert, person name columns, fact edit, person name columns, person delete.
 		Assert.Equal(new long[] { 5, 2, 5, 2, 5, 5 }, commands.Select(c => Convert.ToInt64(c["TableID"])));
@@ -75,18 +49,18 @@ public class ChangeTrackingTests
 			r.TableName == "Person" && r.OperationType == OperationType.Update && r.ValuesData.TryGetValue("FullName", out var n) && (string)n == fullName);
 
 		m.StartTrackingDBChanges();
-		Named(m, "Ada /Lovelace/");
+		Person(m, "Ada /Lovelace/");
 		m.StopTrackingDBChanges(true, false, null, null);
 		Assert.True(JournalHasName("Ada Lovelace"));
 		Assert.Equal(0, m.GetChangeMacroCommandProvider().GetCount());
 
 		m.StartTrackingDBChanges();
-		Named(m, "Bob /Brown/");
+		Person(m, "Bob /Brown/");
 		m.StopTrackingDBChanges(false, false, "t", "d");
 		Assert.False(JournalHasName("Bob Brown"));
 
 		// Edits after Stop are not tracked, so a later empty session makes no macro command.
-		Named(m, "Cy /Gray/");
+		Person(m, "Cy /Gray/");
 		m.StartTrackingDBChanges();
 		m.StopTrackingDBChanges(false, true, "t", "d");
 		Assert.Equal((0L, 0L), (m.GetChangeMacroCommandProvider().GetCount(), m.GetChangeCommandProvider().GetCount()));

@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using FTM.Data.DF;
 using Newtonsoft.Json.Linq;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
@@ -22,16 +23,13 @@ public class CompareTests
 	static IDatabaseManager TreeAndChangedCopy(TempTree tree)
 	{
 		var m = tree.Open();
-		Maint.AddPerson(m, "Ada /Lovelace/");
+		Person(m, "Ada /Lovelace/");
 		m.FullBackupTo(tree.PathOf("copy.db"));
 		Assert.Null(m.CompareWithFile(tree.PathOf("copy.db"), null, null, null));
 		using (var copy = tree.Open("copy.db", createNewIfAbsend: false))
 		{
-			var fact = copy.GetFactProvider().GetObject(1);
-			fact["Text"] = "Ada /Byron/";
-			fact.Save();
-			copy.GetFactProvider().Commit();
-			Maint.AddPerson(copy, "Charles /Babbage/");
+			Rename(copy, 1, "Ada /Byron/");
+			Person(copy, "Charles /Babbage/");
 		}
 		return m;
 	}
@@ -58,9 +56,10 @@ public class CompareTests
 		Assert.Equal("3 Person  2 |", Assert.Single(report)[..13]);
 		Assert.Null(m.CompareWithFile(tree.PathOf("copy.db"), null, new[] { "Note" }, null));
 
-		Maint.Sql(m, "INSERT INTO MediaFile(ID, FileName) VALUES(1, 'a/photo.jpg')");
+		// Fixed dates: rows stamped a second apart would differ.
+		Sql(m, "INSERT INTO MediaFile(ID, FileName, CreateDate, UpdateDate) VALUES(1, 'a/photo.jpg', 1, 1)");
 		using (var copy = tree.Open("copy.db", createNewIfAbsend: false))
-			Maint.Sql(copy, "INSERT INTO MediaFile(ID, FileName) VALUES(1, 'b/photo.jpg')");
+			Sql(copy, "INSERT INTO MediaFile(ID, FileName, CreateDate, UpdateDate) VALUES(1, 'b/photo.jpg', 1, 1)");
 		string[] media = { "MediaFile" }, uid = { "UID" };
 		Assert.Null(m.CompareWithFile(tree.PathOf("copy.db"), null, media, uid));
 		Assert.Equal("4 MediaFile FileName 1 \"a/photo.jpg\"|\"b/photo.jpg\"",

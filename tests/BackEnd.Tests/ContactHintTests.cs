@@ -1,33 +1,18 @@
-using System.Data.SQLite;
 using FTM.Data.DF;
 using FTM.Data.DF.DataObjectProvider;
-using FTM.Data.DF.SQLiteImpl;
 using FTM.Data.DF.Utils;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class ContactHintTests
 {
-	static Dictionary<string, object> D(params object[] kv)
-	{
-		var d = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-		return d;
-	}
-
-	static long NewPerson(IDatabaseManager m)
-	{
-		long id = m.GetPersonProvider().CreateObjectWithData(D());
-		m.GetPersonProvider().Commit();
-		return id;
-	}
-
 	[Fact]
 	public void ContactsWithTheirDetails()
 	{
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
-		long person = NewPerson(m);
+		long person = Person(m);
 		var details = m.GetContactDetailProvider();
 		var contacts = m.GetContactProvider();
 		long d1 = details.CreateObjectWithData(D("GivenName", "Ada", "PersonID", person, "GuestID", "g1", "Thumbnail", new byte[] { 1 }));
@@ -43,14 +28,10 @@ public class ContactHintTests
 		Assert.Equal(new[] { d2 }, details.GetIDsWithoutSources());
 		Assert.Equal(new[] { d1 }, details.GetContactIdsWithThumbnails());
 
-		var detail = details.GetObject(d1);
-		detail["GivenName"] = "Augusta";
-		detail.Save();
-		details.Commit();
+		Edit(details, d1, "GivenName", "Augusta");
 		Assert.Equal("Augusta", details.GetObject(d1)["GivenName"]);
 
-		contacts.GetObject(c1).Remove();
-		contacts.Commit();
+		Delete(contacts, c1);
 		Assert.False(contacts.ContainsInvitationSource("ada@x.org"));
 		Assert.Equal(2, details.GetIDsWithoutSources().Count);
 	}
@@ -100,14 +81,10 @@ public class ContactHintTests
 		Assert.Equal(root, nodes.GetObject(page)["ParentID"].ToInt64());
 		Assert.Equal("p.png", media.GetObject(file)["FileName"]);
 
-		var node = nodes.GetObject(page);
-		node["Payload"] = "{\"a\":1}";
-		node.Save();
-		nodes.Commit();
+		Edit(nodes, page, "Payload", "{\"a\":1}");
 		Assert.Equal("{\"a\":1}", nodes.GetObject(page)["Payload"]);
 
-		media.GetObject(file).Remove();
-		media.Commit();
+		Delete(media, file);
 		Assert.False(media.ContainsObject(file));
 		Assert.Equal(2, nodes.GetCount());
 	}
@@ -117,17 +94,14 @@ public class ContactHintTests
 	{
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
-		long p1 = NewPerson(m), p2 = NewPerson(m);
+		long p1 = Person(m), p2 = Person(m);
 		var ext = m.GetPersonExternalProvider();
 		long e1 = ext.CreateObjectWithData(D("PersonID", p1, "ProviderID", 3, "ExternalID", "X-1"));
 		ext.CreateObjectWithData(D("PersonID", p2, "ProviderID", 4, "ExternalID", "Y-2"));
 		Assert.Equal("X-1", ext.GetExternalId(3, (int)p1));
 		Assert.Null(ext.GetExternalId(4, (int)p1));
 
-		var o = ext.GetObject(e1);
-		o["ExternalID"] = "X-9";
-		o.Save();
-		ext.Commit();
+		Edit(ext, e1, "ExternalID", "X-9");
 		Assert.Equal("X-9", ext.GetExternalId(3, (int)p1));
 
 		ext.Flush(3);
@@ -143,17 +117,12 @@ public class ContactHintTests
 		using var tree = new TempTree();
 		using var m = tree.Open();
 		ISearcheServiceHint hints = table == "FindMyPastMatches" ? m.GetFindMyPastHintProvider() : m.GetFamilySearchHintProvider();
-		long status(string match)
-		{
-			long r = 0;
-			m.DatabaseQueue.ExecuteSync(c => { using var cmd = new SQLiteCommand($"SELECT Status FROM {table} WHERE {personColumn} = 1 AND {matchColumn} = '{match}'", c); r = cmd.ExecuteScalar().ToInt64(); });
-			return r;
-		}
+		string status(string match) => Sql(m, $"SELECT Status FROM {table} WHERE {personColumn} = 1 AND {matchColumn} = '{match}'");
 
 		Assert.True(hints.AcceptMatchForPerson("M1", 1));
 		Assert.True(hints.IgnoreMatchForPerson("M2", 1));
 		Assert.True(hints.IgnoreMatchForPerson("M3", 2));
-		Assert.Equal((2L, 1L), (status("M1"), status("M2")));
+		Assert.Equal(("2", "1"), (status("M1"), status("M2")));
 		Assert.Equal(SearchServiceMatchStatusType.Accepted, hints.StatusForMatch("M1", 1));
 		Assert.Equal(SearchServiceMatchStatusType.None, hints.StatusForMatch("M1", 2));
 		Assert.Equal(new[] { "M1" }, hints.GetAcceptedListForPerson(1));

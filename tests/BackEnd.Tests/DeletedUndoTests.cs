@@ -1,25 +1,14 @@
 using FTM.Data.DF;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class DeletedUndoTests
 {
-	static Dictionary<string, object> D(params object[] kv)
-	{
-		var d = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-		return d;
-	}
-
 	static long AddAndDelete(IDatabaseManager m)
 	{
-		var people = m.GetPersonProvider();
-		long id = people.CreateObjectWithData(D());
-		people.Commit();
-		m.GetFactProvider().CreateObjectWithData(D("LinkID", id, "LinkTableID", 5L, "FactTypeID", 1L, "Text", "Ada /Lovelace/"));
-		m.GetFactProvider().Commit();
-		people.GetObject(id).Remove();
-		people.Commit();
+		long id = Person(m, "Ada /Lovelace/");
+		Delete(m.GetPersonProvider(), id);
 		return id;
 	}
 

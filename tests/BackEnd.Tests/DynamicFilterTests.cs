@@ -2,22 +2,14 @@ using System.Data.SQLite;
 using System.Drawing;
 using FTM.Data.DF;
 using FTM.Data.DF.DataObjectProvider;
-using FTM.Data.DF.SQLiteImpl;
 using FTM.Data.DF.Utils;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class DynamicFilterTests
 {
 	const long PersonMask = 1L << 5;
-
-	static long Person(IDatabaseManager m, string name)
-	{
-		long id = m.GetPersonProvider().CreateObjectWithData(new Dictionary<string, object>());
-		m.GetFactProvider().CreateObjectWithData(new Dictionary<string, object> { { "LinkID", id }, { "LinkTableID", 5L }, { "FactTypeID", 1L }, { "Text", name } });
-		m.GetFactProvider().Commit();
-		return id;
-	}
 
 	// A filter over family names starting with L, less anyone called Ann; its first item depends on Person.
 	static int LFilter(IDatabaseManager m, Color? color)
@@ -30,21 +22,6 @@ public class DynamicFilterTests
 		items.AddDynamicFilterItem(filter, "{}", "SELECT ID FROM Person WHERE GivenName = 'Ann'", 0, 0, 0, 0);
 		items.Commit();
 		return filter;
-	}
-
-	static void Rename(IDatabaseManager m, long person, string name)
-	{
-		var fact = m.GetFactProvider().GetObjectByFilter("LinkID = ? AND FactTypeID = 1", person);
-		fact["Text"] = name;
-		fact.Save();
-		m.GetFactProvider().Commit();
-	}
-
-	static T Scalar<T>(SQLiteDatabaseManager m, string sql)
-	{
-		object value = null;
-		m.DatabaseQueue.ExecuteSync(conn => { using var cmd = new SQLiteCommand(sql, conn); value = cmd.ExecuteScalar(); });
-		return (T)Convert.ChangeType(value, typeof(T));
 	}
 
 	[Fact]
@@ -89,8 +66,7 @@ public class DynamicFilterTests
 		filters.Unfroze(filter);
 		Assert.Equal(0, filters.InvalidateFilters(PersonMask << 1, false));
 
-		m.GetPersonProvider().GetObject(al).Remove();
-		m.GetPersonProvider().Commit();
+		Delete(m.GetPersonProvider(), al);
 		Assert.Equal(new[] { (int)ada }, filters.GetPersonsFromFilter(filter));
 		Assert.Equal(new[] { ada, al }, filters.GetDynamicFilterPersons(filter).Order());
 		Assert.Equal(1, filters.InvalidateFilters(PersonMask, false));
@@ -134,7 +110,7 @@ public class DynamicFilterTests
 			cmd.ExecuteNonQuery();
 		});
 		m.FixDynamicFilterResultSet();
-		Assert.Equal(0, Scalar<int>(m, "SELECT count(*) FROM pragma_foreign_key_list('DynamicFilterResultSet')"));
+		Assert.Equal("0", Sql(m, "SELECT count(*) FROM pragma_foreign_key_list('DynamicFilterResultSet')"));
 		Assert.Equal(new[] { bob, ann }, m.GetDynamicFilterProvider().GetDynamicFilterPersons(filter));
 
 		const string header = "{\"Type\":24,\"SchemaVersion\":1,\"Name\":";
@@ -142,7 +118,7 @@ public class DynamicFilterTests
 		int broken = items.AddDynamicFilterItem(filter, header + "\"My \"best\" filter\"}", null, 0, 0, 1, 0);
 		int good = items.AddDynamicFilterItem(filter, header + "\"fine\"}", null, 0, 0, 1, 0);
 		m.DatabaseQueue.ExecuteSync(conn => FilterJsonNameFixer.FixDynamicFilterItems(conn, CancellationToken.None));
-		Assert.Equal(header + "\"My \\\"best\\\" filter\"}", Scalar<string>(m, $"SELECT FilterJson FROM DynamicFilterItem WHERE ID = {broken}"));
-		Assert.Equal(header + "\"fine\"}", Scalar<string>(m, $"SELECT FilterJson FROM DynamicFilterItem WHERE ID = {good}"));
+		Assert.Equal(header + "\"My \\\"best\\\" filter\"}", Sql(m, $"SELECT FilterJson FROM DynamicFilterItem WHERE ID = {broken}"));
+		Assert.Equal(header + "\"fine\"}", Sql(m, $"SELECT FilterJson FROM DynamicFilterItem WHERE ID = {good}"));
 	}
 }

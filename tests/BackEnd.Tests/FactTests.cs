@@ -1,38 +1,17 @@
 using FTM.Data.DF;
-using MyFamily.Shared;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class FactTests
 {
-	static Dictionary<string, object> D(params object[] kv)
-	{
-		var d = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-		return d;
-	}
-
-	static long Fact(IDatabaseManager m, long link, long type, params object[] kv)
-	{
-		var facts = m.GetFactProvider();
-		var data = D("LinkID", link, "LinkTableID", 5L, "FactTypeID", type);
-		foreach (var pair in D(kv)) data[pair.Key] = pair.Value;
-		long id = facts.CreateObjectWithData(data);
-		facts.Commit();
-		return id;
-	}
-
-	static long Birth(IDatabaseManager m, long person, int year) =>
-		Fact(m, person, 2L, "Date", year.ToString(), "DateSort1", SDNDate.Encode(year, 1, 1, DateModifier.None));
-
 	[Fact]
 	public void FactsOfPeopleAndRelationshipsAreFoundByPlaceNoteAndText()
 	{
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
 		var facts = m.GetFactProvider();
-		long john = m.GetPersonProvider().CreateObjectWithData(D());
-		long mary = m.GetPersonProvider().CreateObjectWithData(D());
+		long john = Person(m), mary = Person(m);
 		long rel = m.GetRelationshipProvider().CreateObjectWithData(D("Person1ID", john, "Person2ID", mary));
 		long salem = m.GetPlaceProvider().CreateObjectWithData(D("Name", "Salem"));
 		long name = Fact(m, john, 1L, "Text", "John /Smith/");
@@ -60,9 +39,9 @@ public class FactTests
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
 		var facts = m.GetFactProvider();
-		long person = m.GetPersonProvider().CreateObjectWithData(D());
-		long first = Birth(m, person, 1900);
-		long second = Birth(m, person, 1901);
+		long person = Person(m);
+		long first = Dated(m, person, 2L, 1900);
+		long second = Dated(m, person, 2L, 1901);
 		long death = Fact(m, person, 3L, "Preferred", true);
 		object BirthDate() => m.GetPersonProvider().GetObject(person)["BirthDate"];
 		Assert.Equal("1900", BirthDate());

@@ -1,24 +1,10 @@
 using FTM.Data.DF;
-using FTM.Data.DF.DataObjectProvider;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class FamilyTests
 {
-	static Dictionary<string, object> D(params object[] kv)
-	{
-		var d = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-		return d;
-	}
-
-	static long Named(IDatabaseManager m, string name)
-	{
-		long id = m.GetPersonProvider().CreateObjectWithData(D());
-		m.GetFactProvider().CreateObjectWithData(D("LinkID", id, "LinkTableID", 5L, "FactTypeID", 1L, "Text", name));
-		return id;
-	}
-
 	[Fact]
 	public void CoupleWithMarriageAndTwoChildren()
 	{
@@ -27,17 +13,14 @@ public class FamilyTests
 		var people = m.GetPersonProvider();
 		var rels = m.GetRelationshipProvider();
 		var kids = m.GetChildProvider();
-		long john = Named(m, "John /Smith/"), mary = Named(m, "Mary /Jones/");
-		long bob = Named(m, "Bob /Smith/"), ann = Named(m, "Ann /Smith/");
+		long john = Person(m, "John /Smith/"), mary = Person(m, "Mary /Jones/");
+		long bob = Person(m, "Bob /Smith/"), ann = Person(m, "Ann /Smith/");
 		long rel = rels.CreateObjectWithData(D("Person1ID", john, "Person2ID", mary));
-		m.GetFactProvider().CreateObjectWithData(D("LinkID", rel, "LinkTableID", 7L, "FactTypeID", 4L, "Date", "1925"));
+		Fact(m, rel, 4L, "LinkTableID", 7L, "Date", "1925");
 		kids.CreateObjectWithData(D("PersonID", bob, "RelationshipID", rel, "ChildOrder", 2));
 		kids.CreateObjectWithData(D("PersonID", ann, "RelationshipID", rel, "ChildOrder", 1));
 		kids.Commit();
-		var husband = people.GetObject(john);
-		husband["PreferredRelID"] = rel;
-		husband.Save();
-		people.Commit();
+		Edit(people, john, "PreferredRelID", rel);
 
 		Assert.Equal(new[] { john, mary }, rels.GetPersonForRelationship(rel));
 		Assert.Equal("1925", people.GetObject(mary)["MarriageDate"]);
@@ -55,7 +38,7 @@ public class FamilyTests
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
 		var kids = m.GetChildProvider();
-		long child = m.GetPersonProvider().CreateObjectWithData(D());
+		long child = Person(m);
 		long birth = m.GetRelationshipProvider().CreateObjectWithData(D());
 		long adoptive = m.GetRelationshipProvider().CreateObjectWithData(D());
 		long c1 = kids.CreateObjectWithData(D("PersonID", child, "RelationshipID", birth));
@@ -75,7 +58,7 @@ public class FamilyTests
 		var people = m.GetPersonProvider();
 		var rels = m.GetRelationshipProvider();
 		var kids = m.GetChildProvider();
-		long father = people.CreateObjectWithData(D()), mother = people.CreateObjectWithData(D()), child = people.CreateObjectWithData(D());
+		long father = Person(m), mother = Person(m), child = Person(m);
 		long family = rels.CreateObjectWithData(D("Person1ID", father, "Person2ID", mother));
 		long empty = rels.CreateObjectWithData(D());
 		long link = kids.CreateObjectWithData(D("PersonID", child, "RelationshipID", family));

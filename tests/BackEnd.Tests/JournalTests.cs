@@ -3,39 +3,12 @@ using FTM.Data.DF;
 using FTM.Data.DF.DataObjectProvider.Journal;
 using FTM.Data.DF.Utils;
 using FTM.Data.DF.Utils.DbAnalyzer;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class JournalTests
 {
-	static Dictionary<string, object> D(params object[] kv)
-	{
-		var d = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-		return d;
-	}
-
-	static long AddPerson(IDatabaseManager m)
-	{
-		long id = m.GetPersonProvider().CreateObjectWithData(D());
-		m.GetPersonProvider().Commit();
-		return id;
-	}
-
-	static void Edit(IDatabaseManager m, long id, string column, object value)
-	{
-		var o = m.GetPersonProvider().GetObject(id);
-		o[column] = value;
-		o.Save();
-		m.GetPersonProvider().Commit();
-	}
-
-	static void Delete(IDatabaseManager m, long id)
-	{
-		m.GetPersonProvider().GetObject(id).Remove();
-		m.GetPersonProvider().Commit();
-	}
-
 	static List<(OperationType, long)> PersonRows(IEnumerable<JournalRecord> records) =>
 		records.Where(r => r.TableName == "Person").Select(r => (r.OperationType, r.Id)).ToList();
 
@@ -44,15 +17,16 @@ public class JournalTests
 	{
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
-		long edited = AddPerson(m), gone = AddPerson(m);
+		var people = m.GetPersonProvider();
+		long edited = Person(m), gone = Person(m);
 		var journal = m.GetJournalProvider();
 		Assert.Equal(Guid.Empty.ToString(), journal.StartJournaling(Guid.NewGuid(), "v1"));
 		Assert.True(journal.IsJournaling);
 		Assert.False(journal.HasChangesFromVersion("v1", true));
 
-		long added = AddPerson(m);
-		Edit(m, edited, "Private", 1L);
-		Delete(m, gone);
+		long added = Person(m);
+		Edit(people, edited, "Private", 1L);
+		Delete(people, gone);
 
 		Assert.True(journal.HasChangesFromVersion("v1", true));
 		Assert.False(journal.HasChangesFromVersion("v1"));
@@ -71,7 +45,7 @@ public class JournalTests
 		Assert.Equal(("v1", "v2", items.Count), (start, stop, changes.Count));
 		Assert.Equal(("v2", 2L), (journal.CurrentJournalVersion, journal.InternalVersion));
 		Assert.Equal(new[] { "v1", "v2" }, journal.Versions);
-		Edit(m, added, "Sex", 1L);
+		Edit(people, added, "Sex", 1L);
 		var later = journal.ChangesItemsFromVersion("v1").Single(r => r.TableName == "Person");
 		Assert.Equal(("v2", OperationType.Update, added), (later.Version, later.OperationType, later.Id));
 		// Nothing after v2: the version stays open and nothing is read.
@@ -91,9 +65,7 @@ public class JournalTests
 		ja.StartJournaling(Guid.NewGuid(), "a1");
 		jb.StartJournaling(Guid.NewGuid(), "b1");
 		Assert.True(ja.IsJournaling);
-		long ada = AddPerson(a);
-		a.GetFactProvider().CreateObjectWithData(D("LinkID", ada, "LinkTableID", 5L, "FactTypeID", 1L, "Text", "Ada /Lovelace/"));
-		a.GetFactProvider().Commit();
+		long ada = Person(a, "Ada /Lovelace/");
 		Assert.True(ja.HasChangesFromVersion("a1", true));
 		var (_, stop, changes) = ja.ChangesItemsFromVersionAndStartNew("a1", true, "a2");
 		Assert.Equal("a2", stop);
@@ -114,19 +86,20 @@ public class JournalTests
 	{
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
-		long kept = AddPerson(m);
+		var people = m.GetPersonProvider();
+		long kept = Person(m);
 		var journal = m.GetJournalProvider();
 		journal.StartJournaling(Guid.NewGuid(), "v1");
 
-		long temporary = AddPerson(m);
-		Delete(m, temporary);
-		Edit(m, kept, "Private", 1L);
-		Edit(m, kept, "Sex", 1L);
-		long added = AddPerson(m);
-		Edit(m, added, "Sex", 1L);
-		long spansVersions = AddPerson(m);
+		long temporary = Person(m);
+		Delete(people, temporary);
+		Edit(people, kept, "Private", 1L);
+		Edit(people, kept, "Sex", 1L);
+		long added = Person(m);
+		Edit(people, added, "Sex", 1L);
+		long spansVersions = Person(m);
 		journal.StartNewJournalVersion("v2");
-		Delete(m, spansVersions);
+		Delete(people, spansVersions);
 
 		var raw = journal.ChangesFromVersion("v1", true).Where(r => (string)r["TableName"] == "Person")
 			.Select(r => ((OperationType)r["Type"], (long)r["OID"])).ToList();
@@ -163,9 +136,9 @@ public class JournalTests
 		{
 			var journal = m.GetTreeVaultJournalProvider();
 			journal.StartJournaling(Guid.NewGuid(), "v1");
-			AddPerson(m);
+			Person(m);
 			journal.StartNewJournalVersion("v2");
-			AddPerson(m);
+			Person(m);
 		}
 		using (IDatabaseManager m = tree.Open("cloud.db"))
 			m.GetJournalProvider().StartJournaling(Guid.NewGuid(), "c1");
@@ -207,6 +180,6 @@ public class JournalTests
 		string json = DataObjectDictionarySerializer.SerializeDictionary("Person", row);
 		Assert.StartsWith("{\"ID\":3,\"PersonGUID\":\"base64:", json);
 		Assert.Equal(row, DataObjectDictionarySerializer.DeserializeDictionary("Person", json));
-		Assert.Equal("{}", DataObjectDictionarySerializer.SerializeDictionary("Person", new Dictionary<string, object>()));
+		Assert.Equal("{}", DataObjectDictionarySerializer.SerializeDictionary("Person", D()));
 	}
 }

@@ -1,3 +1,5 @@
+using static BackEnd.Tests.TreeData;
+
 namespace BackEnd.Tests;
 
 public class MaintenanceTests
@@ -7,20 +9,20 @@ public class MaintenanceTests
 	{
 		using var tree = new TempTree();
 		using var m = tree.Open();
-		long ada = Maint.AddPerson(m, "Ada /Lovelace/");
-		m.GetNoteProvider().CreateObjectWithData(new Dictionary<string, object> { { "LinkID", ada }, { "LinkTableID", 5L }, { "NoteText", "n" } });
-		long hobby = m.GetFactTypeProvider().CreateObjectWithData(new Dictionary<string, object> { { "Name", "Hobby" } });
+		long ada = Person(m, "Ada /Lovelace/");
+		m.GetNoteProvider().CreateObjectWithData(D("LinkID", ada, "LinkTableID", 5L, "NoteText", "n"));
+		long hobby = m.GetFactTypeProvider().CreateObjectWithData(D("Name", "Hobby"));
 		m.Commit();
-		string builtInTypes = Maint.Sql(m, "SELECT group_concat(ID) FROM FactType WHERE ID <= 999");
-		Maint.Sql(m, "DELETE FROM Tag WHERE ID = 2");
+		string builtInTypes = Sql(m, "SELECT group_concat(ID) FROM FactType WHERE ID <= 999");
+		Sql(m, "DELETE FROM Tag WHERE ID = 2");
 
 		m.CleanDatabase();
 
-		Assert.Equal("0", Maint.Sql(m, "SELECT (SELECT count(*) FROM Person) + (SELECT count(*) FROM Fact) + (SELECT count(*) FROM Note)"));
-		Assert.Equal(builtInTypes, Maint.Sql(m, "SELECT group_concat(ID) FROM FactType"));
+		Assert.Equal("0", Sql(m, "SELECT (SELECT count(*) FROM Person) + (SELECT count(*) FROM Fact) + (SELECT count(*) FROM Note)"));
+		Assert.Equal(builtInTypes, Sql(m, "SELECT group_concat(ID) FROM FactType"));
 		Assert.True(hobby >= 1000);
-		Assert.Equal("11", Maint.Sql(m, "SELECT count(*) FROM Tag"));
-		Assert.Equal("Bob Smith", m.GetPersonProvider().GetObject(Maint.AddPerson(m, "Bob /Smith/"))["FullName"]);
+		Assert.Equal("11", Sql(m, "SELECT count(*) FROM Tag"));
+		Assert.Equal("Bob Smith", m.GetPersonProvider().GetObject(Person(m, "Bob /Smith/"))["FullName"]);
 	}
 
 	[Fact]
@@ -29,11 +31,11 @@ public class MaintenanceTests
 		using var tree = new TempTree();
 		using var m = tree.Open();
 		const string count = "SELECT count(*) FROM sqlite_master WHERE type = 'index'";
-		string indexes = Maint.Sql(m, count);
-		Maint.Sql(m, "DROP INDEX IX_Person_FamilyName");
+		string indexes = Sql(m, count);
+		Sql(m, "DROP INDEX IX_Person_FamilyName");
 		m.IndexTables();
-		Assert.Equal(indexes, Maint.Sql(m, count));
-		Assert.Equal("1", Maint.Sql(m, "SELECT count(*) FROM sqlite_master WHERE name = 'IX_Person_FamilyName'"));
+		Assert.Equal(indexes, Sql(m, count));
+		Assert.Equal("1", Sql(m, "SELECT count(*) FROM sqlite_master WHERE name = 'IX_Person_FamilyName'"));
 	}
 
 	[Fact]
@@ -42,15 +44,15 @@ public class MaintenanceTests
 		using var tree = new TempTree();
 		using var m = tree.Open();
 		var macros = m.GetChangeMacroCommandProvider();
-		long kept = macros.CreateObjectWithData(new Dictionary<string, object> { { "Title", "kept" } });
-		long gone = macros.CreateObjectWithData(new Dictionary<string, object> { { "Title", "gone" } });
+		long kept = macros.CreateObjectWithData(D("Title", "kept"));
+		long gone = macros.CreateObjectWithData(D("Title", "gone"));
 		macros.Commit();
-		Maint.Sql(m, $"INSERT INTO ChangeCommand(ChangeMacroCommandID, Title) VALUES ({kept}, 'kept 1'), ({gone}, 'gone 1')");
+		Sql(m, $"INSERT INTO ChangeCommand(ChangeMacroCommandID, Title) VALUES ({kept}, 'kept 1'), ({gone}, 'gone 1')");
 		Assert.True(macros.SetDeleted((int)gone));
 
 		m.CompactDatabase();
 
-		Assert.Equal("kept", Maint.Sql(m, "SELECT group_concat(Title) FROM ChangeMacroCommand"));
-		Assert.Equal("kept 1", Maint.Sql(m, "SELECT group_concat(Title) FROM ChangeCommand"));
+		Assert.Equal("kept", Sql(m, "SELECT group_concat(Title) FROM ChangeMacroCommand"));
+		Assert.Equal("kept 1", Sql(m, "SELECT group_concat(Title) FROM ChangeCommand"));
 	}
 }

@@ -6,25 +6,19 @@ using FTM.Data.DF.SQLiteImpl.DataObjects;
 using FTM.Data.DF.Utils;
 using FTM.Data.DF.Utils.Media;
 using FTM.Shared;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class MediaTests
 {
-	static Dictionary<string, object> D(params object[] kv)
-	{
-		var d = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-		return d;
-	}
-
 	[Fact]
 	public void MediaFileWithLinkBookmarkOriginalAndCloudRows()
 	{
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
 		m.GetJournalProvider().StartJournaling(Guid.NewGuid());
-		long person = m.GetPersonProvider().CreateObjectWithData(D());
+		long person = Person(m);
 		var files = m.GetMediaFileProvider();
 		long file = files.CreateObjectWithData(D("FileName", "~\\photo.jpg", "FileCaption", "Portrait"));
 		m.GetMediaLinkProvider().CreateObjectWithData(D("MediaFileID", file, "LinkID", person, "LinkTableID", 5L));
@@ -43,13 +37,9 @@ public class MediaTests
 		Assert.Equal(new[] { (file, CloudMediaType.MediaFile), (original, CloudMediaType.MediaFileOriginal) },
 			cloud.EnumerateAllObjects().Select(c => (c.MediaFileID, c.TypeID)).OrderBy(c => c.TypeID));
 
-		IDataObject media = files.GetObject(file);
-		media["FileCaption"] = "Wedding";
-		media.Save();
-		files.Commit();
+		Edit(files, file, "FileCaption", "Wedding");
 		Assert.Equal("Wedding", files.GetObject(file)["FileCaption"]);
-		media.Remove();
-		files.Commit();
+		Delete(files, file);
 		Assert.False(files.ContainsObject(file));
 		Assert.DoesNotContain(cloud.EnumerateAllObjects(), c => c.TypeID == CloudMediaType.MediaFile);
 	}
@@ -122,7 +112,7 @@ public class MediaTests
 	{
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
-		long person = m.GetPersonProvider().CreateObjectWithData(D());
+		long person = Person(m);
 		long fact = m.GetFactProvider().CreateObjectWithData(D("LinkID", person, "LinkTableID", 5L, "FactTypeID", 2L));
 		long ms = m.GetMasterSourceProvider().CreateObjectWithData(D("Title", "Census"));
 		var sources = m.GetSourceProvider();
@@ -155,7 +145,7 @@ public class MediaTests
 	{
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
-		long person = m.GetPersonProvider().CreateObjectWithData(D());
+		long person = Person(m);
 		var files = m.GetMediaFileProvider();
 		var links = m.GetMediaLinkProvider();
 		foreach (string name in new[] { "~\\a.JPG", "~\\b.pdf" })

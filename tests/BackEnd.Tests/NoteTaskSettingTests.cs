@@ -1,24 +1,11 @@
 using FTM.Data.DF;
-using FTM.Data.DF.DataObjects;
 using FTM.Data.DF.Utils;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class NoteTaskSettingTests
 {
-	static Dictionary<string, object> D(params object[] kv)
-	{
-		var d = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-		return d;
-	}
-
-	static void Change(IDataObject o, string column, object value)
-	{
-		o[column] = value;
-		o.Save();
-	}
-
 	[Fact]
 	public void NotesAreStoredFoundByCategoryChangedAndDeleted()
 	{
@@ -31,11 +18,9 @@ public class NoteTaskSettingTests
 		Assert.Equal(research, notes.GetFirstNoteWithCategory(1, 5, "Research", false).ID);
 		Assert.Null(notes.GetFirstNoteWithCategory(2, 5, "Research", false));
 		Assert.Equal(plain, notes.GetFirstNoteWithCategory(2, 5, "Research", true).ID);
-		Change(notes.GetObject(plain), "NoteText", "born in London");
-		notes.Commit();
+		Edit(notes, plain, "NoteText", "born in London");
 		Assert.Contains(Tuple.Create(plain, "born in London"), notes.GetNoteInfoForSpellCheck());
-		notes.GetObject(research).Remove();
-		notes.Commit();
+		Delete(notes, research);
 		Assert.Equal(1, notes.GetCount());
 	}
 
@@ -57,14 +42,11 @@ public class NoteTaskSettingTests
 		Assert.Equal(new[] { task }, tasks.GetTaskIdsByTagId(tag));
 		Assert.Equal(new[] { tag }, categories.GetTagsLinkedToObject(task, 9).Select(o => o.ID));
 		Assert.Equal(new[] { tag }, categories.GetUniqueNameSortedTagsLinkedToTable(9).Select(o => o.ID));
-		Change(tasks.GetObject(other), "TaskText", "visit church");
-		tasks.Commit();
+		Edit(tasks, other, "TaskText", "visit church");
 		Assert.Contains(Tuple.Create(other, "visit church"), tasks.GetTaskInfoForSpellCheck());
-		categoryLinks.GetObject(link).Remove();
-		categoryLinks.Commit();
+		Delete(categoryLinks, link);
 		Assert.Empty(tasks.GetTaskIdsByTagId(tag));
-		tasks.GetObject(task).Remove();
-		tasks.Commit();
+		Delete(tasks, task);
 		Assert.False(tasks.ContainsObject(task));
 	}
 
@@ -75,11 +57,9 @@ public class NoteTaskSettingTests
 		using IDatabaseManager m = tree.Open();
 		var webLinks = m.GetWebLinkProvider();
 		long web = webLinks.CreateObjectWithData(D("LinkID", 1L, "LinkTableID", 5L, "Url", "https://example.org", "Title", "Home"));
-		Change(webLinks.GetObject(web), "Url", "https://example.net");
-		webLinks.Commit();
+		Edit(webLinks, web, "Url", "https://example.net");
 		Assert.Equal(web, webLinks.GetObjectIDByFilter("Url = ?", "https://example.net"));
-		webLinks.GetObject(web).Remove();
-		webLinks.Commit();
+		Delete(webLinks, web);
 		Assert.Equal(0, webLinks.GetCount());
 
 		var history = m.GetHistoryListProvider();
@@ -103,11 +83,9 @@ public class NoteTaskSettingTests
 		long archived = stickyNotes.CreateObjectWithData(D("PersonID", 8L, "ProcessingStatus", 1L));
 		stickyNotes.Commit();
 		Assert.Equal(new long[] { 7 }, stickyNotes.GetStickyNotePersonIDs(false, false));
-		Change(stickyNotes.GetObject(note), "IsDeleted", true);
-		stickyNotes.Commit();
+		Edit(stickyNotes, note, "IsDeleted", true);
 		Assert.Equal(new long[] { 8 }, stickyNotes.GetStickyNotePersonIDs(true, false));
-		stickyNotes.GetObject(archived).Remove();
-		stickyNotes.Commit();
+		Delete(stickyNotes, archived);
 		Assert.Equal(1, stickyNotes.GetCount());
 	}
 

@@ -1,33 +1,12 @@
 using FTM.Data.DF;
 using FTM.Shared;
 using MyFamily.Shared;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class PeopleTests
 {
-	static Dictionary<string, object> D(params object[] kv)
-	{
-		var d = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-		return d;
-	}
-
-	// A person with a name fact, and a sex, birth and death fact when given (years sort by DateSort1).
-	static long Person(IDatabaseManager m, string name, string sex = null, int birth = 0, int death = 0)
-	{
-		long id = m.GetPersonProvider().CreateObjectWithData(D());
-		var facts = m.GetFactProvider();
-		facts.CreateObjectWithData(D("LinkID", id, "LinkTableID", 5L, "FactTypeID", 1L, "Text", name));
-		if (sex != null) facts.CreateObjectWithData(D("LinkID", id, "LinkTableID", 5L, "FactTypeID", 48L, "Text", sex));
-		foreach (var (type, year) in new[] { (2L, birth), (3L, death) })
-			if (year != 0)
-				facts.CreateObjectWithData(D("LinkID", id, "LinkTableID", 5L, "FactTypeID", type, "Date", year.ToString(),
-					"DateSort1", SDNDate.Encode(year, 1, 1, DateModifier.None)));
-		facts.Commit();
-		return id;
-	}
-
 	static List<string> Duplicates(IDatabaseManager m, bool soundex)
 	{
 		var found = new List<string>();

@@ -1,17 +1,11 @@
 using FTM.Data.DF;
 using FTM.Data.DF.DataObjectProvider;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class PlaceTests
 {
-	static Dictionary<string, object> D(params object[] kv)
-	{
-		var d = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-		return d;
-	}
-
 	[Fact]
 	public void PlacesUsedByFactsAreCountedAndReportedPerPerson()
 	{
@@ -19,7 +13,7 @@ public class PlaceTests
 		using IDatabaseManager m = tree.Open();
 		var places = m.GetPlaceProvider();
 		var facts = m.GetFactProvider();
-		long john = m.GetPersonProvider().CreateObjectWithData(D()), mary = m.GetPersonProvider().CreateObjectWithData(D());
+		long john = Person(m), mary = Person(m);
 		long rel = m.GetRelationshipProvider().CreateObjectWithData(D("Person1ID", john, "Person2ID", mary));
 		long boston = places.CreateObjectWithData(D("Name", "Boston"));
 		long salem = places.CreateObjectWithData(D("Name", "Salem"));
@@ -51,17 +45,13 @@ public class PlaceTests
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
 		var places = m.GetPlaceProvider();
-		long person = m.GetPersonProvider().CreateObjectWithData(D());
+		long person = Person(m);
 		long place = places.CreateObjectWithData(D("Name", "Salem"));
-		m.GetFactProvider().CreateObjectWithData(D("LinkID", person, "LinkTableID", 5L, "FactTypeID", 3L, "PlaceID", place));
-		m.GetFactProvider().Commit();
+		Fact(m, person, 3L, "PlaceID", place);
 
 		Assert.Throws<ObjectNotFoundException>(() => places.GetIdByPlaceName("Sal"));
 		Assert.False(places.PersonHasAssociatedPlaces(person + 1));
-		var salem = places.GetObject(place);
-		salem["Name"] = "Salem, Massachusetts";
-		salem.Save();
-		places.Commit();
+		Edit(places, place, "Name", "Salem, Massachusetts");
 		Assert.Equal(place, places.GetIdByPlaceName("Salem, Massachusetts"));
 		Assert.Equal("Salem, Massachusetts", m.GetPersonProvider().GetObject(person)["DeathPlace"]);
 	}

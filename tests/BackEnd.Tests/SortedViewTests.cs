@@ -1,29 +1,13 @@
-using FTM.Data.DF;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
 using FTM.Shared.SortedList;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class SortedViewTests
 {
 	static readonly SortDescriptor[] FamilyThenGiven = { new("FamilyName", true), new("GivenName", true) };
-
-	static long Person(IDatabaseManager m, string name)
-	{
-		long id = m.GetPersonProvider().CreateObjectWithData(new Dictionary<string, object>());
-		m.GetFactProvider().CreateObjectWithData(new Dictionary<string, object> { { "LinkID", id }, { "LinkTableID", 5L }, { "FactTypeID", 1L }, { "Text", name } });
-		m.GetFactProvider().Commit();
-		return id;
-	}
-
-	static void Rename(IDatabaseManager m, long person, string name)
-	{
-		var fact = m.GetFactProvider().GetObjectByFilter("LinkID = ? AND FactTypeID = 1", person);
-		fact["Text"] = name;
-		fact.Save();
-		m.GetFactProvider().Commit();
-	}
 
 	static Task<IUpdatableSortedDataProvider> Sorted(IDataObjectProvider provider, IEnumerable<SortDescriptor> by) =>
 		((SQLiteDataObjectProvider)provider).GetSorted(by);
@@ -76,7 +60,7 @@ public class SortedViewTests
 		using var tree = new TempTree();
 		using var m = tree.Open();
 		long bob = Person(m, "Bob /Smith/"), ann = Person(m, "Ann /Lee/");
-		m.GetFactProvider().CreateObjectWithData(new Dictionary<string, object> { { "LinkID", bob }, { "LinkTableID", 5L }, { "FactTypeID", 46L }, { "Text", "Rob /Adams/" }, { "Preferred", 1 } });
+		Fact(m, bob, 46L, "Text", "Rob /Adams/", "Preferred", 1);
 		var people = m.GetPersonProvider();
 		await Assert.ThrowsAsync<ArgumentException>(() => people.GetSortedPeopleWithAKAEntities(FamilyThenGiven));
 
@@ -98,7 +82,7 @@ public class SortedViewTests
 		using var m = tree.Open();
 		var places = m.GetPlaceProvider();
 		foreach (var name in new[] { "Paris", "Lyon", "Berlin", "London" })
-			places.CreateObjectWithData(new Dictionary<string, object> { { "Name", name } });
+			places.CreateObjectWithData(D("Name", name));
 		places.Commit();
 		using (var sorted = await ((SQLiteDataObjectProvider)places).GetSorted(new[] { new SortDescriptor("Name", true) }, "Name LIKE ?", "L%"))
 		{
@@ -107,9 +91,9 @@ public class SortedViewTests
 		}
 
 		long ada = Person(m, "Ada /Lovelace/"), al = Person(m, "Al /Lovelace/"), ann = Person(m, "Ann /Lee/"), bob = Person(m, "Bob /Smith/");
-		long couple = m.GetRelationshipProvider().CreateObjectWithData(new Dictionary<string, object> { { "Person1ID", ada }, { "Person2ID", al } });
+		long couple = m.GetRelationshipProvider().CreateObjectWithData(D("Person1ID", ada, "Person2ID", al));
 		m.GetRelationshipProvider().Commit();
-		m.GetChildProvider().CreateObjectWithData(new Dictionary<string, object> { { "RelationshipID", couple }, { "PersonID", ann } });
+		m.GetChildProvider().CreateObjectWithData(D("RelationshipID", couple, "PersonID", ann));
 		m.GetChildProvider().Commit();
 		using (var circle = await ((IPersonProviderExtended)m.GetPersonProvider()).GetFamilyCirclePeople(ada, 1, new SortDescriptor("Name", true)))
 		{
@@ -122,6 +106,7 @@ public class SortedViewTests
 		}
 
 		using var texts = await m.GetSourceProvider().CreatePreparedSourceTextList(new Dictionary<int, string> { { 1, "Zeta" }, { 2, "alpha" }, { 3, "Beta" } });
+		Assert.Equal(new long[] { 2, 3, 1 }, texts.GetOrderedIDs());
 		Assert.Equal((1L, 2L), (texts.FindFirstIndex("formattedText", "b%"), texts.GetIndexByObjectId(1)));
 		Assert.Equal(new long[] { 3, 1 }, await texts.FindAllIdx("formattedText", "%ET%"));
 	}

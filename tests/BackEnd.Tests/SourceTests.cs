@@ -1,18 +1,12 @@
 using FTM.Data.DF;
 using FTM.Data.DF.DataObjects;
 using MyFamily.Shared;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
 public class SourceTests
 {
-	static Dictionary<string, object> D(params object[] kv)
-	{
-		var d = new Dictionary<string, object>();
-		for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-		return d;
-	}
-
 	[Fact]
 	public void CitationsOfAMasterSourceAreFoundByCitationPersonAndRepository()
 	{
@@ -20,7 +14,7 @@ public class SourceTests
 		using IDatabaseManager m = tree.Open();
 		long repo = m.GetRepositoryProvider().CreateObjectWithData(D("Name", "State Archive"));
 		long ms = m.GetMasterSourceProvider().CreateObjectWithData(D("Title", "Parish Register", "RepositoryID", repo));
-		long person = m.GetPersonProvider().CreateObjectWithData(D());
+		long person = Person(m);
 		long fact = m.GetFactProvider().CreateObjectWithData(D("LinkID", person, "LinkTableID", 5L, "FactTypeID", 2L, "Date", "1815"));
 		var sources = m.GetSourceProvider();
 		long c1 = sources.CreateObjectWithData(D("MasterSourceID", ms, "PageNumber", "p. 12"));
@@ -35,13 +29,9 @@ public class SourceTests
 		Assert.Equal(2, sources.GetAssociatedSourcesCountByRepositoryID((int)repo));
 		Assert.Single(links.GetLinksForFactsAndSource(new HashSet<long> { fact }, c1));
 
-		IDataObject citation = sources.GetObject(c1);
-		citation["PageNumber"] = "p. 99";
-		citation.Save();
-		sources.Commit();
+		Edit(sources, c1, "PageNumber", "p. 99");
 		Assert.Equal(c1, sources.FindCitation(null, null, "p. 99", null, null, null, (int)ms, null));
-		citation.Remove();
-		sources.Commit();
+		Delete(sources, c1);
 		Assert.False(sources.ContainsObject(c1));
 		Assert.Single(sources.GetAssociatedSourcesByRepositoryID((int)repo));
 	}
@@ -88,15 +78,6 @@ public class SourceTests
 	}
 
 	[Fact]
-	public async Task PreparedSourceTextListIsSortedByText()
-	{
-		using var tree = new TempTree();
-		using IDatabaseManager m = tree.Open();
-		using var list = await m.GetSourceProvider().CreatePreparedSourceTextList(new Dictionary<int, string> { { 1, "b" }, { 2, "C" }, { 3, "a" } });
-		Assert.Equal(new long[] { 3, 1, 2 }, list.GetOrderedIDs());
-	}
-
-	[Fact]
 	public void PublicationIsStoredFoundByNameChangedAndDeleted()
 	{
 		using var tree = new TempTree();
@@ -107,13 +88,9 @@ public class SourceTests
 		Assert.Equal(book, publications.FindByName("family BOOK"));
 		Assert.Null(publications.FindByName("Other"));
 
-		IDataObject draft = publications.GetObject(empty);
-		draft["Xml"] = "<book/>";
-		draft.Save();
-		publications.Commit();
+		Edit(publications, empty, "Xml", "<book/>");
 		Assert.Equal(new[] { empty }, publications.GetPublicationsIds());
-		draft.Remove();
-		publications.Commit();
+		Delete(publications, empty);
 		Assert.Null(publications.FindByName("draft"));
 	}
 }

@@ -1,8 +1,7 @@
-using System.Data.SQLite;
 using FTM.Data.DF;
-using FTM.Data.DF.SQLiteImpl;
 using FTM.Data.DF.Sync.DataObjects;
 using FTM.Data.DF.Utils;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
@@ -11,14 +10,6 @@ public class SyncTests
 	static readonly DateTime Now = DateTime.UtcNow;
 
 	static State NewState(long treeId) => new State { FileId = Guid.NewGuid(), FtmId = Guid.NewGuid(), TreeId = treeId, TreeName = "T", ErrorMessage = "", SyncStart = Now, SyncEnd = Now, LastSync = Now, TreeModified = Now };
-
-	static long Scalar(string file, string sql)
-	{
-		using var conn = new SQLiteConnection("Data Source=" + file);
-		conn.Open();
-		using var cmd = new SQLiteCommand(sql, conn);
-		return cmd.ExecuteScalar().ToInt64();
-	}
 
 	[Fact]
 	public void MapsPersonFactAndRelationshipToOnlineIdsAndKeepsState()
@@ -114,7 +105,7 @@ public class SyncTests
 		m.SyncManager.StateProvider.AddState(NewState(5));
 		((ISyncDbLogHelper)m).CopySyncDbTo(tree.PathOf("sync.db"));
 
-		Assert.Equal(1, Scalar(tree.PathOf("sync.db"), "SELECT COUNT(*) FROM Sync_Person WHERE FtmId = 1 AND AmtId = 'AMT-P1'"));
-		Assert.Equal(5, Scalar(tree.PathOf("sync.db"), "SELECT TreeId FROM Sync_State"));
+		Assert.Equal("1", Sql(tree.PathOf("sync.db"), "SELECT COUNT(*) FROM Sync_Person WHERE FtmId = 1 AND AmtId = 'AMT-P1'"));
+		Assert.Equal("5", Sql(tree.PathOf("sync.db"), "SELECT TreeId FROM Sync_State"));
 	}
 }

@@ -1,35 +1,10 @@
 using System.Data.SQLite;
-using FTM.Data.DF;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.SQLiteImpl;
 using FTM.Data.DF.Utils;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
-
-/// <summary>Small helpers for the transaction, backup, compare and maintenance tests.</summary>
-static class Maint
-{
-	public static long AddPerson(IDatabaseManager m, string name)
-	{
-		long id = m.GetPersonProvider().CreateObjectWithData(new Dictionary<string, object>());
-		m.GetPersonProvider().Commit();
-		m.GetFactProvider().CreateObjectWithData(new Dictionary<string, object>
-			{ { "LinkID", id }, { "LinkTableID", 5L }, { "FactTypeID", 1L }, { "Text", name } });
-		m.GetFactProvider().Commit();
-		return id;
-	}
-
-	public static string Sql(IDatabaseManager m, string sql)
-	{
-		string result = null;
-		((SQLiteDatabaseManager)m).DatabaseQueue.ExecuteSync(c =>
-		{
-			using var cmd = new SQLiteCommand(sql, c);
-			result = Convert.ToString(cmd.ExecuteScalar());
-		});
-		return result;
-	}
-}
 
 public class TransactionTests
 {
@@ -41,16 +16,16 @@ public class TransactionTests
 		{
 			using (var t = m.BeginTransaction())
 			{
-				Maint.AddPerson(m, "Ada /Lovelace/");
-				m.GetNoteProvider().CreateObjectWithData(new Dictionary<string, object> { { "NoteText", "pending" } });
+				Person(m, "Ada /Lovelace/");
+				m.GetNoteProvider().CreateObjectWithData(D("NoteText", "pending"));
 				t.Commit();
 			}
-			using (var t = m.BeginTransaction()) { Maint.AddPerson(m, "Bob /Smith/"); t.Rollback(); }
-			using (m.BeginTransaction()) Maint.AddPerson(m, "Cy /Young/");
+			using (var t = m.BeginTransaction()) { Person(m, "Bob /Smith/"); t.Rollback(); }
+			using (m.BeginTransaction()) Person(m, "Cy /Young/");
 		}
 		using var reopened = tree.Open(createNewIfAbsend: false);
-		Assert.Equal("Ada Lovelace", Maint.Sql(reopened, "SELECT group_concat(FullName) FROM Person"));
-		Assert.Equal("pending", Maint.Sql(reopened, "SELECT group_concat(NoteText) FROM Note"));
+		Assert.Equal("Ada Lovelace", Sql(reopened, "SELECT group_concat(FullName) FROM Person"));
+		Assert.Equal("pending", Sql(reopened, "SELECT group_concat(NoteText) FROM Note"));
 	}
 
 	[Fact]
@@ -60,12 +35,12 @@ public class TransactionTests
 		using (var m = tree.Open())
 		{
 			using (m.EnableWalMode())
-				Assert.Equal("wal", Maint.Sql(m, "PRAGMA journal_mode"));
-			Assert.Equal("memory", Maint.Sql(m, "PRAGMA journal_mode"));
+				Assert.Equal("wal", Sql(m, "PRAGMA journal_mode"));
+			Assert.Equal("memory", Sql(m, "PRAGMA journal_mode"));
 		}
 		using var memory = new SQLiteDatabaseManager(":memory:", null);
 		memory.EnableWalMode().Dispose();
-		Assert.Equal("memory", Maint.Sql(memory, "PRAGMA journal_mode"));
+		Assert.Equal("memory", Sql(memory, "PRAGMA journal_mode"));
 	}
 
 	[Fact]
@@ -89,7 +64,7 @@ public class TransactionTests
 			});
 			t.Commit();
 		}
-		Assert.Equal("outer,kept", Maint.Sql(m, "SELECT group_concat(NoteText) FROM Note"));
+		Assert.Equal("outer,kept", Sql(m, "SELECT group_concat(NoteText) FROM Note"));
 	}
 
 	[Fact]
@@ -98,27 +73,27 @@ public class TransactionTests
 		using var tree = new TempTree();
 		using (var m = tree.Open())
 		{
-			long ada = Maint.AddPerson(m, "Ada /Lovelace/");
+			long ada = Person(m, "Ada /Lovelace/");
 			var rels = m.GetRelationshipProvider();
 			using (var t = m.BeginTransaction())
 			{
 				((ICheckedTransaction)t).EnableCheckForeignKeysBeforeCommit(true, (int)TableIndexes.Relationship);
-				rels.CreateObjectWithData(new Dictionary<string, object> { { "Person1ID", 999L } });
+				rels.CreateObjectWithData(D("Person1ID", 999L));
 				var e = Assert.Throws<DataIsNotAvailableException>(t.Commit);
 				Assert.Equal("Foreign key check failed.", e.Message);
 			}
-			Assert.Equal("0", Maint.Sql(m, "SELECT count(*) FROM Relationship"));
+			Assert.Equal("0", Sql(m, "SELECT count(*) FROM Relationship"));
 			using (var t = m.BeginTransaction())
 			{
 				((ICheckedTransaction)t).EnableCheckForeignKeysBeforeCommit(true, null);
-				rels.CreateObjectWithData(new Dictionary<string, object> { { "Person1ID", ada } });
+				rels.CreateObjectWithData(D("Person1ID", ada));
 				t.Commit();
 			}
-			Assert.Equal("1", Maint.Sql(m, "SELECT count(*) FROM Relationship"));
+			Assert.Equal("1", Sql(m, "SELECT count(*) FROM Relationship"));
 		}
 		// A link left broken with enforcement off is found by the check of its own table only.
 		using var loose = new SQLiteDatabaseManager(tree.PathOf("tree.db"), null, false, foreignkeys: false);
-		Maint.Sql(loose, "INSERT INTO Relationship(Person1ID) VALUES(999)");
+		Sql(loose, "INSERT INTO Relationship(Person1ID) VALUES(999)");
 		Assert.Throws<DataIsNotAvailableException>(() => loose.ThrowIfForeignKeyConstraintFailed(TableIndexes.Relationship));
 		Assert.Throws<DataIsNotAvailableException>(() => loose.ThrowIfForeignKeyConstraintFailed(null));
 		loose.ThrowIfForeignKeyConstraintFailed(TableIndexes.Fact);

@@ -2,6 +2,7 @@ using System.Data.SQLite;
 using FTM.Data.DF;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.SQLiteImpl;
+using static BackEnd.Tests.TreeData;
 
 namespace BackEnd.Tests;
 
@@ -23,23 +24,12 @@ public class TreeDatabaseTests
 	}
 
 	[Fact]
-	public void MissingFileWithoutCreateThrows()
+	public void MissingFileOrOtherSchemaVersionIsRefused()
 	{
 		using var tree = new TempTree();
 		Assert.Throws<FileNotFoundException>(() => tree.Open("absent.db", createNewIfAbsend: false));
-	}
-
-	[Fact]
-	public void OtherSchemaVersionIsRefused()
-	{
-		using var tree = new TempTree();
 		tree.Open("old.db").Dispose();
-		using (var conn = new SQLiteConnection("Data Source=" + tree.PathOf("old.db")))
-		{
-			conn.Open();
-			using var cmd = new SQLiteCommand("PRAGMA user_version = 20100101", conn);
-			cmd.ExecuteNonQuery();
-		}
+		Sql(tree.PathOf("old.db"), "PRAGMA user_version = 20100101");
 		Assert.Throws<NotSupportedException>(() => tree.Open("old.db"));
 	}
 
