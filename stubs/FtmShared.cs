@@ -138,7 +138,7 @@ namespace FTM.Shared
     public static class Utils
     {
         /// <summary>
-        /// Base address of the online service used for media links. Empty by default: nothing
+        /// Base address of the online service used for media links. Null by default: nothing
         /// calls out unless a host program sets it.
         /// </summary>
         public static string ApiUrl { get; set; }

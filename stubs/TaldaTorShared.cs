@@ -37,17 +37,14 @@ namespace TaldaTor.Shared
     /// <summary>A full date held as its serial day number (Julian Day Number).</summary>
     public class SDNDate : SimpleDate
     {
-        public SDNDate(int sdn, DateModifier modifier) : this(sdn, DayNumber.ToDate(sdn), modifier)
+        public SDNDate(int sdn, DateModifier modifier) : this(DayNumber.ToDate(sdn), modifier)
         {
         }
 
-        private SDNDate(int sdn, (int Year, int Month, int Day) date, DateModifier modifier)
+        private SDNDate((int Year, int Month, int Day) date, DateModifier modifier)
             : base(date.Year, date.Month, date.Day, modifier)
         {
-            SDN = sdn;
         }
-
-        public int SDN { get; }
 
         /// <summary>The day number; an unknown month or day counts as the first.</summary>
         public static int Encode(int? year, int? month, int? day, DateModifier modifier)

@@ -130,14 +130,7 @@ namespace FTM.Data.DF.Sync
 
         private static List<string> GetSyncTableNames(SQLiteConnection conn)
         {
-            var names = new List<string>();
-            using (var cmd = new SQLiteCommand("SELECT name FROM sqlite_master WHERE type='table' AND name LIKE 'Sync$_%' ESCAPE '$'", conn))
-            using (var reader = cmd.ExecuteReader())
-            {
-                while (reader.Read())
-                    names.Add(reader.GetString(0));
-            }
-            return names;
+            return SQLiteHelpers.GetListOfTables(conn).Where(name => name.StartsWith("Sync_", StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
         /// <summary>

@@ -50,19 +50,17 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         /// </summary>
         public IList<long> GetIDsWithoutSources()
         {
-            Commit();
-            return GetObjectIDsByQuery($"SELECT cd.ID FROM {TableName} cd WHERE NOT EXISTS (SELECT 1 FROM {SQLiteContactProvider.sTableName} c WHERE c.ContactDetailID = cd.ID)");
+            return GetObjectsIDsByFilter($"NOT EXISTS (SELECT 1 FROM {SQLiteContactProvider.sTableName} c WHERE c.ContactDetailID = {TableName}.ID)");
         }
 
         public IList<long> GetContactIdsWithThumbnails()
         {
-            Commit();
-            return GetObjectIDsByQuery($"SELECT ID FROM {TableName} WHERE LENGTH(Thumbnail) > 0");
+            return GetObjectsIDsByFilter("LENGTH(Thumbnail) > 0");
         }
 
         public IList<long> GetAllIDs()
         {
-            return GetObjectIDsByQuery($"SELECT ID FROM {TableName}");
+            return GetObjectsIDsByFilter(null);
         }
     }
 }

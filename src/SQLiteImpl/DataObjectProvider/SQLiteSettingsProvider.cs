@@ -37,7 +37,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         }
 
         /// <summary>
-        /// Setting rows carry no SyncVersion.
+        /// Settings are not versioned for sync: GetMaxSyncVersion gives 0 and writes do not raise it.
         /// </summary>
         protected override bool HasSyncVersionColumn => false;
 

@@ -45,11 +45,10 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         /// </summary>
         public IList<IDataObject> GetLinksForFactsAndSource(ISet<long> factIDs, long sourceID)
         {
-            Commit();
             var placeholders = string.Join(",", factIDs.Select(_ => "?"));
             var parameters = new List<object> { (int)TableIndexes.Fact, sourceID };
             parameters.AddRange(factIDs.Cast<object>());
-            return GetObjectsByQuery($"SELECT * FROM {TableName} WHERE LinkTableID = ? AND SourceID = ? AND LinkID IN ({placeholders})", parameters.ToArray());
+            return GetObjectsByFilter($"LinkTableID = ? AND SourceID = ? AND LinkID IN ({placeholders})", parameters.ToArray());
         }
 
         /// <summary>

@@ -31,10 +31,8 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         {
             _executeCommandSync(conn =>
             {
-                if (conn == null)
-                    return;
-                using (var cmd = new SQLiteCommand("DROP TABLE IF EXISTS temp." + TableName, conn))
-                    cmd.ExecuteNonQuery();
+                if (conn != null)
+                    SQLiteHelpers.DeleteIDsTempTable(conn, TableName);
             });
         }
     }
