@@ -37,11 +37,6 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         }
 
         /// <summary>
-        /// Settings are not versioned for sync: GetMaxSyncVersion gives 0 and writes do not raise it.
-        /// </summary>
-        protected override bool HasSyncVersionColumn => false;
-
-        /// <summary>
         /// When set, SetValue and RemoveValue change nothing.
         /// </summary>
         public bool IsDisabled { get; set; }
