@@ -5,7 +5,8 @@ namespace FTM.Data.DF.DataObjectProvider
 	public interface IPlaceProviderForReports
 	{
 		/// <summary>
-		/// One tuple per place, each carrying the ids of the facts that use it.
+		/// One tuple per fact with a place of the given persons or of their relationships, each carrying
+		/// the place and the ids of the persons the fact belongs to.
 		/// </summary>
 		IEnumerable<(long id, string placeName, IEnumerable<long> personIds, long factTypeId, string factDateSimple, string factText, bool factIsPrivate)>
 			GetPlaceDataForPlaceUsageReport(IEnumerable<long> personIds);

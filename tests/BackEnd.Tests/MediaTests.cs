@@ -108,7 +108,7 @@ public class MediaTests
 	}
 
 	[Fact]
-	public void MediaLinkedCountsFollowTheLinks()
+	public async Task MediaLinkedCountsFollowTheLinks()
 	{
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
@@ -130,6 +130,19 @@ public class MediaTests
 		Assert.Equal(2, Count(m.GetPersonProvider(), person));
 		Assert.Equal(1, Count(m.GetFactProvider(), fact));
 		Assert.Equal(new[] { c1 }, m.GetMasterSourceProvider().GetAssociatedSourceObjectIDsWhichContainsMedia(file));
+
+		// A file on a citation of the person's relationship is not among the person's media.
+		long couple = m.GetRelationshipProvider().CreateObjectWithData(D("Person1ID", person));
+		long c3 = sources.CreateObjectWithData(D("MasterSourceID", ms));
+		m.GetSourceLinkProvider().CreateObjectWithData(D("SourceID", c3, "LinkID", couple, "LinkTableID", 7L));
+		var files = m.GetMediaFileProvider();
+		links.CreateObjectWithData(D("MediaFileID", files.CreateObjectWithData(D("FileName", "~\\deed.jpg")), "LinkID", c3, "LinkTableID", 16L));
+		m.GetRelationshipProvider().Commit();
+		m.GetSourceLinkProvider().Commit();
+		Assert.Equal(1, files.GetCountOfAllMediaLinkedToObject(person, 5, default));
+		Assert.Equal(1, await links.GetCountOfAllMediaLinksLinkedToObject(person, 5, true));
+		using (var all = await files.GetSortedAllMediaIDsLinkedToObject(new[] { new SortDescriptor("FileName", true) }, person, 5))
+			Assert.Equal(1, all.Count);
 
 		IDataObject link = links.GetObject(toCitation);
 		link["LinkID"] = c2;

@@ -19,7 +19,8 @@ namespace Microsoft.CodeAnalysis
     [AttributeUsage(AttributeTargets.Class
          | AttributeTargets.Enum
          | AttributeTargets.Struct
-         | AttributeTargets.Interface,
+         | AttributeTargets.Interface
+         | AttributeTargets.Delegate,
       AllowMultiple = false,
       Inherited = false)]
     internal sealed class EmbeddedAttribute : Attribute

@@ -25,7 +25,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
       /// </summary>
       private static readonly string _excludeAlbumsCondition = "m.Type <> 1";
 
-      private static string GetQueryAllMediaLinksLinkedToObject(long linkObjectID, long linkObjectTableID)
+      internal static string GetQueryAllMediaLinksLinkedToObject(long linkObjectID, long linkObjectTableID)
       {
          // Each branch selects the same columns in the same order, which UNION requires. UNION
          // also drops identical rows, so a link reached by two paths is returned once. Branches
