@@ -82,7 +82,9 @@ public class DynamicFilterTests
 		using var m = tree.Open();
 		var ids = m.GetDynamicFilterIdProvider();
 		var changed = new List<long>();
-		ids.ContentHasBeenChanged += (_, e) => changed.AddRange(e.PersonsID);
+		ids.ContentHasBeenChanged += (_, e) => changed.AddRange(e.PersonsID ?? new[] { e.PersonID.Value });
+		var journal = m.GetJournalProvider();
+		journal.StartJournaling(Guid.NewGuid(), "v1");
 		ids.InsertPersonGroupListWithColorIndex(3, false, new[] { Tuple.Create(5L, 1L), Tuple.Create(7L, 0L) });
 		changed.Clear();
 
@@ -93,6 +95,37 @@ public class DynamicFilterTests
 		Assert.Equal(new[] { (3L, 2L) }, ids.GetColorsForPerson(5));
 		ids.UpdatePersonGroupListWithColorIndex(3, false, new[] { Tuple.Create(5L, 2L), Tuple.Create(7L, 0L) });
 		Assert.Equal(2, changed.Count);
+		// An uncoloured group journals neither its inserts nor its deletes.
+		Assert.DoesNotContain(journal.ChangesItemsFromVersion("v1", true), r => r.TableName == "DynamicFilterResultSet");
+		// A removed row names its person, not its row.
+		Delete(ids, long.Parse(Sql(m, "SELECT ID FROM DynamicFilterResultSet WHERE PersonID = 7")));
+		Assert.Equal(7L, changed.Last());
+	}
+
+	[Fact]
+	public void FilterItemsGiveTheirNamesJsonPersonsAndListsAndAreRemovedWithTheirRoot()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		long ada = Person(m, "Ada /Lovelace/");
+		var filters = m.GetDynamicFilterProvider();
+		var items = m.GetDynamicFilterItemProvider();
+		int filter = filters.AddDynamicFilter("L", DynamicFilterType.Regular, null, false);
+		int root = items.AddDynamicFilterItem(filter, "{\"Name\":\"Ls\"}", "SELECT ID FROM Person WHERE FamilyName LIKE 'L%'", 0, 0, 1, 0);
+		int child = items.AddDynamicFilterItem(filter, "{\"Name\":\"no Ann\"}", "SELECT ID FROM Person WHERE GivenName = 'Ann'", 0, 0, 0, root);
+		filters.RefreshFilter(filter, false);
+		Assert.Equal(new[] { Tuple.Create(root, "Ls") }, items.GetDynamicFilterItems());
+		Assert.Equal(new[] { ada }, items.GetDynamicFilterPersons(filter));
+		Assert.Equal("{\"Name\":\"no Ann\"}", items.GetFilterItemJSON(child));
+		items.CreateFilterItemList(root);
+		Sql(m, $"INSERT INTO FilterItemList_{root} VALUES ({ada})");
+		Assert.Equal(new[] { ada }, filters.GetPersonsFromFilterItemList(root));
+
+		items.RemoveAllFiltersItems(filter);
+		Assert.Equal("1", Sql(m, $"SELECT count(*) FROM DynamicFilterItem WHERE FilterID = {filter}"));
+		Assert.Equal(root, Assert.Single(items.GetDynamicFilterItems()).Item1);
+		filters.RemoveAllFiltersItems(filter, true);
+		Assert.Empty(items.GetDynamicFilterItems());
 	}
 
 	[Fact]

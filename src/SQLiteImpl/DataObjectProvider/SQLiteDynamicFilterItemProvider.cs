@@ -7,6 +7,7 @@ using System;
 using System.Data.Common;
 using System.Text;
 using FTM.Data.DF.DataObjectProvider.Journal;
+using Newtonsoft.Json;
 
 namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 {
@@ -124,21 +125,57 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
     public IEnumerable<long> GetDynamicFilterPersons(int filterID)
     {
-      return (IEnumerable<long>) Enumerable.Empty<long>();
+      return this.DatabaseManager.DynamicFilterProvider.GetDynamicFilterPersons(filterID);
     }
 
     public object GetFilterItemJSON(int filterID)
     {
-      return null;
+      return this.GetObject(filterID)["FilterJson"];
     }
 
     public List<Tuple<int, string>> GetDynamicFilterItems()
     {
-      return new List<Tuple<int, string>>();
+      List<Tuple<int, string>> allFilters = new List<Tuple<int, string>>();
+      ExecuteCommandSync(conn =>
+      {
+        if (conn == null) return;
+        DoCommitIfRequired(conn, DatabaseManager.DatabaseQueue as ISQLiteCommandCacheManager);
+        // Only rows whose parentItem is 0 are listed.
+        using (var cacheCommand = this.GetSQLiteCommand($"Select ID, FilterJson FROM {this.TableName} WHERE parentItem = 0;"))
+        {
+          using (var reader = cacheCommand.Object.ExecuteReader())
+          {
+            while (reader.Read())
+            {
+              int id = 0;
+              string nameStr = String.Empty;
+              if (!reader.IsDBNull(0))
+              {
+                id = reader.GetInt32(0);
+              }
+              if (!reader.IsDBNull(1))
+              {
+                // Name is read from the stored JSON rather than from a column. A row whose
+                // FilterJson is NULL is listed with an empty name. A row whose ID is NULL is
+                // listed as 0.
+                dynamic filterJSON = JsonConvert.DeserializeObject(reader.GetString(1));
+                nameStr = filterJSON.Name;
+              }
+              allFilters.Add(new Tuple<int, string>(id, nameStr));
+            }
+          }
+        }
+      });
+      return allFilters;
     }
 
+    /// <summary>
+    /// Removes the filter's items; its root items (ParentItem 0) go too only when removeRoot is set.
+    /// </summary>
     public void RemoveAllFiltersItems(int rootFilterID, bool removeRoot = false)
     {
+      foreach (long id in this.GetObjectIDsByQuery("SELECT ID FROM " + this.TableName + " WHERE FilterID = ? AND (ParentItem <> 0 OR ?);", rootFilterID, removeRoot))
+        this.RemoveObject(id);
     }
 
     /// <summary>

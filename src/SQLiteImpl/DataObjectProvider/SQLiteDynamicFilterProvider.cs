@@ -81,42 +81,12 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
     public List<Tuple<int, string>> GetDynamicFilterItems()
     {
-      List<Tuple<int, string>> allFilters = new List<Tuple<int, string>>();
-      ExecuteCommandSync(conn =>
-      {
-        if (conn == null) return;
-        DoCommitIfRequired(conn, DatabaseManager.DatabaseQueue as ISQLiteCommandCacheManager);
-        // Only rows whose parentItem is 0 are listed.
-        using (var cacheCommand = this.GetSQLiteCommand($"Select ID, FilterJson FROM {this.TableName} WHERE parentItem = 0;"))
-        {
-          using (var reader = cacheCommand.Object.ExecuteReader())
-          {
-            while (reader.Read())
-            {
-              int id = 0;
-              string nameStr = String.Empty;
-              if (!reader.IsDBNull(0))
-              {
-                id = reader.GetInt32(0);
-              }
-              if (!reader.IsDBNull(1))
-              {
-                // Name is read from the stored JSON rather than from a column. A row whose
-                // FilterJson is NULL is listed with an empty name. A row whose ID is NULL is
-                // listed as 0.
-                dynamic filterJSON = JsonConvert.DeserializeObject(reader.GetString(1));
-                nameStr = filterJSON.Name;
-              }
-              allFilters.Add(new Tuple<int, string>(id, nameStr));
-            }
-          }
-        }
-      });
-      return allFilters;
+      return DatabaseManager.DynamicFilterItemProvider.GetDynamicFilterItems();
     }
 
     public void RemoveAllFiltersItems(int rootFilterID, bool removeRoot = false)
     {
+      DatabaseManager.DynamicFilterItemProvider.RemoveAllFiltersItems(rootFilterID, removeRoot);
     }
 
     #region Dynamic Filter Request
@@ -357,7 +327,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
           return;
         using (SQLiteCommand command = conn.CreateCommand())
         {
-          string sqlString = "SELECT PersonID FROM " + tableFilterItemName;
+          string sqlString = "SELECT ID FROM " + tableFilterItemName;
           command.CommandText = sqlString;
           using (var reader = command.ExecuteReader())
           {

@@ -121,10 +121,10 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
 
         /// <summary>
-        /// One parameterised command is reused for every ID. Each delete is journaled whenever
-        /// journaling is allowed, whether or not the group is coloured.
+        /// One parameterised command is reused for every ID. As in DeleteAllRecords, only the
+        /// deletes of a coloured group are journaled.
         /// </summary>
-        private void DeleteRecordsById(SQLiteConnection conn, IEnumerable<long> ids)
+        private void DeleteRecordsById(SQLiteConnection conn, bool groupColored, IEnumerable<long> ids)
         {
             using (var command = conn.CreateCommand())
             {
@@ -137,7 +137,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     param.Value = id;
                     command.ExecuteNonQuery();
                     // The journal check is repeated for every ID.
-                    if (IsJournalAllowed())
+                    if (groupColored && IsJournalAllowed())
                     {
                         AddOperationToJournal(TableName, Journal.OperationType.Delete, id, null);
                     }
@@ -205,7 +205,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 {
                     // Each removed pair is translated back to its row ID through the dictionary
                     // filled by the first query.
-                    DeleteRecordsById(connection, toRemovePersons.Select(tuple => currentPersons[tuple]));
+                    DeleteRecordsById(connection, groupColored, toRemovePersons.Select(tuple => currentPersons[tuple]));
                 }
                 if (toInsertPersons.Count > 0)
                 {
@@ -555,10 +555,10 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
         public override void RemoveObject(long objectID)
         {
-            ContentWillBeChanged?.Invoke(this, new ContentChangedArgs(objectID));
-            // The colour index is read before the base class removes the row, because afterwards
-            // the row is gone.
+            // The colour index and the person are read before the base class removes the row,
+            // because afterwards the row is gone.
             long? colorIndex = null;
+            long personID = 0;
             ExecuteCommandSync((conn) =>
             {
                 if (conn == null)
@@ -569,9 +569,15 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     var value = command.Object.ExecuteScalar();
                     colorIndex = value.FromDbToNInt64();
                 }
+                using (var command = GetSQLiteCommand($"SELECT PersonID FROM {TableName} WHERE ID = ?"))
+                {
+                    command.Object.Parameters.Add(new SQLiteParameter { Value = objectID });
+                    personID = command.Object.ExecuteScalar().FromDbToNInt64().GetValueOrDefault();
+                }
             });
+            ContentWillBeChanged?.Invoke(this, new ContentChangedArgs(personID));
             base.RemoveObject(objectID);
-            ContentHasBeenChanged?.Invoke(this, new ContentChangedArgs(objectID));
+            ContentHasBeenChanged?.Invoke(this, new ContentChangedArgs(personID));
         }
 
         void ISlimDataObjectProvider.RemoveObject(IDictionary<string, object> content)
