@@ -65,4 +65,25 @@ public class CompareTests
 		Assert.Equal("4 MediaFile FileName 1 \"a/photo.jpg\"|\"b/photo.jpg\"",
 			Assert.Single(Report(m.CompareWithFile(tree.PathOf("copy.db"), null, media, uid, compareOnlyFileNameOfMedia: false))));
 	}
+
+	[Fact]
+	public void ComparisonReportsChangesFromNullAndSkipsOnlyNotesHoldingZeroChars()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		long ada = Person(m, "Ada /Lovelace/"), birth = Fact(m, ada, 2L);
+		Sql(m, "INSERT INTO Note(ID, NoteText) VALUES(1, NULL), (2, CAST(x'610000' AS TEXT))");
+		m.FullBackupTo(tree.PathOf("copy.db"));
+		using (var copy = tree.Open("copy.db", createNewIfAbsend: false))
+		{
+			Edit(copy.GetPersonProvider(), ada, "Title", "Dr");
+			Edit(copy.GetFactProvider(), birth, "Date", "1850");
+			Sql(copy, "UPDATE Note SET NoteText = 'new'");
+		}
+		var report = Report(m.CompareWithFile(tree.PathOf("copy.db"), null, new[] { "Person", "Fact", "Note" }, null, noteTableSkipZeroTextContent: true));
+		Assert.Contains($"4 Person Title {ada} null|\"Dr\"", report);
+		Assert.Contains($"4 Fact Date {birth} null|\"1850\"", report);
+		Assert.Contains("4 Note NoteText 1 null|\"new\"", report);
+		Assert.DoesNotContain(report, r => r.StartsWith("4 Note NoteText 2"));
+	}
 }

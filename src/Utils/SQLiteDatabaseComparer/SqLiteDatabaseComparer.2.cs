@@ -210,9 +210,8 @@ namespace FTM.Data.DF.Utils.SQLiteDatabaseComparer
             var quotedColumn = SqLiteHelper.QuoteIdentifier(column);
             using (var cmd = _connection.CreateCommand())
             {
-                // The <> test is false when either side is NULL, so a change between NULL and a
-                // value is not reported.
-                cmd.CommandText = $"SELECT orig.{key}, orig.{quotedColumn}, sec.{quotedColumn} FROM main.{table} orig inner join second.{table} sec on orig.{key} = sec.{key} WHERE orig.{quotedColumn} <> sec.{quotedColumn}";
+                // IS NOT, unlike <>, also reports a change between NULL and a value.
+                cmd.CommandText = $"SELECT orig.{key}, orig.{quotedColumn}, sec.{quotedColumn} FROM main.{table} orig inner join second.{table} sec on orig.{key} = sec.{key} WHERE orig.{quotedColumn} IS NOT sec.{quotedColumn}";
                 using (var reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())

@@ -266,13 +266,13 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomFunctions
                 return null;
     
             byte[] haystack = args[0] as byte[];
-            // A null or non-blob argument returns false instead of a position.
+            // A null or non-blob argument is not found (-1), like a needle that does not occur.
             if (haystack == null)
-                return false;
+                return -1;
     
             byte[] needle = args[1] as byte[];
             if (needle == null)
-                return false;
+                return -1;
     
             return Search(haystack, needle);
            
