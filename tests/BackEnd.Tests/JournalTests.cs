@@ -1,6 +1,7 @@
 using System.Data.SQLite;
 using FTM.Data.DF;
 using FTM.Data.DF.DataObjectProvider.Journal;
+using FTM.Data.DF.SQLiteImpl.DataObjectProvider;
 using FTM.Data.DF.Utils;
 using FTM.Data.DF.Utils.DbAnalyzer;
 using static BackEnd.Tests.TreeData;
@@ -126,6 +127,42 @@ public class JournalTests
 
 		var rows = journal.ChangesItemsFromVersion("v1", true).Where(r => r.TableName == "Setting").ToList();
 		Assert.Equal("MyKey", (string)Assert.Single(rows).ValuesData["Name"]);
+	}
+
+	[Fact]
+	public void BothSidesShareOneJournalThroughRestoreReconnectAndRenames()
+	{
+		using var tree = new TempTree();
+		using var m = tree.Open();
+		var cloud = m.GetJournalProvider();
+		var vault = m.GetTreeVaultJournalProvider();
+		Guid g1 = Guid.NewGuid(), g2 = Guid.NewGuid();
+		cloud.StartJournaling(Guid.NewGuid(), "v1");
+		vault.StartJournaling(g1, "v2");
+		vault.PendingJobId = "job-1";
+		Assert.Equal(g1, vault.SyncId);
+		// The restore rewrites the Versions row: the new sync id and no pending job are read back.
+		Assert.True(vault.RestoreJournaling(g2, "", "fork"));
+		Assert.Equal((g2, (string)null), (vault.SyncId, vault.PendingJobId));
+		// Finishing the tree-vault side keeps the journal the cloud side still uses.
+		vault.FinishJournaling();
+		Assert.True(cloud.IsJournaling);
+
+		// A reconnect keeps the tracking of the Deleted table.
+		long person = Person(m);
+		m.TemporaryCloseConnection();
+		m.OpenTemporaryClosedConnection();
+		Delete(m.GetPersonProvider(), person);
+		Assert.Contains(cloud.ChangesItemsFromVersion("v1", true), r => r.TableName == "Deleted" && r.OperationType == OperationType.Insert);
+
+		// Setting 10 does not count as setting 1, and every row of setting 1 is looked at.
+		var settings = m.GetSettingsProvider();
+		settings.SetValue("Other", "other.ftm");
+		Assert.Equal(10, settings.GetObjectIDByFilter("Name = ?", "Other"));
+		settings.SetValue("ProjectID", "renamed.ftm");
+		var journal = (ISQLiteJournalProvider)cloud;
+		Assert.True(journal.DoesJournalContainRenameFile("renamed.ftm", 1, "v1", true));
+		Assert.False(journal.DoesJournalContainRenameFile("other.ftm", 1, "v1", true));
 	}
 
 	[Fact]

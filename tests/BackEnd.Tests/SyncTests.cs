@@ -1,4 +1,5 @@
 using FTM.Data.DF;
+using FTM.Data.DF.DataObjectProvider.Journal;
 using FTM.Data.DF.Sync.DataObjects;
 using FTM.Data.DF.Utils;
 using static BackEnd.Tests.TreeData;
@@ -55,15 +56,29 @@ public class SyncTests
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
 		var sm = m.SyncManager;
+		var journal = m.GetJournalProvider();
+		journal.StartJournaling(Guid.NewGuid(), "v1");
 		sm.PersonProvider.AddPerson(1, "AMT-P1", null, Now, Now);
 		Assert.Equal("AMT-P1", sm.PersonProvider.GetItemAmtId("1"));
 		Assert.Null(sm.PersonProvider.GetItemAmtId("abc"));
 		Assert.Null(sm.PersonProvider.GetItemFtmId("unknown"));
+		Assert.Null(sm.PersonProvider.GetDataPerson(1).Item2);
 
 		sm.FactProvider.AddFact("11", "AMT-F1", 1, Now, Now);
-		Assert.True(sm.FactProvider.UpdateFactWithBadFtmId("99", "AMT-F1", 1, Now, Now));
+		Assert.True(sm.FactProvider.UpdateFactWithBadFtmId("99", "AMT-F1", 2, Now, Now));
 		Assert.Equal("AMT-F1", sm.FactProvider.GetFactAmtId("99"));
 		Assert.Null(sm.FactProvider.GetFactAmtId("11"));
+		var update = journal.ChangesItemsFromVersion("v1", true).Single(r => r.TableName == "Sync_Fact" && r.OperationType == OperationType.Update);
+		Assert.Equal(2L, update.ValuesData["OwnerId"]);
+		// The '_' after the fact id is matched as itself, not as any character.
+		sm.FactProvider.AddFact("12_1", "AMT-F2", 1, Now, Now);
+		sm.FactProvider.AddFact("123_1", "AMT-F3", 1, Now, Now);
+		sm.FactProvider.AddFact("120", "AMT-F4", 1, Now, Now);
+		Assert.Equal(new[] { "AMT-F2" }, sm.FactProvider.GetFactAmtIdByFtmFactId(12));
+
+		Sql(m, "INSERT INTO Sync_Weblink (FtmId, AmtId, OwnerId) VALUES ('5', 'AMT-W1', 3)");
+		sm.WeblinkProvider.DeleteItemsByOwner(3);
+		Assert.Contains(journal.ChangesItemsFromVersion("v1", true), r => r.TableName == "Sync_Weblink" && r.OperationType == OperationType.Delete);
 
 		sm.RelationshipProvider.AddRelationship(new Relationship { FtmID = "7", AmtID = "AMT-R1", PersonID = 1, OtherID = 2, OwnerID = 1, Type = 2, CreatedTime = Now, ModifiedTime = Now });
 		Assert.True(sm.RelationshipProvider.UpdateRelationshipWithBadAmtId("AMT-R2", "7"));
@@ -79,13 +94,19 @@ public class SyncTests
 		using var m = tree.Open();
 		var st = m.SyncManager.StateProvider;
 		bool Skipped() { bool r = false; m.DatabaseQueue.ExecuteSync(c => r = m.SyncManager.IsSyncTablesCanBeSkipped(c, out _, out _)); return r; }
-		st.AddState(NewState(5));
+		var state = NewState(5);
+		st.AddState(state);
+		state.TreeName = state.ErrorMessage = null;
+		st.UpdateState(state);
 		Assert.False(Skipped());
 
 		var restored = Guid.NewGuid();
 		Assert.True(st.UpdateForSyncFilesRestore(restored));
 		Assert.False(st.Exists());
-		Assert.Equal(restored, st.GetState(true).FtmId);
+		var copy = st.GetState(true);
+		Assert.Equal((restored, null, null), (copy.FtmId, copy.TreeName, copy.ErrorMessage));
+		// The restore copy is not served as the main record.
+		Assert.Null(st.GetState());
 		Assert.True(st.RemoveRestoreStateEntry());
 		Assert.Null(st.GetState(true));
 

@@ -46,9 +46,19 @@ partial class SqLiteJournalProvider {
 		}
 	}
 
+	/// <summary>
+	/// The temp triggers went with the closed connection, so those this instance had are made again.
+	/// </summary>
 	protected virtual void DatabaseQueue_ConnectionReopened(object sender, EventArgs e)
 	{
 		InitializeCommands();
+		if (_triggersToDelete != null) {
+			_triggersToDelete = null;
+			ExecuteSync(conn => {
+				if (conn != null)
+					CreateTrackingTempTriggers(conn);
+			});
+		}
 	}
 
 	/// <summary>

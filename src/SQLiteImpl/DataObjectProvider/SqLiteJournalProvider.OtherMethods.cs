@@ -123,8 +123,7 @@ partial class SqLiteJournalProvider {
 		return DoesJournalContainRenameFile(renamedFile, renamedFileSettingsId, VersionMergedToCloud);
 	}
 	/// <summary>
-	/// Matches on serialized text. '"ID":12' also matches rows whose ID starts with 12, such as
-	/// 123. Only the first row read is compared with renamedFile.
+	/// Every row of the setting is compared with renamedFile until one matches.
 	/// </summary>
 	public bool DoesJournalContainRenameFile(string renamedFile, long renamedFileSettingsId, string fromVersion, bool includeVersionChanges = false) {
 		var bRes = false;
@@ -137,14 +136,15 @@ partial class SqLiteJournalProvider {
 			using var command = new SQLiteCommand(conn) {
 				CommandText =
 					$"SELECT {nameof(JournalRecord.ValuesData)} FROM {JournalTableName} WHERE {nameof(JournalRecord.InternalVersion)} {symbol} {internalVersion} AND " +
-					$"  {nameof(JournalRecord.TableName)} = 'Setting' AND {nameof(JournalRecord.ValuesData)} LIKE '%\"ID\":{renamedFileSettingsId}%'"
+					$"  {nameof(JournalRecord.TableName)} = 'Setting' AND OID = @settingsId"
 			};
+			command.Parameters.AddWithValue("settingsId", renamedFileSettingsId);
 			using var reader = command.ExecuteReader();
-			if (reader.Read()) {
+			while (!bRes && reader.Read()) {
 				var jsonValuesData = reader.GetString(0);
 				if (!string.IsNullOrEmpty(jsonValuesData)) {
 					var valuesData = DeserializeDictionary("Setting", jsonValuesData);
-					bRes = FileUtils.IsFilePathesEqual(renamedFile, valuesData["StringValue"] as string).GetValueOrDefault();
+					bRes = FileUtils.IsFilePathesEqual(renamedFile, valuesData.GetValueOrDefault("StringValue") as string).GetValueOrDefault();
 				}
 			}
 		});

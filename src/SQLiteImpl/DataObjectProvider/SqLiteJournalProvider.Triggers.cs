@@ -18,7 +18,7 @@ partial class SqLiteJournalProvider {
 	#region Triggers over deleted and deleted_detail table
 
 	/// <summary>
-	/// Creates the temp triggers on Deleted and Deleted_Detail once per instance. The helper
+	/// Creates the temp triggers on Deleted and Deleted_Detail once per connection. The helper
 	/// returns the create SQL and three trigger names, which are kept for dropping later.
 	/// PersonPrivacy is optional: if it fails, its names are not recorded.
 	/// </summary>

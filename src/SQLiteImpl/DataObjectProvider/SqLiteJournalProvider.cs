@@ -136,7 +136,8 @@ public partial class SqLiteJournalProvider : ISQLiteJournalProvider, ITreeVaultJ
 	private readonly AddOperationInJournal _addOperationCustomFunc;
 	private readonly string _addOperationCustomFuncName;
 	/// <summary>
-	/// Non-null means this instance has created its temp triggers. A second create is skipped.
+	/// Non-null means this instance has created its temp triggers on the current connection. A
+	/// second create is skipped.
 	/// </summary>
 	private List<string> _triggersToDelete;
 	private ISQLitePrivateCommandCache _privateCommandCache;
@@ -1522,7 +1523,7 @@ public partial class SqLiteJournalProvider : ISQLiteJournalProvider, ITreeVaultJ
 
 		var th = (ITreeVaultJournalExtension)this;
 
-		if (th.IsJournaling) {
+		if (!IsJournaling) {
 			ExecuteSync(conn => {
 				if (conn == null)
 					return;
@@ -1589,6 +1590,8 @@ public partial class SqLiteJournalProvider : ISQLiteJournalProvider, ITreeVaultJ
 						transaction.Commit();
 						success = true;
 						_isJournaling = true;
+						_treeVaultSyncId = null;
+						_treeVaultPendingJobIdIsActual = false;
 					}
 					catch (Exception) {
 					}

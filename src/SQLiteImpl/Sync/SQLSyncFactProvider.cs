@@ -141,7 +141,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
 
         /// <summary>
         /// Returns null when nothing matches. The fact id is formatted straight into the LIKE
-        /// pattern, so a value of 12 becomes '12_%'.
+        /// pattern, so a value of 12 becomes '12$_%' with '$' escaping the '_'.
         /// </summary>
         public List<string> GetFactAmtIdByFtmFactId(int ftmFactId)
         {
@@ -153,7 +153,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
                     return;
                 }
 
-                using (var cmd = new SQLiteCommand(string.Format("select amtid from [{0}] where ftmid like '{1}_%'", TableName, ftmFactId), conn))
+                using (var cmd = new SQLiteCommand(string.Format("select amtid from [{0}] where ftmid like '{1}$_%' ESCAPE '$'", TableName, ftmFactId), conn))
                 {
                     var factId = new SQLiteParameter { Value = ftmFactId };
                     cmd.Parameters.Add(factId);
@@ -285,6 +285,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
                     {
                         {"AmtId", amtId},
                         {"FtmId", ftmId},
+                        {"OwnerId", personId},
                         {"CreateDate", newCreateDate},
                         {"ModifyDate", newModifyDate}
                     };

@@ -137,8 +137,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
         }
 
         /// <summary>
-        /// Returns null when no row matches. A NULL FamilySearchId reads back as DBNull, whose
-        /// ToString is an empty string, so Item2 is "" rather than null.
+        /// Returns null when no row matches. A NULL FamilySearchId reads back as a null Item2.
         /// </summary>
         public Tuple<string, string> GetDataPerson(long ftmId)
         {
@@ -158,8 +157,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
                     {
                         if (reader.Read())
                         {
-                            var famId = reader.GetValue(1);
-                            res = Tuple.Create(reader.GetString(0), famId?.ToString());
+                            res = Tuple.Create(reader.GetString(0), reader.GetStringOrNull(1));
                         }
                     }
                 }

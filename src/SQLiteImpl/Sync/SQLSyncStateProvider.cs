@@ -154,8 +154,9 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
             });
 
             // A null result is stored too, so a missing record is looked up again on the next
-            // call.
-            _currentState = getResult;
+            // call. The restore copy is not cached.
+            if (!getRestoreEntry)
+                _currentState = getResult;
 
             return getResult;
         }
@@ -613,7 +614,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
                 FileId = reader.GetGuidOrCreateNew(1),
                 FtmId = reader.GetGuidOrCreateNew(2),
                 TreeId = reader.GetInt32(3),
-                TreeName = reader.GetString(4),
+                TreeName = reader.GetStringOrNull(4),
                 TreeRights = reader.GetInt32(5),
                 LocaleId = reader.GetInt32(6),
                 TreeModified = reader.GetDateTime(7),
@@ -623,7 +624,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
                 SyncEnd = reader.GetDateTime(11),
                 LastSync = reader.GetDateTime(12),
                 ErrorCode = reader.GetInt32(13),
-                ErrorMessage = reader.GetString(14),
+                ErrorMessage = reader.GetStringOrNull(14),
                 IsSyncing = reader.GetBoolean(15),
                 HintsSyncState = reader.GetInt32(16),
             };

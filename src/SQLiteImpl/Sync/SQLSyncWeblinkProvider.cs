@@ -21,23 +21,13 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
 
         /// <summary>
         /// Deletes every web-link mapping for the owner, and an owner with no rows is a no-op.
-        /// Unlike the state provider, this method writes no journal entries. On failure, the
-        /// message passed below names this method.
+        /// Each deleted row is journaled. On failure, the message passed below names this method.
         /// </summary>
         public void DeleteItemsByOwner(long ownerId)
         {
             ExecuteCommandSync(conn =>
             {
-                if (conn == null)
-                    return;
-
-                var commandText = "DELETE FROM " + TableName + " WHERE OwnerId = ?";
-
-                using (var command = GetSQLiteCommand(commandText))
-                {
-                    command.Object.Parameters.Add(new SQLiteParameter { Value = ownerId });
-                    command.Object.ExecuteNonQuery();
-                }
+                DeleteItemByValuesInternalWithoutCheckParameters(new object[] { ownerId }, "DELETE FROM {0} WHERE OwnerId = ?", conn);
             },
                 exceptionDescription: nameof(SQLSyncWeblinkProvider) + "::" + nameof(DeleteItemsByOwner) + " has been failed");
         }
