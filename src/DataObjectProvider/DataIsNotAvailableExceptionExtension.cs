@@ -7,7 +7,7 @@ namespace FTM.Data.DF.DataObjectProvider
     {
         /// <summary>
         /// True when the inner SQLiteException reports SQLITE_FULL. Any other inner exception is
-        /// handed to its own IsDiskFullError check.
+        /// handed to its own IsDiskFullError check; without one the answer is false.
         /// </summary>
         public static bool IsDiskFullError(this Exception dinae)
         {
@@ -18,7 +18,7 @@ namespace FTM.Data.DF.DataObjectProvider
             {
                 isDiskFullError = sqLiteException.ResultCode == SQLiteErrorCode.Full;
             }
-            else
+            else if (innerException != null)
             {
                 isDiskFullError = innerException.IsDiskFullError();
             }

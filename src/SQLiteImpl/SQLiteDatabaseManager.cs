@@ -2211,6 +2211,26 @@ namespace FTM.Data.DF.SQLiteImpl
 			{
 				totalAmountOfProviderCreated++;
 			}
+			if (_changeMacroCommandProvider.IsValueCreated)
+			{
+				totalAmountOfProviderCreated++;
+			}
+			if (_mediaFileOriginalProvider.IsValueCreated)
+			{
+				totalAmountOfProviderCreated++;
+			}
+			if (_stickyNoteProvider.IsValueCreated)
+			{
+				totalAmountOfProviderCreated++;
+			}
+			if (_contactProvider.IsValueCreated)
+			{
+				totalAmountOfProviderCreated++;
+			}
+			if (_contactDetailProvider.IsValueCreated)
+			{
+				totalAmountOfProviderCreated++;
+			}
 			// With no providers created, the callback is never invoked.
 			if (totalAmountOfProviderCreated == 0)
 			{
@@ -2437,6 +2457,51 @@ namespace FTM.Data.DF.SQLiteImpl
 			if (_personExternalProvider.IsValueCreated)
 			{
 				this._personExternalProvider.Value.Commit();
+				if (!callBack(++currentCount, totalAmountOfProviderCreated))
+				{
+					return;
+				}
+			}
+
+			if (_changeMacroCommandProvider.IsValueCreated)
+			{
+				this._changeMacroCommandProvider.Value.Commit();
+				if (!callBack(++currentCount, totalAmountOfProviderCreated))
+				{
+					return;
+				}
+			}
+
+			if (_mediaFileOriginalProvider.IsValueCreated)
+			{
+				this._mediaFileOriginalProvider.Value.Commit();
+				if (!callBack(++currentCount, totalAmountOfProviderCreated))
+				{
+					return;
+				}
+			}
+
+			if (_stickyNoteProvider.IsValueCreated)
+			{
+				this._stickyNoteProvider.Value.Commit();
+				if (!callBack(++currentCount, totalAmountOfProviderCreated))
+				{
+					return;
+				}
+			}
+
+			if (_contactProvider.IsValueCreated)
+			{
+				this._contactProvider.Value.Commit();
+				if (!callBack(++currentCount, totalAmountOfProviderCreated))
+				{
+					return;
+				}
+			}
+
+			if (_contactDetailProvider.IsValueCreated)
+			{
+				this._contactDetailProvider.Value.Commit();
 				// This is the last step, so the callback's return value is ignored.
 				callBack(++currentCount, totalAmountOfProviderCreated);
 			}

@@ -10,8 +10,8 @@ namespace FTM.Data.DF.SQLiteImpl
 {
     /// <summary>
     /// Wraps one SQLite connection and runs each action on the calling thread. Asynchronous members
-    /// and QueuedLength throw NotImplementedException. A connection passed in from outside cannot
-    /// be temporarily closed.
+    /// run the work at once and return a completed Task; QueuedLength throws
+    /// NotImplementedException. A connection passed in from outside cannot be temporarily closed.
     /// </summary>
     internal class SingleThreadDatabaseQueue : ISQLiteDatabaseQueue, ISQLiteCommandCacheManager
     {
@@ -168,7 +168,8 @@ namespace FTM.Data.DF.SQLiteImpl
 
         public Task ExecuteAsync(Action<SQLiteConnection> action)
         {
-            throw new NotImplementedException("It is not applicable to this class");
+            ExecuteSync(action);
+            return Task.CompletedTask;
         }
 
         public void OpenTemporaryClosedConnection()
@@ -255,7 +256,8 @@ namespace FTM.Data.DF.SQLiteImpl
 
         public Task DatabaseSchemaChangedAsync()
         {
-            throw new NotImplementedException("It is not applicable to this class");
+            DatabaseSchemaChanged();
+            return Task.CompletedTask;
         }
 
 #pragma warning disable CA1816 // Виклики методів IDisposable, або IAsyncDisposable слід поєднувати з викликами SuppressFinalize
@@ -435,17 +437,21 @@ namespace FTM.Data.DF.SQLiteImpl
         }
 
         /// <summary>
-        /// Requires an open connection. If logging is enabled while the connection is closed,
-        /// OpenConnection subscribes when it reopens.
+        /// Does nothing while the connection is closed. If logging is enabled then, OpenConnection
+        /// subscribes when it reopens.
         /// </summary>
         private void LogSubscribe()
         {
+            if (_sqlConnection == null)
+                return;
             _sqlConnection.Trace += SqlConnectionTraceLog;
             _sqlConnection.Update += SqlConnectionUpdateLog;
         }
 
         private void LogUnsubscribe()
         {
+            if (_sqlConnection == null)
+                return;
             _sqlConnection.Trace -= SqlConnectionTraceLog;
             _sqlConnection.Update -= SqlConnectionUpdateLog;
         }

@@ -521,6 +521,9 @@ namespace FTM.Data.DF.SQLiteImpl
             // cache, which GetCommand uses.
             _customCaches = new List<CountCache<SQLiteCommand>>();
             _customCaches.Add(new CountCache<SQLiteCommand>());
+
+            if (_isLoggingEnabled)
+                LogSubscribe();
         }
         void CloseConnection()
         {
@@ -591,15 +594,20 @@ namespace FTM.Data.DF.SQLiteImpl
         public ILogStream LogStream => _logStream;
 
         /// <summary>
-        /// Handlers attach to the connection that is current at this moment.
+        /// Handlers attach to the connection that is current at this moment. While it is closed
+        /// nothing is attached; OpenConnection subscribes when it reopens.
         /// </summary>
         private void LogSubscribe()
         {
+            if (_sqlConnection == null)
+                return;
             _sqlConnection.Trace += SqlConnectionTraceLog;
             _sqlConnection.Update += SqlConnectionUpdateLog;
         }
         private void LogUnsubscribe()
         {
+            if (_sqlConnection == null)
+                return;
             _sqlConnection.Trace -= SqlConnectionTraceLog;
             _sqlConnection.Update -= SqlConnectionUpdateLog;
         }

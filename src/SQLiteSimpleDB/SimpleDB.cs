@@ -147,8 +147,7 @@ namespace FTM.Data.DF.SQLiteSimpleDB
 
             string safeTableName = EscapeQuotes(tableName);
             string createStrFromDb = null;
-            // If several rows match, the last one read wins.
-            using (SimpleDBResponse resp = QueryResponse("SELECT * FROM sqlite_master WHERE type = 'table' AND name LIKE '" + safeTableName + "'"))
+            using (SimpleDBResponse resp = QueryResponse("SELECT * FROM sqlite_master WHERE type = 'table' AND name = '" + safeTableName + "' COLLATE NOCASE"))
             {
                 foreach (IDataRecord row in resp)
                     createStrFromDb = row["sql"] as string;

@@ -67,11 +67,11 @@ namespace FTM.Data.DF.Utils
                         if (conn == null)
                             return;
 
-                        // The command goes back to the cache as soon as the reader opens; the
-                        // reader itself stays open until Reset or Dispose.
-                        using (var cache = _commandCache.GetCommand(_selectClause))
+                        // Each enumerator reads through a command of its own, so enumerations can
+                        // nest; the reader stays open until Reset or Dispose.
+                        using (var cmd = new SQLiteCommand(_selectClause, conn))
                         {
-                            _sqlDataReader = cache.Object.ExecuteReader();
+                            _sqlDataReader = cmd.ExecuteReader();
                         }
 
                     });

@@ -108,9 +108,6 @@ namespace FTM.Data.DF.Utils
 
         public static void DeleteIDsTempTable(SQLiteConnection conn, string tempTableName)
         {
-            if (tempTableName.StartsWith("TempIDs_"))
-                return;
-
             try
             {
                 using (var cmd = new SQLiteCommand(conn))

@@ -57,9 +57,10 @@ namespace FTM.Data.DF.Utils
                         {
                             using (var cmd = _conn.CreateCommand())
                             {
-                                // ROLLBACK TO undoes the changes but leaves the savepoint itself
-                                // on SQLite's savepoint stack.
-                                cmd.CommandText = "ROLLBACK TO SAVEPOINT SP_" + _name;
+                                // ROLLBACK TO undoes the changes but leaves the savepoint on
+                                // SQLite's stack, so RELEASE then removes it (and the transaction
+                                // it opened outside one).
+                                cmd.CommandText = "ROLLBACK TO SAVEPOINT SP_" + _name + "; RELEASE SP_" + _name;
                                 cmd.ExecuteNonQuery();
                             }
                         }

@@ -24,10 +24,11 @@ namespace FTM.Data.DF.Utils
                 {
                     retval = command.ExecuteReader();
                 }
-                // A cancel that arrives after the reader has opened still raises
+                // A cancel that arrives after the reader has opened closes it and still raises
                 // OperationCanceledException.
                 if (ct.IsCancellationRequested)
                 {
+                    retval.Dispose();
                     ct.ThrowIfCancellationRequested();
                 }
                 return retval;

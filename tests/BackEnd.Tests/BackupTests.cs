@@ -14,6 +14,11 @@ public class BackupTests
 			long ada = Person(m, "Ada /Lovelace/");
 			// Left uncommitted in its provider: the backup commits it first.
 			m.GetNoteProvider().CreateObjectWithData(D("LinkID", ada, "LinkTableID", 5L, "NoteText", "pending"));
+			var stickyNotes = m.GetStickyNoteProvider();
+			var sticky = stickyNotes.GetObject(stickyNotes.CreateObjectWithData(D("PersonID", ada, "Text", "old")));
+			stickyNotes.Commit();
+			sticky["Text"] = "new";
+			sticky.Save();
 			var progress = new List<int>();
 			m.FullBackupTo(tree.PathOf("copy.db"), p => { progress.Add(p); return true; });
 			Assert.Equal(100, progress.Last());
@@ -23,6 +28,7 @@ public class BackupTests
 		Assert.Equal(1, copy.GetPersonProvider().GetCount());
 		Assert.Equal("Ada Lovelace", copy.GetPersonProvider().GetObject(1)["FullName"]);
 		Assert.Equal("pending", Sql(copy, "SELECT NoteText FROM Note"));
+		Assert.Equal("new", Sql(copy, "SELECT Text FROM StickyNote"));
 	}
 
 	[Fact]

@@ -35,6 +35,10 @@ public class ChangeTrackingTests
 		Assert.Contains("\"FullName\":\"Ada King\"", (string)commands[4]["NewValues"]);
 		Assert.Equal("{}", (string)commands[5]["NewValues"]);
 		Assert.Contains($"\"ID\":{old},", (string)commands[5]["OldValues"]);
+		// A cancelled read closes its reader, so the next read of the same command works.
+		var commandProvider = m.GetChangeCommandProvider();
+		Assert.ThrowsAny<OperationCanceledException>(() => commandProvider.GetDetailedCommandIdentifiersByMacroCommandId(1, new CancellationToken(true)));
+		Assert.Empty(commandProvider.GetDetailedCommandIdentifiersByMacroCommandId(1, CancellationToken.None));
 	}
 
 	[Fact]

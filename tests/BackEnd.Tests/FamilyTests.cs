@@ -30,6 +30,7 @@ public class FamilyTests
 		Assert.Equal(rel, preferred[(int)john]["ID"]);
 		Assert.Equal(rel, Assert.Single(rels.GetReleatedRelationships(new List<int> { (int)mary }))["ID"]);
 		Assert.Equal(new[] { (int)john, (int)mary }, rels.GetPeopleRelationships(new List<int> { (int)john, (int)mary, (int)ann }).Keys.OrderBy(k => k));
+		Assert.Equal("0", Sql(m, "SELECT count(*) FROM temp.sqlite_master WHERE name LIKE 'TempIDs%'"));
 	}
 
 	[Fact]

@@ -51,6 +51,12 @@ public class SimpleDatabaseTests
 		db.CheckTableDescription("_persons", new[] { Xref, Flags });
 		db.Query("UPDATE _persons SET flags = 3");
 		Assert.Equal(new[] { "I1 g1 3" }, Rows(db, "SELECT xref, gedcom, flags FROM _persons"));
+		// An underscore in the name is no wildcard: p_s is not taken for pxs.
+		db.CheckTableDescription("p_s", new[] { Xref });
+		db.CheckTableDescription("pxs", new[] { Xref, Gedcom });
+		db.CheckTableDescription("p_s", new[] { Xref, Gedcom });
+		db.Query("INSERT INTO p_s VALUES('I2', 'g2')");
+		Assert.Equal(new[] { "I2 g2" }, Rows(db, "SELECT xref, gedcom FROM p_s"));
 	});
 
 	[Fact]
@@ -66,6 +72,7 @@ public class SimpleDatabaseTests
 			Assert.Equal(7L, dict["b"]);
 			Assert.Equal(new[] { "a", "b" }, dict.Keys.Order());
 			Assert.Equal(new[] { "a", "b" }, dict.Select(kv => kv.Key).Order());
+			Assert.Equal(new[] { "aa", "ab", "ba", "bb" }, dict.SelectMany(x => dict.Select(y => x.Key + y.Key)).Order());
 			Assert.True(dict.Remove("a"));
 			Assert.False(dict.Remove("a"));
 			Assert.False(dict.TryGetValue("a", out _));

@@ -65,6 +65,12 @@ public class TransactionTests
 			t.Commit();
 		}
 		Assert.Equal("outer,kept", Sql(m, "SELECT group_concat(NoteText) FROM Note"));
+		// Outside a transaction a dropped savepoint is closed as well, so later writes reach the file.
+		m.DatabaseQueue.ExecuteSync(c => { using (c.CreateSavePoint()) new SQLiteCommand("INSERT INTO Note(NoteText) VALUES('dropped')", c).ExecuteNonQuery(); });
+		m.GetNoteProvider().CreateObjectWithData(D("NoteText", "after"));
+		m.GetNoteProvider().Commit();
+		Assert.Equal("outer,kept,after", Sql(tree.PathOf("tree.db"), "SELECT group_concat(NoteText) FROM Note"));
+		m.BeginTransaction().Commit();
 	}
 
 	[Fact]
@@ -81,6 +87,7 @@ public class TransactionTests
 				rels.CreateObjectWithData(D("Person1ID", 999L));
 				var e = Assert.Throws<DataIsNotAvailableException>(t.Commit);
 				Assert.Equal("Foreign key check failed.", e.Message);
+				Assert.False(e.IsDiskFullError());
 			}
 			Assert.Equal("0", Sql(m, "SELECT count(*) FROM Relationship"));
 			using (var t = m.BeginTransaction())
