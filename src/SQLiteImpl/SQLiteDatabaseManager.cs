@@ -1830,6 +1830,9 @@ namespace FTM.Data.DF.SQLiteImpl
 
 						cmd.CommandText = "DELETE FROM FactType WHERE ID > 999";
 						cmd.ExecuteNonQuery();
+						// The Deleted_* triggers marked every row removed above; the marks go too.
+						cmd.CommandText = "DELETE FROM Deleted; DELETE FROM Deleted_Detail";
+						cmd.ExecuteNonQuery();
 					}
 					InitializeTags(conn);
 

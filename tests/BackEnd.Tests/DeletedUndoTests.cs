@@ -30,6 +30,22 @@ public class DeletedUndoTests
 	}
 
 	[Fact]
+	public void RemovingADeletedEntryTakesOnlyItsOwnDetail()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		// A note has no detail row, so the detail rows are numbered apart from the Deleted rows.
+		Delete(m.GetNoteProvider(), m.GetNoteProvider().CreateObjectWithData(D("NoteText", "n")));
+		long ada = AddAndDelete(m);
+		long lyon = m.GetPlaceProvider().CreateObjectWithData(D("Name", "Lyon"));
+		Delete(m.GetPlaceProvider(), lyon);
+
+		var deleted = m.GetDeletedProvider();
+		Delete(deleted, deleted.GetObjectIDByFilter("ItemID = ? AND TableID = 5", ada));
+		Assert.Equal(("", "Lyon"), (deleted.GetTitleFromDeletedItem(ada.ToString(), 5), deleted.GetTitleFromDeletedItem(lyon.ToString(), 6)));
+	}
+
+	[Fact]
 	public void CustomDeleteDateHoldsUntilReset()
 	{
 		using var tree = new TempTree();

@@ -34,6 +34,26 @@ public class FactTests
 	}
 
 	[Fact]
+	public void CountsTakeACouplesFactOnceAndPlaceListsSeeNewFactTypes()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var facts = m.GetFactProvider();
+		long john = Person(m, "John /Smith/"), mary = Person(m);
+		long rel = m.GetRelationshipProvider().CreateObjectWithData(D("Person1ID", john, "Person2ID", mary));
+		long salem = m.GetPlaceProvider().CreateObjectWithData(D("Name", "Salem"));
+		Fact(m, rel, 4L, "LinkTableID", 7L, "Date", "1910");
+		long birth = Fact(m, john, 2L, "PlaceID", salem);
+		// John's name and birth, and the couple's marriage once.
+		Assert.Equal(3, facts.GetFactCountAssociatedWithPersons(new List<long> { john, mary }));
+
+		Assert.Equal(new[] { Tuple.Create(john, birth) }, facts.GetPeopleAndFactsForPlace(new[] { salem }));
+		long hobbyType = m.GetFactTypeProvider().CreateObjectWithData(D("Name", "Hobby"));
+		long hobby = Fact(m, john, hobbyType, "PlaceID", salem);
+		Assert.Equal(new[] { birth, hobby }, facts.GetPeopleAndFactsForPlace(new[] { salem }).Select(t => t.Item2).OrderBy(i => i));
+	}
+
+	[Fact]
 	public void PreferredFlagPicksTheFactThePersonShows()
 	{
 		using var tree = new TempTree();

@@ -12,6 +12,7 @@ public class MaintenanceTests
 		long ada = Person(m, "Ada /Lovelace/");
 		m.GetNoteProvider().CreateObjectWithData(D("LinkID", ada, "LinkTableID", 5L, "NoteText", "n"));
 		long hobby = m.GetFactTypeProvider().CreateObjectWithData(D("Name", "Hobby"));
+		m.GetPlaceProvider().CreateObjectWithData(D("Name", "Lyon"));
 		m.Commit();
 		string builtInTypes = Sql(m, "SELECT group_concat(ID) FROM FactType WHERE ID <= 999");
 		Sql(m, "DELETE FROM Tag WHERE ID = 2");
@@ -22,6 +23,8 @@ public class MaintenanceTests
 		Assert.Equal(builtInTypes, Sql(m, "SELECT group_concat(ID) FROM FactType"));
 		Assert.True(hobby >= 1000);
 		Assert.Equal("11", Sql(m, "SELECT count(*) FROM Tag"));
+		// Nothing removed by the clean is left marked as deleted.
+		Assert.Equal("0", Sql(m, "SELECT (SELECT count(*) FROM Deleted) + (SELECT count(*) FROM Deleted_Detail)"));
 		Assert.Equal("Bob Smith", m.GetPersonProvider().GetObject(Person(m, "Bob /Smith/"))["FullName"]);
 	}
 

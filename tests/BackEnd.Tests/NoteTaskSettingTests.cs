@@ -12,8 +12,13 @@ public class NoteTaskSettingTests
 		using var tree = new TempTree();
 		using IDatabaseManager m = tree.Open();
 		var notes = m.GetNoteProvider();
+		var before = DateTime.UtcNow.AddSeconds(-1);
 		long research = notes.CreateObjectWithData(D("LinkID", 1L, "LinkTableID", 5L, "NoteText", "see census", "Category", "Research"));
 		long plain = notes.CreateObjectWithData(D("LinkID", 2L, "LinkTableID", 5L, "NoteText", "born at home"));
+		notes.Commit();
+		var created = notes.GetObject(research);
+		Assert.InRange((DateTime)created["CreateDate"], before, DateTime.UtcNow);
+		Assert.InRange((DateTime)created["ModifyDate"], before, DateTime.UtcNow);
 
 		Assert.Equal(research, notes.GetFirstNoteWithCategory(1, 5, "Research", false).ID);
 		Assert.Null(notes.GetFirstNoteWithCategory(2, 5, "Research", false));
@@ -87,6 +92,18 @@ public class NoteTaskSettingTests
 		Assert.Equal(new long[] { 8 }, stickyNotes.GetStickyNotePersonIDs(true, false));
 		Delete(stickyNotes, archived);
 		Assert.Equal(1, stickyNotes.GetCount());
+		// A note without a person is listed as person 0 when unassigned notes are asked for.
+		stickyNotes.CreateObjectWithData(D("Text", "whose?"));
+		stickyNotes.Commit();
+		Assert.Equal(new long[] { 0 }, stickyNotes.GetStickyNotePersonIDs(false, true));
+
+		// An older table built with a constraint is rebuilt keeping the author it has.
+		Sql(m, "DROP TABLE StickyNote");
+		Sql(m, "CREATE TABLE StickyNote (ID INTEGER, PersonID INTEGER, PersonName TEXT, NoteID INTEGER, Text TEXT, CreatorEmail TEXT, CreatorAlias TEXT, IsHint INTEGER, " +
+			"ProcessingStatus INTEGER, IsLiked INTEGER, AuthorID TEXT, HasPendingChanges INTEGER, IsDeleted BOOLEAN, CreateDate DATETIME, CONSTRAINT PK PRIMARY KEY (ID))");
+		Sql(m, "INSERT INTO StickyNote (ID, PersonID, AuthorID, IsDeleted) VALUES (1, 7, 'author-42', 0)");
+		stickyNotes.EnsureCreated();
+		Assert.Equal("author-42|", Sql(m, "SELECT AuthorID || '|' || IFNULL(AuthorPersonID, '') FROM StickyNote WHERE ID = 1"));
 	}
 
 	[Fact]

@@ -1,4 +1,5 @@
 using FTM.Data.DF;
+using FTM.Data.DF.DataObjectProvider;
 using FTM.Shared;
 using MyFamily.Shared;
 using static BackEnd.Tests.TreeData;
@@ -7,11 +8,11 @@ namespace BackEnd.Tests;
 
 public class PeopleTests
 {
-	static List<string> Duplicates(IDatabaseManager m, bool soundex)
+	static List<string> Duplicates(IDatabaseManager m, bool soundex, string otherFile = null)
 	{
 		var found = new List<string>();
 		var task = m.GetPersonProvider().QuickFindDuplicates(new QuickSearchParameters { UseSoundex = soundex, CompareBirthDates = true, BirthYearDelta = 1 },
-			(a, b) => { found.Add(a + "-" + b); return true; });
+			(a, b) => { found.Add(a + "-" + b); return true; }, otherFile);
 		task.Start();
 		task.Wait();
 		return found;
@@ -42,6 +43,10 @@ public class PeopleTests
 		Assert.Equal(new[] { father, mother, child }, people.GetAncestorsByRootPersonId(child).OrderBy(i => i));
 		Assert.Equal(new[] { father, child }, people.GetDescendantsByRootPersonId(father).OrderBy(i => i));
 		Assert.Equal(new[] { child }, people.GetAllDescendants(mother));
+		// A root without parents still brings its own children.
+		Assert.Equal(new[] { father, child }, people.GetAncestorsDescendantsByRootPersonId(father).OrderBy(i => i));
+		Assert.Equal(new[] { (mother, "1"), (child, "1"), (father, "0") }, ((IPersonProviderExtended)people)
+			.GetSortedListIDFamNamesAndSexByCustomSexOrder(new[] { "1", "0" }, new[] { new SortDescriptor("FullName", false) }).Select(p => (p.Item1, p.Item4)));
 		// John has died and Mary was born more than 110 years ago.
 		Assert.Equal(new[] { child }, people.GetIsLivingPersonIds());
 	}
@@ -87,5 +92,14 @@ public class PeopleTests
 
 		Assert.Equal(new[] { $"{john}-{same}" }, Duplicates(m, false));
 		Assert.Equal(new[] { $"{john}-{same}", $"{john}-{sound}", $"{same}-{sound}" }, Duplicates(m, true).OrderBy(s => s));
+
+		// Another file without a password is compared with the open tree, not the tree with itself.
+		long other;
+		using (IDatabaseManager o = tree.Open("other.db"))
+		{
+			Person(o, "Ann /Lee/");
+			other = Person(o, "John /Smith/", "M", 1901);
+		}
+		Assert.Equal(new[] { $"{john}-{other}", $"{same}-{other}" }, Duplicates(m, false, tree.PathOf("other.db")).OrderBy(s => s));
 	}
 }

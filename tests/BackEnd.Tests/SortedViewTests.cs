@@ -60,7 +60,7 @@ public class SortedViewTests
 		using var tree = new TempTree();
 		using var m = tree.Open();
 		long bob = Person(m, "Bob /Smith/"), ann = Person(m, "Ann /Lee/");
-		Fact(m, bob, 46L, "Text", "Rob /Adams/", "Preferred", 1);
+		long aka = Fact(m, bob, 46L, "Text", "Rob /Adams/", "Preferred", 1);
 		var people = m.GetPersonProvider();
 		await Assert.ThrowsAsync<ArgumentException>(() => people.GetSortedPeopleWithAKAEntities(FamilyThenGiven));
 
@@ -68,9 +68,15 @@ public class SortedViewTests
 		Assert.Equal(new[] { bob, ann, bob }, sorted.GetOrderedIDs());
 		Assert.Equal((true, false), (sorted.IsAKARecord(0), sorted.IsAKARecord(2)));
 		Assert.Equal(2, sorted.GetIndexByPersonId(bob, considerAka: false));
+		// The alternate-name row is found by its own name, the main row by the main name.
+		Assert.Equal(new[] { bob }, await sorted.FindAllIdx("FullNameReversed", "Adams"));
+		Assert.Equal(new[] { bob }, await sorted.FindAllIdx("FullNameReversed", "Smith"));
 		Rename(m, ann, "Ann /Zulu/");
 		sorted.UpdateRecord(ann);
 		Assert.Equal(new[] { bob, bob, ann }, sorted.GetOrderedIDs());
+		Edit(m.GetFactProvider(), aka, "Text", "Rob /Zz/");
+		sorted.UpdateAKARecord(bob);
+		Assert.Equal(new[] { bob, ann, bob }, sorted.GetOrderedIDs());
 		await sorted.SetFilteredIds(new List<long> { ann });
 		Assert.Equal(new[] { ann }, sorted.GetOrderedIDs());
 	}
@@ -101,8 +107,17 @@ public class SortedViewTests
 			Assert.Equal(2, circle.MaxFamilyCircleLevel);
 			await circle.SetFamilyCircleLevel(circle.MaxFamilyCircleLevel);
 			Assert.Equal(new[] { ann, ada, al, bob }, circle.GetOrderedIDs());
+			await circle.SetFilteredIds(new List<long>());
+			Assert.Equal(new[] { ann, ada, al, bob }, circle.GetOrderedIDs());
 			await circle.SetFilteredIds(new List<long> { bob, ada });
 			Assert.Equal(new[] { ada, bob }, circle.GetOrderedIDs());
+			circle.FilteredIds = new List<long> { al };
+			Assert.Equal(new[] { al }, circle.GetOrderedIDs());
+			// Excluding nobody shows the whole circle.
+			await circle.SetFilteredIds(new List<long>(), FilterMode.Exclude, false);
+			Assert.Equal(new[] { ann, ada, al, bob }, circle.GetOrderedIDs());
+			circle.UpdatePersonInfo(ada, "Queen", 36);
+			Assert.Equal(("Queen", 36L), ((string)circle.FetchRange(1, 1)[0]["Name"], Convert.ToInt64(circle.FetchRange(1, 1)[0]["Age"])));
 		}
 
 		using var texts = await m.GetSourceProvider().CreatePreparedSourceTextList(new Dictionary<int, string> { { 1, "Zeta" }, { 2, "alpha" }, { 3, "Beta" } });

@@ -244,11 +244,12 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         }
 
         /// <summary>
-        /// Removes rows by ID from both the log and its detail table.
+        /// Removes the log row by ID, and the detail rows of the same item (ItemID and TableID)
+        /// first, while the log row still names it.
         /// </summary>
         protected override void RemoveObjectProtected(long objectID) {
             using (var command =
-                GetSQLiteCommand(string.Format("DELETE FROM {0} WHERE ID=?", TableName))) {
+                GetSQLiteCommand(string.Format("DELETE FROM {0} WHERE (ItemID, TableID) IN (SELECT ItemID, TableID FROM {1} WHERE ID=?)", TableName_Detail, TableName))) {
                 var parameter1 = new SQLiteParameter();
                 parameter1.Value = objectID;
                 command.Object.Parameters.Add(parameter1);
@@ -257,7 +258,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
             }
 
             using (var command =
-                GetSQLiteCommand(string.Format("DELETE FROM {0} WHERE ID=?", TableName_Detail))) {
+                GetSQLiteCommand(string.Format("DELETE FROM {0} WHERE ID=?", TableName))) {
                 var parameter1 = new SQLiteParameter();
                 parameter1.Value = objectID;
                 command.Object.Parameters.Add(parameter1);

@@ -14,7 +14,6 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
     {
         private const string LookupIDstr = "LookupID";
 
-        private bool _tempFactTypeLocalizedTable = false;
 
         public SQLiteFactProvider(ISQLiteDatabaseManager databaseManager) : base(databaseManager)
         {
@@ -696,20 +695,16 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     var idsTmpTableName = string.Empty;
                     try
                     {
-                        // The localized fact type table is filled once per connection. CREATE is
-                        // guarded by IF NOT EXISTS but the INSERT is not, so this flag is what
-                        // stops a second run from duplicating every name. Dispose clears the flag
-                        // so a new connection rebuilds the table.
-                        if (!_tempFactTypeLocalizedTable)
+                        // The localized fact type table is emptied and filled again on every call,
+                        // so fact types added since the last call are in it.
+                        using (var createTempFactTypeLocalized = new SQLiteCommand(conn))
                         {
-                            using (var createTempFactTypeLocalized = new SQLiteCommand(conn))
-                            {
-                                createTempFactTypeLocalized.CommandText = "CREATE TEMPORARY TABLE IF NOT EXISTS Temp_FactTypeLocalizedNames (ID INTEGER, NAME NVARCHAR(1001))";
-                                createTempFactTypeLocalized.ExecuteNonQuery();
-                                createTempFactTypeLocalized.CommandText = "INSERT INTO Temp_FactTypeLocalizedNames SELECT Id, FACT_TYPE_LOCALIZE(Id, Name) FROM FactType";
-                                createTempFactTypeLocalized.ExecuteNonQuery();
-                            }
-                            _tempFactTypeLocalizedTable = true;
+                            createTempFactTypeLocalized.CommandText = "CREATE TEMPORARY TABLE IF NOT EXISTS Temp_FactTypeLocalizedNames (ID INTEGER, NAME NVARCHAR(1001))";
+                            createTempFactTypeLocalized.ExecuteNonQuery();
+                            createTempFactTypeLocalized.CommandText = "DELETE FROM Temp_FactTypeLocalizedNames";
+                            createTempFactTypeLocalized.ExecuteNonQuery();
+                            createTempFactTypeLocalized.CommandText = "INSERT INTO Temp_FactTypeLocalizedNames SELECT Id, FACT_TYPE_LOCALIZE(Id, Name) FROM FactType";
+                            createTempFactTypeLocalized.ExecuteNonQuery();
                         }
                         // The returned name is used right after IN, and is deleted in finally
                         // whether or not the query succeeds.
@@ -772,14 +767,6 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
             return result;
         }
 
-        public override void Dispose(SQLiteConnection conn)
-        {
-            // The base class releases the connection's resources; the flag is then cleared so the
-            // localized name table is rebuilt on the next connection.
-            base.Dispose(conn);
-            _tempFactTypeLocalizedTable = false;
-        }
-
         public long GetFactCountAssociatedWithPersons(IList<long> personList)
         {
             long result = 0;
@@ -800,15 +787,14 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 
                 try
                 {
-                    // UNION ALL keeps repeats, so a relationship fact counts once per listed
-                    // partner. Example: a couple with both partners in personList and one fact on
-                    // their relationship adds 2 to the total, not 1.
+                    // UNION drops repeats, so a relationship fact counts once even when both
+                    // partners are in personList.
                     string query =
                         "SELECT COUNT() FROM ( " +
                               "SELECT Fact.ID FROM Fact " +
                               "JOIN " + idsTmpTable.TempTableName + " ON Fact.LinkID = " + idsTmpTable.TempTableName + ".ID " +
                                 "WHERE Fact.LinkTableID = 5 " +
-                              " UNION ALL " +
+                              " UNION " +
                              "SELECT Fact.ID FROM Fact " +
                              "JOIN " +
                                "(SELECT Relationship.ID as RelationshipID " +

@@ -20,9 +20,9 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
         protected override IDictionary<string, object> DefaultValues()
         {
-            // Creation and modification stamps both take the current sync version, so a new note
-            // starts with equal CreateDate and ModifyDate.
-            long modifyCreateDate = DatabaseManager.SettingsProvider.GetSyncVersion();
+            // Creation and modification stamps both take the current time, so a new note starts
+            // with equal CreateDate and ModifyDate.
+            DateTime modifyCreateDate = DateTime.UtcNow;
             return new Dictionary<string, object>
                    {{"LinkID", 0}, {"LinkTableID", 0}, {"Category", ""}, {"Private", 0}, {"CreateDate", modifyCreateDate}, {"ModifyDate", modifyCreateDate}};
         }

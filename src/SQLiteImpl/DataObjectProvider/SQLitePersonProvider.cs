@@ -505,9 +505,9 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
         /// <summary>
         /// Returns an unstarted Task, which the caller must start. completion receives each
-        /// candidate pair (main table ID, second table ID) and returns false to stop. With both
-        /// fileDatabasename and its password given, the current people are compared with that
-        /// file's people; otherwise the current file is compared with itself.
+        /// candidate pair (main table ID, second table ID) and returns false to stop. With
+        /// fileDatabasename given (and its password, if it has one), the current people are
+        /// compared with that file's people; otherwise the current file is compared with itself.
         /// </summary>
         public Task QuickFindDuplicates(QuickSearchParameters options, Func<long, long, bool> completion, string fileDatabasename = null,
             string fileDatabasenamePassword = null)
@@ -546,8 +546,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
                         try
                         {
-                            if (!string.IsNullOrEmpty(fileDatabasename)
-                                && !string.IsNullOrEmpty(fileDatabasenamePassword))
+                            if (!string.IsNullOrEmpty(fileDatabasename))
                             {
                                 // If the file is attached to another DB - then we can do a single SQL call to do this
 
@@ -564,7 +563,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                                     individualsClause = $" WHERE OID IN ({lIDsToCheck})";
                                 }
 
-                                string sqlAttach = $"ATTACH DATABASE '{fileDatabasename.Replace("'", "''")}' AS {attachedDbName} KEY '{fileDatabasenamePassword.Replace("'", "''")}'";
+                                string sqlAttach = $"ATTACH DATABASE '{fileDatabasename.Replace("'", "''")}' AS {attachedDbName} KEY '{fileDatabasenamePassword?.Replace("'", "''")}'";
                                 using (var cmdAttach = GetSQLiteCommand(sqlAttach))
                                 {
                                     cmdAttach.Object.ExecuteNonQuery();
@@ -1033,7 +1032,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     long id = sqlReader.GetInt64(0);
                     string famName = sqlReader.GetValue(1) != DBNull.Value ? sqlReader.GetString(1) : string.Empty;
                     string fullName = sqlReader.GetValue(2) != DBNull.Value ? sqlReader.GetString(2) : string.Empty;
-                    string sex = sqlReader.GetString(3);
+                    string sex = sqlReader.GetValue(3).ToString();
 
                     return new ValueTuple<long, string, string, string>(id, famName, fullName, sex);
                 };
@@ -1327,9 +1326,8 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
         /// <summary>
         /// Collects the root and its ancestors, then every descendant of those ancestors, which
-        /// reaches siblings, cousins and the root's own line through the root's parents. A root
-        /// with no parents gives ancestors of just the root and an empty descendant seed, so the
-        /// result is the root alone.
+        /// reaches siblings, cousins and the root's own line. A root with no parents gives the
+        /// root and its descendants.
         /// </summary>
         private static readonly string _getAncestorsDescendantsSQL =
             "with recursive relation_simple(id, personid) as " +
@@ -1343,7 +1341,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         "join childrelationship cr on a.personId = cr.personId " +
         "join relation_simple rs on cr.relationshipid=rs.id), " +
         " descendants(personId) as ( " +
-        " select personId from ancestors where personId <> ?" + // to avoid infinite loop
+        " select personId from ancestors" +
         " union " +
         "select cr.personid " +
         "from descendants d " +
@@ -1363,9 +1361,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
         public IEnumerable<long> GetAncestorsDescendantsByRootPersonId(long rootPersonId)
         {
-            // The root ID is bound twice: first to seed the ancestors, then to exclude it from the
-            // descendant seed.
-            return GetObjectIDsByQuery(_getAncestorsDescendantsSQL, rootPersonId, rootPersonId);
+            return GetObjectIDsByQuery(_getAncestorsDescendantsSQL, rootPersonId);
         }
 
         private void EnumerateChild(SQLiteCommand cmd, HashSet<long> result, long parentId)

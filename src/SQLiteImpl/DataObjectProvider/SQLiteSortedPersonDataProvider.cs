@@ -403,12 +403,14 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                             var param = String.Format("@param{0}", ind);
                             string colFullName = null;
                             object paramValue = null;
-                            // For an alternate-name row the new values come from the AKA people
-                            // table. Otherwise they come from the formatted copy or from the
-                            // person object.
+                            // For an alternate-name row the new names come from the AKA fact table
+                            // refreshed above, other values from the AKA people table. Otherwise
+                            // they come from the formatted copy or from the person object.
                             if (updateAKA)
                             {
-                                using (var dbCommand = GetSQLiteCommand("SELECT " + sortOption.ColumnName + " FROM " + _akaPeopleTempTableName + " WHERE ID = ?"))
+                                colFullName = formattedListTableName + "." + sortOption.ColumnName;
+                                var akaSource = sortOption.ColumnName == "FullName" || sortOption.ColumnName == "FullNameReversed" ? _akaFactTempTableName : _akaPeopleTempTableName;
+                                using (var dbCommand = GetSQLiteCommand("SELECT " + sortOption.ColumnName + " FROM " + akaSource + " WHERE ID = ?"))
                                 {
                                     dbCommand.Object.Parameters.Add(new SQLiteParameter() { Value = recordID });
                                     paramValue = dbCommand.Object.ExecuteScalar();
@@ -1161,9 +1163,10 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         }
 
         /// <summary>
-        /// Returns IDs, not indexes, in list order. Every row of a person is joined to that
-        /// person's own source row, so a person with alternate names can appear more than once. An
-        /// unsorted list gives an empty result, and query failures give whatever was read so far.
+        /// Returns IDs, not indexes, in list order. A main row is matched on the person's own
+        /// values and an alternate-name row on its AKA people row, so a person with alternate names
+        /// can appear more than once. An unsorted list gives an empty result, and query failures
+        /// give whatever was read so far.
         /// </summary>
         public override Task<List<long>> FindAllIdx(string columnName, string predicateString)
         {
@@ -1198,11 +1201,12 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                         // single character. Any other predicate is a prefix match through
                         // STARTSWITH, which takes the predicate first.
                         var str_condition = predicateString?.IndexOf('%') >= 0 || predicateString?.IndexOf('_') >= 0
-                                    ? "Source." + columnName + " like @predicate"
-                                    : "STARTSWITH(@predicate, Source." + columnName + ")";
+                                    ? "{0}." + columnName + " like @predicate"
+                                    : "STARTSWITH(@predicate, {0}." + columnName + ")";
 
-                        string cmdText = "SELECT " + TempTableName + ".ID FROM " + TempTableName + "," + (_formattedPeopleTempTableName != null ? _formattedPeopleTempTableName : GetFromClause()) + " AS Source WHERE "
-                            + TempTableName + ".ID = Source.ID AND " + str_condition + " ORDER BY " + TempTableName + ".RowID";
+                        string cmdText = "SELECT " + TempTableName + ".ID FROM " + TempTableName + " JOIN " + (_formattedPeopleTempTableName != null ? _formattedPeopleTempTableName : GetFromClause()) + " AS Source ON "
+                            + TempTableName + ".ID = Source.ID LEFT JOIN " + _akaPeopleTempTableName + " AS SourceAKA ON " + TempTableName + ".ID = SourceAKA.ID AND " + TempTableName + ".AKA = 1 WHERE ("
+                            + TempTableName + ".AKA = 0 AND " + string.Format(str_condition, "Source") + ") OR (" + TempTableName + ".AKA = 1 AND " + string.Format(str_condition, "SourceAKA") + ") ORDER BY " + TempTableName + ".RowID";
                         using (var cmd = new SQLiteCommand(cmdText, conn))
                         {
                             // A null predicate is bound as an empty string.

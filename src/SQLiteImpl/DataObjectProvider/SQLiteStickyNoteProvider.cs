@@ -45,25 +45,24 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     {
                         var sb = new StringBuilder();
                         // Each author column adds one item to the script's {0} slot: its name when
-                        // the current definition does not mention it, or NULL when it does. For
-                        // example, a definition with AuthorID but no AuthorPersonID gives "NULL,
-                        // AuthorPersonID, ".
+                        // the current definition has it, or NULL when it does not. For example, a
+                        // definition with AuthorID but no AuthorPersonID gives "AuthorID, NULL, ".
                         if (sql.IndexOf("AuthorID", StringComparison.OrdinalIgnoreCase) == -1)
                         {
-                            sb.Append("AuthorID, ");
+                            sb.Append("NULL, ");
                         }
                         else
                         {
-                            sb.Append("NULL, ");
+                            sb.Append("AuthorID, ");
                         }
 
                         if (sql.IndexOf("AuthorPersonID", StringComparison.OrdinalIgnoreCase) == -1)
                         {
-                            sb.Append("AuthorPersonID, ");
+                            sb.Append("NULL, ");
                         }
                         else
                         {
-                            sb.Append("NULL, ");
+                            sb.Append("AuthorPersonID, ");
                         }
 
                         using (var s = conn.CreateCommand())
@@ -146,7 +145,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         {
             // Deleted notes are always excluded. Notes with ProcessingStatus 1 are dropped unless
             // includeArchived is set, and NULL PersonIDs are dropped unless includeUnassigned is
-            // set.
+            // set, which lists them as 0.
             var query = $"SELECT DISTINCT PersonID FROM {TableName} WHERE IsDeleted == 0";
             if (!includeArchived)
             {
@@ -158,7 +157,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 query = $"{query} AND PersonID IS NOT NULL";
             }
 
-            return GetObjectIDsByQuery(query);
+            return ProcessQuery(sqReader => sqReader.IsDBNull(0) ? 0 : sqReader.GetInt64(0), query);
         }
 
         public IList<string> GetAllCreatorEmails()

@@ -95,7 +95,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables
 
         /// <summary>
         /// Returns an empty list when no filter is set or the query fails with SQLiteException. The
-        /// setter ignores its value, so filters can only be changed through SetFilteredIds.
+        /// setter applies its value through SetFilteredIds.
         /// </summary>
         public IList<Int64> FilteredIds
         {
@@ -129,6 +129,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables
             }
             set
             {
+                SetFilteredIds(value).Wait();
             }
         }
 
@@ -165,9 +166,9 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables
                     filteredIds = null;
                 }
 
-                // An existing filter set to an empty list: the filter table is emptied and the
-                // result tables are recreated empty with no Sort, so the lists come out empty.
-                if (_tempTableWithFilteredIDs != null && filteredIds != null && filteredIds.Count == 0)
+                // An existing include filter set to an empty list: the filter table is emptied and
+                // the result tables are recreated empty with no Sort, so the lists come out empty.
+                if (_tempTableWithFilteredIDs != null && filteredIds != null && filteredIds.Count == 0 && filterMode == FilterMode.Include)
                 {
                     using (var command = new SQLiteCommand(conn))
                     {
@@ -236,16 +237,6 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables
                             _tempTableWithFilteredIDs);
                         command.ExecuteNonQuery();
                     }
-                }
-                else if (_tempTableWithFilteredIDs == null && filteredIds == null)
-                {
-                    DropResultTempTable(conn, true);
-                    DropResultTempTable(conn, false);
-                    CreateEmptyResultTempTable(conn, true);
-                    CreateEmptyResultTempTable(conn, false);
-
-                    filteredIds = null;
-                    hasChanges = false;
                 }
                 else if (_tempTableWithFilteredIDs != null && filteredIds == null)
                 {
@@ -338,9 +329,9 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables
                 using (var commandSorted = new SQLiteCommand(conn))
                 using (var commandUnsorted = new SQLiteCommand(conn))
                 {
-                    var ageParam = new SQLiteParameter("@age");
-                    var nameParam = new SQLiteParameter("@name");
-                    var idParam = new SQLiteParameter("@id");
+                    var ageParam = new SQLiteParameter("@age") { Value = year };
+                    var nameParam = new SQLiteParameter("@name") { Value = name };
+                    var idParam = new SQLiteParameter("@id") { Value = id };
 
                     commandSorted.CommandText = "UPDATE " + _sortedTempTableName + " SET " + FamilyCircleFields.AgeTitle + " = @age, " +
                                           FamilyCircleFields.NameTitle + " = @name WHERE Id = @id";
