@@ -15,7 +15,6 @@ namespace FTM.Data.DF
 		{
 			if (value is DateTime dt)
             {
-                // Subtract compares ticks only, so dt is measured as if UTC whatever its Kind.
                 long unixTime = ConvertToUnixTime(dt);
                 serializer.Serialize(writer, unixTime);
 
@@ -42,7 +41,9 @@ namespace FTM.Data.DF
         public static long ConvertToUnixTime(DateTime dt)
         {
             // Rounds to the nearest second, with halves to even. Example: 2000-01-01 00:00 UTC
-            // gives 946684800.
+            // gives 946684800. A Local time is first turned into UTC.
+            if (dt.Kind == DateTimeKind.Local)
+                dt = dt.ToUniversalTime();
             return Convert.ToInt64(dt.Subtract(UnixEpoch).TotalSeconds);
         }
 

@@ -77,7 +77,7 @@ namespace FTM.Data.DF.DataObjectProvider
         /// </summary>
         public (string joinFields, string joinClause) GetStatements()
         {
-            string tableAKA = _joinedTableAKA;
+            string tableAKA = _joinedTableAKA ?? _joinedTableName;
             string joinFields = _joinedFields?.Aggregate(new StringBuilder(), (sbFields, field) =>
             {
                 if (sbFields.Length > 0)
@@ -90,7 +90,7 @@ namespace FTM.Data.DF.DataObjectProvider
             {
                 return sbFields.ToString();
             });
-            // With a null AKA, the ON side falls back to the joined table name.
+            // With a null AKA, the fields and the ON side fall back to the joined table name.
             string joinClause = "JOIN " + _joinedTableName + " " + _joinedTableAKA + " ON " + (_joinedTableAKA ?? _joinedTableName) + "." + _joinedTableFieldToJoinBy + " = " + _tableName + "." + _fieldToJoinWith;
 
             return (joinFields, joinClause);

@@ -220,3 +220,30 @@ public class JournalTests
 		Assert.Equal("{}", DataObjectDictionarySerializer.SerializeDictionary("Person", D()));
 	}
 }
+
+[CollectionDefinition(nameof(LocalTimeZone), DisableParallelization = true)]
+public class LocalTimeZone { }
+
+/// <summary>Runs alone, as it sets the process's time zone.</summary>
+[Collection(nameof(LocalTimeZone))]
+public class DateTimeConverterTests
+{
+	[Fact]
+	public void LocalTimesAreWrittenAsTheirUtcInstant()
+	{
+		string zone = Environment.GetEnvironmentVariable("TZ");
+		try
+		{
+			Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+			TimeZoneInfo.ClearCachedData();
+			var converter = new DateTimeConverter();
+			Assert.Equal("946684800", Newtonsoft.Json.JsonConvert.SerializeObject(new DateTime(2000, 1, 1, 1, 0, 0, DateTimeKind.Local), converter));
+			Assert.Equal("946684800", Newtonsoft.Json.JsonConvert.SerializeObject(new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc), converter));
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("TZ", zone);
+			TimeZoneInfo.ClearCachedData();
+		}
+	}
+}

@@ -124,5 +124,11 @@ public class SortedViewTests
 		Assert.Equal(new long[] { 2, 3, 1 }, texts.GetOrderedIDs());
 		Assert.Equal((1L, 2L), (texts.FindFirstIndex("formattedText", "b%"), texts.GetIndexByObjectId(1)));
 		Assert.Equal(new long[] { 3, 1 }, await texts.FindAllIdx("formattedText", "%ET%"));
+
+		long paris = places.GetObjectIDByFilter("Name = ?", "Paris");
+		long born = Fact(m, Person(m), 2L, "PlaceID", paris);
+		var withPlace = new JoinedTableDescription("Place", null, new List<string> { "Name" }, "ID", "Fact", "PlaceID");
+		using (var facts = await ((SQLiteDataObjectProvider)m.GetFactProvider()).GetSorted(new[] { withPlace }, new[] { new SortDescriptor("ID", true) }, "Fact.PlaceID IS NOT NULL", null))
+			Assert.Equal(new[] { born }, facts.GetOrderedIDs());
 	}
 }
