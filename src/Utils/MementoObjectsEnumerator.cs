@@ -110,30 +110,15 @@ namespace FTM.Data.DF.Utils
                         // same table never collide on names.
                         _deletedUpdatedRecordsTableName = "ENUM_" + _tblDataProvider.TableName + "_DELETED_" + tempDelUpdTableGuid;
                         string createTblStmnt;
-                        // With all columns, the capture table copies the source definition without
-                        // constraints. With chosen columns, it is built only from those columns'
-                        // definitions.
+                        // The capture table is built from the columns' definitions (name, type, NOT
+                        // NULL, default), so it keeps no key or REFERENCES of the source table. With
+                        // chosen columns, only those columns are taken. UNIQUE(ID) keeps the first
+                        // saved version of a row that changes more than once.
                         if (_columnsToRead == null) // all columns used
                         {
-                            // get a (memento) createstatement with no constraints and modified for being temp table
-                            createTblStmnt = SQLiteHelpers.GetCreationStatementWithoutConstraints(conn, _tblDataProvider.TableName);
-                            // modify basic createstatement and add field OriginalROWIDs before the close paranthesis
-
-                            var closeParIdx = createTblStmnt.IndexOf("(", 0, StringComparison.OrdinalIgnoreCase); // assume that we don't have default constraints that ceat all the mess
-                            var tableIdx = createTblStmnt.IndexOf("TABLE", 0, StringComparison.OrdinalIgnoreCase); // it should come just after CREATE
-                            var createIdx = createTblStmnt.IndexOf("CREATE", 0, StringComparison.OrdinalIgnoreCase);
-                            var closeParWithDefsIdx = createTblStmnt.LastIndexOf(')') + 5;
-
-                            // For "CREATE TABLE T (ID INT, A TEXT)" this adds "TEMP " after
-                            // "CREATE " and replaces "T " with the generated name. It then puts
-                            // ",OriginalRowId INT NOT NULL" before the last ')'. Every offset
-                            // after the first insert is shifted by 5, the length of "TEMP ".
-                            createTblStmnt = new StringBuilder(createTblStmnt) // quick and dirty, but works
-                                .Insert(createIdx + 7, "TEMP ")
-                                .Remove(tableIdx + 5 + 6, closeParIdx + 5 - (tableIdx + 5 + 6)) // remove original table name
-                                .Insert(tableIdx + 5 + 6, _deletedUpdatedRecordsTableName) // and add custome named table name
-                                .Insert(closeParWithDefsIdx - (closeParIdx + 5 - (tableIdx + 5 + 6)) + _deletedUpdatedRecordsTableName.Length, ",OriginalRowId INT NOT NULL")
-                                .ToString();
+                            createTblStmnt = "CREATE TEMP TABLE " + _deletedUpdatedRecordsTableName + " (" +
+                                string.Join(",", SQLiteHelpers.GetColumnsInfo(conn, _tblDataProvider.TableName).Select(item => item.definition)) +
+                                ",OriginalRowId INT NOT NULL,UNIQUE(ID))";
                         }
                         else // only non-empty columns
                         {
@@ -160,7 +145,7 @@ namespace FTM.Data.DF.Utils
                             });
                             // OriginalRowId holds the source RowID, so saved old rows sort into
                             // the same place the live rows held.
-                            stringBuilder.Append(",OriginalRowId INT NOT NULL)");
+                            stringBuilder.Append(",OriginalRowId INT NOT NULL,UNIQUE(ID))");
 
                             createTblStmnt = stringBuilder.ToString();
                         }
@@ -220,9 +205,9 @@ namespace FTM.Data.DF.Utils
                         // custom generated Name - otherwise name conflicts arise if more that one connection to database
                         _viewTableName = "ENUM_" + _tblDataProvider.TableName + "_VIEW_" + tempDelUpdTableGuid;
 
-                        // The first SELECT returns live rows whose ID is not in the inserted
-                        // table. The second adds the saved old rows. UNION drops exact duplicates,
-                        // and ORDER BY OriginalRowId restores table order.
+                        // The first SELECT returns live rows whose ID is neither in the inserted
+                        // table nor saved in the capture table. The second adds the saved old rows
+                        // in their place, and ORDER BY OriginalRowId restores table order.
                         createTblStmnt = "CREATE TEMP VIEW " + _viewTableName + " as " +
                             // all not-inserted records
                             "SELECT " + tmpTblRecords + ", " + _tblDataProvider.TableName + ".RowID as OriginalRowId" +
@@ -230,6 +215,7 @@ namespace FTM.Data.DF.Utils
                             " LEFT JOIN " + _insertedRecordsTableName +
                             " ON " + _tblDataProvider.TableName + ".ID = " + _insertedRecordsTableName + ".ID " +
                             " WHERE " + _insertedRecordsTableName + ".ID IS NULL " +
+                            " AND " + _tblDataProvider.TableName + ".ID NOT IN (SELECT ID FROM " + _deletedUpdatedRecordsTableName + ") " +
 
                             // union with (only) deleted (normal DB state) and updated (original DB state) records
                             "UNION " +
@@ -246,9 +232,8 @@ namespace FTM.Data.DF.Utils
                         // count rows
                         using (var cmd = new SQLiteCommand(conn))
                         {
-                            // The count is taken while the capture tables are still empty.
-                            // MoveNext never yields more than this many rows, even if the view
-                            // grows later.
+                            // The count is taken while the capture tables are still empty. Each
+                            // row then stands once in the view, either live or as saved.
                             cmd.CommandText = "SELECT COUNT() FROM " + _tblDataProvider.TableName;
                             var obj = cmd.ExecuteScalar();
                             _count = obj.ToInt64();

@@ -69,4 +69,31 @@ public class ChangeTrackingTests
 		m.StopTrackingDBChanges(false, true, "t", "d");
 		Assert.Equal((0L, 0L), (m.GetChangeMacroCommandProvider().GetCount(), m.GetChangeCommandProvider().GetCount()));
 	}
+
+	[Fact]
+	public void UndoHistoryKeepsItsMaximumOfVisibleCommands()
+	{
+		using var tree = new TempTree();
+		string Visible(IDatabaseManager m) => Sql(m, "SELECT count(*) FROM ChangeMacroCommand WHERE Deleted IS NOT 1");
+		using (IDatabaseManager m = tree.Open())
+		{
+			m.GetSettingsProvider().SetValue("ChangeMacroCommandMaxCount", "3");
+			var macros = m.GetChangeMacroCommandProvider();
+			for (int i = 0; i < 5; i++) macros.CreateObjectWithData(D("Title", "t"));
+			Assert.Equal("3", Visible(m));
+			macros.DeleteEmpty(null, null, CancellationToken.None);
+			macros.CreateObjectWithData(D("Title", "t"));
+			macros.CreateObjectWithData(D("Title", "t"));
+			Assert.Equal("3", Visible(m));
+			Assert.True(macros.SetDeleted((int)macros.GetObjectIDByFilter("Deleted IS NOT 1")));
+			macros.CreateObjectWithData(D("Title", "t"));
+			Assert.Equal("3", Visible(m));
+		}
+		// Reopened with 3 visible and 3 soft-deleted rows.
+		using (IDatabaseManager m = tree.Open())
+		{
+			m.GetChangeMacroCommandProvider().CreateObjectWithData(D("Title", "t"));
+			Assert.Equal("3", Visible(m));
+		}
+	}
 }

@@ -1,3 +1,4 @@
+using System.Data.SQLite;
 using FTM.Data.DF;
 using FTM.Data.DF.DataObjectProvider;
 using FTM.Data.DF.Utils;
@@ -67,6 +68,32 @@ public class ContactHintTests
 	}
 
 	[Fact]
+	public void AnEditThatMetABusyFileIsWrittenOnceLater()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var contacts = m.GetContactProvider();
+		long id = contacts.CreateObjectWithData(D("InvitationSource", "ada@x.org", "Status", 0));
+		contacts.Commit();
+		var contact = contacts.GetObject(id);
+		contact["Status"] = 1;
+		contact.Save();
+		using (var other = new SQLiteConnection("Data Source=" + tree.PathOf("tree.db")))
+		using (var writeLock = new SQLiteCommand("BEGIN IMMEDIATE", other))
+		{
+			other.Open();
+			writeLock.ExecuteNonQuery();
+			contacts.Commit();
+			Assert.Equal("0", Sql(m, "SELECT Status FROM Contact"));
+		}
+		contacts.Commit();
+		Assert.Equal("1", Sql(m, "SELECT Status FROM Contact"));
+		contacts.StopSharingForEmail("ada@x.org");
+		contacts.Commit();
+		Assert.Equal("0", Sql(m, "SELECT Status FROM Contact"));
+	}
+
+	[Fact]
 	public void AWNodesWithMedia()
 	{
 		using var tree = new TempTree();
@@ -87,6 +114,8 @@ public class ContactHintTests
 		Delete(media, file);
 		Assert.False(media.ContainsObject(file));
 		Assert.Equal(2, nodes.GetCount());
+		// These tables have no SyncVersion column.
+		Assert.Equal((0L, 0L, 0L), (nodes.GetMaxSyncVersion(), media.GetMaxSyncVersion(), m.GetFindMyPastHintProvider().GetMaxSyncVersion()));
 	}
 
 	[Fact]

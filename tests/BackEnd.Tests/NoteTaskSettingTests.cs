@@ -163,4 +163,47 @@ public class NoteTaskSettingTests
 		m.GetWebLinkProvider().Commit();
 		Assert.InRange(changedAt.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
 	}
+
+	[Fact]
+	public void LastUpdateDateAndMaximaFollowTheTableAndQueuedEdits()
+	{
+		using var tree = new TempTree();
+		var far = new DateTime(2100, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+		using (IDatabaseManager m = tree.Open())
+		{
+			var notes = m.GetNoteProvider();
+			Assert.Equal(default, notes.LastUpdateDate);
+			Assert.Equal(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc), notes.GetMaxDateTime("UpdateDate"));
+			long a = notes.CreateObjectWithData(D("NoteText", "a", "SyncVersion", 50L));
+			DateTime inserted = notes.GetMaxDateTime("UpdateDate");
+			Assert.InRange(inserted, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
+			Assert.Equal(inserted, notes.LastUpdateDate);
+			Edit(notes, a, "UpdateDate", null);
+			Assert.Equal("", Sql(m, $"SELECT UpdateDate FROM Note WHERE ID = {a}"));
+
+			notes.CreateObjectWithData(D("NoteText", "b", "CreateDate", far));
+			var queued = notes.GetObject(a);
+			queued["CreateDate"] = far.AddYears(-1);
+			queued.Save();
+			Assert.Equal(far, notes.GetMaxDateTime("CreateDate"));
+		}
+		using (IDatabaseManager m = tree.Open())
+		{
+			var notes = m.GetNoteProvider();
+			var queued = notes.GetObject(notes.GetObjectIDByFilter("NoteText = 'b'"));
+			queued["SyncVersion"] = 3L;
+			queued.Save();
+			Assert.Equal(50, notes.GetMaxSyncVersion());
+		}
+		using (IDatabaseManager m = tree.Open())
+		{
+			var notes = m.GetNoteProvider();
+			long c = notes.CreateObjectWithData(D("NoteText", "c", "SyncVersion", 5L));
+			Assert.Equal(50, notes.GetMaxSyncVersion());
+			Delete(notes, c);
+			Assert.Equal(50, notes.GetMaxSyncVersion());
+			notes.CreateObjectWithData(D("NoteText", "d", "SyncVersion", 5_000_000_000L));
+			Assert.Equal(5_000_000_000L, notes.GetMaxSyncVersion());
+		}
+	}
 }

@@ -102,4 +102,44 @@ public class PeopleTests
 		}
 		Assert.Equal(new[] { $"{john}-{other}", $"{same}-{other}" }, Duplicates(m, false, tree.PathOf("other.db")).OrderBy(s => s));
 	}
+
+	[Fact]
+	public void PeopleReadByChosenColumnsAndCreatedWithTheirDefaults()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var people = m.GetPersonProvider();
+		Person(m, "Ada /Lovelace/", "F");
+		long bob = Person(m, "Bob /Brown/", "M");
+		Assert.Equal("Bob Brown", people.GetObject(bob, "FullName")["FullName"]);
+		var partial = people.GetObject(bob, "Sex", "ID");
+		Assert.Equal((bob, "Bob Brown"), (partial.ID, partial["FullName"]));
+
+		var created = people.CreateAndReturnObjectWithData(D());
+		Assert.Equal((Sql(m, $"SELECT UID FROM Person WHERE ID = {created.ID}"), 2L, 0L, true),
+			(created["UID"], Convert.ToInt64(created["Sex"]), Convert.ToInt64(created["SyncVersion"]), created["CreateDate"] is DateTime));
+	}
+
+	[Fact]
+	public void AWalkOverPeopleGivesEachOnceWhileSomeAreEdited()
+	{
+		using var tree = new TempTree();
+		using IDatabaseManager m = tree.Open();
+		var people = m.GetPersonProvider();
+		for (int i = 0; i < 250; i++) people.CreateObjectWithData(D());
+		people.Commit();
+		var seen = new List<long>();
+		foreach (var person in people.EnumerateAllObjects())
+		{
+			seen.Add(person.ID);
+			if (seen.Count == 10)
+			{
+				Edit(people, 20, "FullName", "Ada");
+				Edit(people, 20, "FullName", "Ada Lovelace");
+				Edit(people, 30, "FullName", "Bob Brown");
+			}
+		}
+		Assert.Equal(Enumerable.Range(1, 250).Select(i => (long)i), seen);
+		Assert.Equal("Ada Lovelace", Sql(m, "SELECT FullName FROM Person WHERE ID = 20"));
+	}
 }

@@ -12,6 +12,17 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         public override string TableName { get { return "AWNodeMedia"; } }
 
         /// <summary>
+        /// AW node media rows carry no sync version column.
+        /// </summary>
+        protected override bool HasSyncVersionColumn
+        {
+            get
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// The table is created on construction, so the provider is usable right away.
         /// </summary>
         public SQLiteAWNodeMediaProvider(ISQLiteDatabaseManager databaseManager)

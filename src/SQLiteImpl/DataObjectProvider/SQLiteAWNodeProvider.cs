@@ -12,6 +12,17 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         public override string TableName { get { return "AWNode"; } }
 
         /// <summary>
+        /// AW node rows carry no sync version column.
+        /// </summary>
+        protected override bool HasSyncVersionColumn
+        {
+            get
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// The table is created on construction, so the provider is usable right away.
         /// </summary>
         public SQLiteAWNodeProvider(ISQLiteDatabaseManager databaseManager)

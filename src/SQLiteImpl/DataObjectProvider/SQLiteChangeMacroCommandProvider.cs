@@ -22,15 +22,21 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         public const string ProviderTableName = "ChangeMacroCommand";
 
         /// <summary>
-        /// In-memory count checked against the maximum. It is seeded from GetCount() and adjusted
-        /// on create, on remove and by the number of rows soft-deleted.
+        /// Rows not soft-deleted.
+        /// </summary>
+        private const string NotDeletedFilter = "Deleted IS NULL OR Deleted != 1";
+
+        /// <summary>
+        /// In-memory count of rows not soft-deleted, checked against the maximum. It is counted
+        /// anew on open, on remove and on soft delete, and adjusted on create and by the number of
+        /// rows soft-deleted there.
         /// </summary>
         private long _macroCommandCount;
 
         public SQLiteChangeMacroCommandProvider(ISQLiteDatabaseManager databaseManager)
             : base(databaseManager)
         {
-            _macroCommandCount = GetCount();
+            _macroCommandCount = GetNumberOfObjectsByFilter(NotDeletedFilter);
         }
 
         private int GetChangeMacroCommandMaxCount()
@@ -64,9 +70,9 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         public override void RemoveObject(long objectID)
         {
             base.RemoveObject(objectID);
-            // Runs only after the base removal succeeds, so a throwing removal leaves the count
-            // unchanged.
-            _macroCommandCount--;
+            // Counted anew, since the removed row may have been soft-deleted already. Runs only
+            // after the base removal succeeds.
+            _macroCommandCount = GetNumberOfObjectsByFilter(NotDeletedFilter);
         }
         public override string TableName => ProviderTableName;
 
@@ -113,7 +119,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         }
 
         /// <summary>
-        /// Soft delete only. It leaves _macroCommandCount unchanged and writes no journal entry.
+        /// Soft delete only. It counts _macroCommandCount anew and writes no journal entry.
         /// </summary>
         public bool SetDeleted(int id)
         {
@@ -136,6 +142,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                         updated = affected > 0;
                     }
                 });
+                _macroCommandCount = GetNumberOfObjectsByFilter(NotDeletedFilter);
                 return updated;
             }
             catch (SQLiteException e)

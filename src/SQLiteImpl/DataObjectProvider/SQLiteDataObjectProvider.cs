@@ -232,7 +232,8 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 }
                 else
                 {
-                    columnNamesList = string.Join(",", columnNames);
+                    // ID first: a partial read takes the ID from the reader's column 0.
+                    columnNamesList = "ID," + string.Join(",", columnNames);
                 }
                 string selectObject = $"SELECT {columnNamesList} FROM {TableName} WHERE ID=?";
                 using (var cmd = GetSQLiteCommand(selectObject))
@@ -323,7 +324,10 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     using (var cmd = this.GetSQLiteCommand(cmdLastUpdateDate))
                     {
                         object lastUpdateDateResult = cmd.Object.ExecuteScalar();
-                        resData = ((DateTime)lastUpdateDateResult).ToUniversalTime();
+                        if (!(lastUpdateDateResult is DBNull))
+                        {
+                            resData = SQLiteDateTimeConverter.FromUnixEpochTime(lastUpdateDateResult.ToInt64());
+                        }
                     }
                 }
                );
@@ -524,14 +528,14 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
             IDictionary<string, object> defVal = FillValues(initialValues);
             long inserededRow = CreateObjectWithData_Impl(defVal);
             defVal["ID"] = inserededRow;
-            // Columns not supplied are set to null, so the returned object carries every table
-            // column without reading the row back. These are nulls, not the values the database
-            // filled in from column defaults.
+            // Columns not supplied are read back from the new row, so the returned object carries
+            // the values the database filled in from column defaults.
+            var insertedObject = GetObject(inserededRow);
             foreach (var columnName in ColumnNames)
             {
                 if (!defVal.ContainsKey(columnName))
                 {
-                    defVal[columnName] = default;
+                    defVal[columnName] = insertedObject[columnName];
                 }
             }
             var ret = new SQLiteDataObject(defVal, this, false, true, true)
@@ -1909,8 +1913,8 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
             bool pendingChangesNotEmpty = _pendingChanges.Count > 0;
             if (pendingChangesNotEmpty)
             {
-                // A swap, not a copy. Whatever the back buffer holds at this moment becomes the
-                // new front buffer.
+                // A swap, not a copy. The back buffer is empty here (cleared after every write or
+                // merged back on failure), so the new front buffer starts empty.
                 var tmp = _pendingChanges;
                 _pendingChanges = _pendingChangesBackBuffer;
                 _pendingChangesBackBuffer = tmp;
@@ -2120,17 +2124,16 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         {
             foreach (string columnName in _maxDateTimes.Keys.ToList())
             {
-                // The cast to DateTime below requires every pending value for a tracked column to
-                // be a boxed DateTime.
-                var newValues = pendingChanges.Values.Where(x => x.ContainsKey(columnName)).Select(x => x[columnName]).ToList();
+                // Only DateTime values can raise the maximum; a null set on the column is skipped.
+                var newValues = pendingChanges.Values.Where(x => x.ContainsKey(columnName) && x[columnName] is DateTime).Select(x => x[columnName]).ToList();
 
                 if (newValues.Any())
                 {
                     var newMaxUpdDateTime = newValues.Max(x => (DateTime)x);
                     var currentMaxUpdDateTime = _maxDateTimes[columnName];
 
-                    // Lifted comparison: a null cached entry is never raised. GetMaxDateTime
-                    // always stores a value.
+                    // Lifted comparison: a null cached entry, left for GetMaxDateTime to read
+                    // again, is never raised.
                     if (newMaxUpdDateTime > currentMaxUpdDateTime)
                     {
                         _maxDateTimes[columnName] = newMaxUpdDateTime;
@@ -2151,6 +2154,11 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     {
                         _maxDateTimes[columnName] = newUpdDateTime;
                     }
+                }
+                else if (!values.ContainsKey(columnName))
+                {
+                    // The column default gave the value, which is unknown here: read it again.
+                    _maxDateTimes[columnName] = null;
                 }
             }
         }
@@ -2409,7 +2417,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
             // provider raise it.
             if (_maxVersion.HasValue)
             {
-                return (int)_maxVersion.Value;
+                return _maxVersion.Value;
             }
 
             long maxVersion = 0;
@@ -2420,14 +2428,8 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 {
                     return;
                 }
-                long maxSyncVersionInPendingChanges;
-                // Queued changes are checked first. If any carries a positive SyncVersion, their
-                // maximum is used and the table is not queried.
-                if (TryGetMaxSyncVersionFromPendingChanges(out maxSyncVersionInPendingChanges))
-                {
-                    maxVersion = maxSyncVersionInPendingChanges;
-                    return;
-                }
+                // Queued changes count together with the table's maximum.
+                TryGetMaxSyncVersionFromPendingChanges(out maxVersion);
 
                 var selectQuery = "SELECT MAX(SyncVersion) FROM " + TableName;
 
@@ -2438,7 +2440,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     {
                         return;
                     }
-                    maxVersion = objResult.ToInt64();
+                    maxVersion = Math.Max(maxVersion, objResult.ToInt64());
                 }
             });
             _maxVersion = maxVersion;
@@ -2469,11 +2471,8 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 {
                     return;
                 }
-                if (TryGetMaxDateTimeFromPendingChanges(columnName, out var maxDateTimeFromPendingChanges))
-                {
-                    maxUpdateTime = maxDateTimeFromPendingChanges;
-                    return;
-                }
+                // Queued values count together with the table's maximum.
+                TryGetMaxDateTimeFromPendingChanges(columnName, out maxUpdateTime);
 
                 var selectQuery = $"SELECT MAX({columnName}) FROM {TableName}";
 
@@ -2481,7 +2480,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 {
                     using (var reader = cmd.Object.ExecuteReader())
                     {
-                        if (reader.Read() && !reader.IsDBNull(0))
+                        if (reader.Read() && !reader.IsDBNull(0) && reader.GetDateTime(0) > maxUpdateTime)
                         {
                             maxUpdateTime = reader.GetDateTime(0);
                         }
@@ -2784,10 +2783,10 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         }
 
         /// <summary>
-        /// Merges back-buffer entries that failed to write into the front buffer. Front-buffer
-        /// values were queued after the swap and win. Only columns missing there are taken from the
-        /// back buffer. Example: back {Name=A, Age=5} and front {Name=B} give front {Name=B,
-        /// Age=5}.
+        /// Merges back-buffer entries that failed to write into the front buffer, then empties the
+        /// back buffer. Front-buffer values were queued after the swap and win. Only columns
+        /// missing there are taken from the back buffer. Example: back {Name=A, Age=5} and front
+        /// {Name=B} give front {Name=B, Age=5}.
         /// </summary>
         protected void ReturnBackBackbuffer()
         {
@@ -2809,6 +2808,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                     _pendingChanges[item.Key] = item.Value;
                 }
             }
+            _pendingChangesBackBuffer.Clear();
             ReleasePendingChangesObject();
         }
         #endregion
@@ -3047,9 +3047,8 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
             if (values.TryGetValue("SyncVersion", out object syncVersion))
             {
                 long sVer = syncVersion.ToInt64();
-                // A long? compared with null is false, so the HasValue test is what seeds the
-                // first value.
-                if ((sVer > _maxVersion) || !_maxVersion.HasValue)
+                // A long? compared with null is false, so an unread maximum stays unread.
+                if (sVer > _maxVersion)
                 {
                     _maxVersion = sVer;
                 }
@@ -3063,9 +3062,12 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 return;
             }
 
-            // Sets rather than raises: after a delete, the version taken from settings replaces
-            // the cached one even when it is lower.
-            _maxVersion = syncVersion;
+            // Raises only: after a delete, the version taken from settings never lowers the
+            // cached one.
+            if (syncVersion > _maxVersion)
+            {
+                _maxVersion = syncVersion;
+            }
         }
 
         /// <summary>

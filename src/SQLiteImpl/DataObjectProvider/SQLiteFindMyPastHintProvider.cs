@@ -51,6 +51,17 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
         public override string TableName => "FindMyPastMatches";
 
+        /// <summary>
+        /// Match rows carry no sync version column.
+        /// </summary>
+        protected override bool HasSyncVersionColumn
+        {
+            get
+            {
+                return false;
+            }
+        }
+
         protected override IDictionary<string, object> DefaultValues()
         {
             return new Dictionary<string, object>() { { "ID", 0 }, { "FMP_PersonID", "" }, { "Status", (int) SearchServiceMatchStatusType.Ignored } };
