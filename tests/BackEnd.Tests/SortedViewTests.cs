@@ -37,8 +37,8 @@ public class SortedViewTests
 
 		await sorted.SetFilteredIds(new List<long> { bob, ada });
 		Assert.Equal(new[] { ada, bob }, sorted.GetOrderedIDs());
-		await sorted.SetFilteredIds(new List<long> { bob }, FilterMode.Exclude);
-		Assert.Equal(new[] { ann, ada }, sorted.GetOrderedIDs());
+		await sorted.SetFilteredIds(new List<long> { bob, ada }, FilterMode.Exclude);
+		Assert.Equal(new[] { ann }, sorted.GetOrderedIDs());
 		await sorted.SetFilteredIds(new List<long>());
 		Assert.Equal(3, sorted.Count);
 
@@ -77,6 +77,10 @@ public class SortedViewTests
 		Edit(m.GetFactProvider(), aka, "Text", "Rob /Zz/");
 		sorted.UpdateAKARecord(bob);
 		Assert.Equal(new[] { bob, ann, bob }, sorted.GetOrderedIDs());
+		// The finds read the edited alternate name; the pairs overload matches each row on its own name.
+		Assert.Equal((2L, -1L), (sorted.FindFirstIndex("FullNameReversed", "Zz"), sorted.FindFirstIndex("FullNameReversed", "Adams")));
+		Assert.Equal(new[] { bob }, await sorted.FindAllIdx(("FullNameReversed", "Zz")));
+		Assert.Equal(new[] { bob }, await sorted.FindAllIdx(("FullNameReversed", "Smith")));
 		await sorted.SetFilteredIds(new List<long> { ann });
 		Assert.Equal(new[] { ann }, sorted.GetOrderedIDs());
 	}
@@ -113,6 +117,8 @@ public class SortedViewTests
 			Assert.Equal(new[] { ada, bob }, circle.GetOrderedIDs());
 			circle.FilteredIds = new List<long> { al };
 			Assert.Equal(new[] { al }, circle.GetOrderedIDs());
+			await circle.SetFilteredIds(new List<long> { al }, FilterMode.Exclude);
+			Assert.Equal(new[] { ann, ada, bob }, circle.GetOrderedIDs());
 			// Excluding nobody shows the whole circle.
 			await circle.SetFilteredIds(new List<long>(), FilterMode.Exclude, false);
 			Assert.Equal(new[] { ann, ada, al, bob }, circle.GetOrderedIDs());

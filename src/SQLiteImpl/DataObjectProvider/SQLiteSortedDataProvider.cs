@@ -1256,6 +1256,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
             FilterMode filterMode = FilterMode.Include,
             bool emptyIdsListResetsFilter = true)
         {
+            var filterModeChanged = _filterMode != filterMode;
             _filterMode = filterMode;
             return DatabaseQueue.ExecuteAsync(conn =>
             {
@@ -1317,8 +1318,8 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                                 }
                             }
 
-                            // check whether IDs in lists are same
-                            resortNeeded =
+                            // check whether IDs in lists or the filter mode changed
+                            resortNeeded = filterModeChanged ||
                                 filteredIds.Except(oldListOfIDs).Any() || // try to resort if any ids are missing
                                 oldListOfIDs.Except(filteredIds).Any();   // try to resort if there are any differences
                             if (!resortNeeded)   // there is no diff between old and current list

@@ -387,6 +387,17 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                         }
                     }
 
+                    // The AKA people row, which the finds read, takes its names again from the
+                    // refreshed AKA fact table, as when the list is built.
+                    foreach (var nameColumn in new[] { "FullName", "FullNameReversed" }.Where(c => c == "FullName" ? needUpdateFullNames : needUpdateFullNamesReversed))
+                    {
+                        using (var dbCommandWithID = GetSQLiteCommand("UPDATE " + _akaPeopleTempTableName + " SET " + nameColumn + "=(SELECT " + nameColumn + " FROM " + _akaFactTempTableName + " WHERE " + _akaFactTempTableName + ".ID = " + _akaPeopleTempTableName + ".ID) WHERE ID = ?"))
+                        {
+                            dbCommandWithID.Object.Parameters.Add(new SQLiteParameter() { Value = recordID });
+                            dbCommandWithID.Object.ExecuteNonQuery();
+                        }
+                    }
+
                     //calculation of rowid for updated rows
 
                     using (var cmd_rowid = new SQLiteCommand(conn))
@@ -1268,14 +1279,17 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                             var value = param.Item2;
                             var paramName = "@value" + str_conditions.Count;
                             var str_condition = value?.IndexOf('%') >= 0 || value?.IndexOf('_') >= 0
-                                    ? "Source." + columnName + " like " + paramName
-                                    : "STARTSWITH(" + paramName + ", Source." + columnName + ")";
+                                    ? "{0}." + columnName + " like " + paramName
+                                    : "STARTSWITH(" + paramName + ", {0}." + columnName + ")";
                             str_conditions.Add(str_condition);
                             str_values.Add(value ?? string.Empty);
                         }
 
-                        string cmdText = "SELECT " + TempTableName + ".ID FROM " + TempTableName + "," + (_formattedPeopleTempTableName != null ? _formattedPeopleTempTableName : GetFromClause()) + " AS Source WHERE "
-                            + TempTableName + ".ID = Source.ID AND " + string.Join(" AND ", str_conditions) + " ORDER BY " + TempTableName + ".RowID";
+                        // As in the one-pair overload, an alternate-name row is matched on its AKA people row.
+                        var conditions = string.Join(" AND ", str_conditions);
+                        string cmdText = "SELECT " + TempTableName + ".ID FROM " + TempTableName + " JOIN " + (_formattedPeopleTempTableName != null ? _formattedPeopleTempTableName : GetFromClause()) + " AS Source ON "
+                            + TempTableName + ".ID = Source.ID LEFT JOIN " + _akaPeopleTempTableName + " AS SourceAKA ON " + TempTableName + ".ID = SourceAKA.ID AND " + TempTableName + ".AKA = 1 WHERE ("
+                            + TempTableName + ".AKA = 0 AND " + string.Format(conditions, "Source") + ") OR (" + TempTableName + ".AKA = 1 AND " + string.Format(conditions, "SourceAKA") + ") ORDER BY " + TempTableName + ".RowID";
                         using (var cmd = new SQLiteCommand(cmdText, conn))
                         {
                             for (int i = 0; i < str_values.Count; i++)

@@ -151,6 +151,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables
         /// </summary>
         public Task SetFilteredIds(IList<long> filteredIds, FilterMode filterMode = FilterMode.Include, bool emptyIdsListResetsFilter = true)
         {
+            var filterModeChanged = _filterMode != filterMode;
             _filterMode = filterMode;
             IsReady_Set(false);
             return DbQueue.ExecuteAsync((conn) =>
@@ -209,10 +210,10 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables
 
                         var hasNewIds = filteredIds.Except(oldIds).Any();
                         var hasMissedIds = oldIds.Except(filteredIds).Any();
-                        hasChanges = hasNewIds || hasMissedIds;
+                        hasChanges = hasNewIds || hasMissedIds || filterModeChanged;
                         if (!hasChanges)
                         {
-                            // Unchanged IDs: nulling filteredIds skips the rewrite below and
+                            // Unchanged IDs and mode: nulling filteredIds skips the rewrite below and
                             // leaves the table as it is.
                             filteredIds = null;
                         }
