@@ -51,6 +51,10 @@ namespace FTM.Data.DF
             {
                 return null;
             }
+            else if (reader.TokenType == JsonToken.StartArray)
+            {
+                return JToken.Load(reader);
+            }
             else
             {
                 // Numbers and booleans come back as the reader typed them.

@@ -216,6 +216,11 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 return null;
             }
 
+            if (reader.TokenType == Newtonsoft.Json.JsonToken.StartArray)
+            {
+                return Newtonsoft.Json.Linq.JToken.Load(reader);
+            }
+
             // Other values are returned as they are.
 
             return reader.Value;
