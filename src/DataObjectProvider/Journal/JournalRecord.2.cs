@@ -47,13 +47,17 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
 		        return false;
 			}
 			
-			// TableName is left out of equality, yet GetHashCode uses it; equal records with
-			// different table names hash differently.
+			// TableName is part of equality, as it is of GetHashCode.
 			return 
                 (
 	                Version == input.Version ||
 	                (Version != null &&
 	                 Version.Equals(input.Version))
+                ) &&
+                (
+	                TableName == input.TableName ||
+	                (TableName != null &&
+	                 TableName.Equals(input.TableName))
                 ) &&
                 (
 	                InternalVersion == input.InternalVersion &&
