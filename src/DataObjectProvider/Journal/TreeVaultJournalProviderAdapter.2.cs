@@ -76,8 +76,7 @@ namespace FTM.Data.DF.DataObjectProvider.Journal
 		
 		public (string currentVersion, string nextCurrentVersion, List<JournalRecord> changes) ChangesItemsFromVersionAndStartNew(string version, bool includeVersionChanges = false, string nextCurrentVersion = null)
 		{
-			// nextCurrentVersion is not forwarded; the provider always gets null.
-			return ((ITreeVaultJournalExtension)_journalProvider).ChangesItemsFromVersionAndStartNew(version, includeVersionChanges, null);
+			return ((ITreeVaultJournalExtension)_journalProvider).ChangesItemsFromVersionAndStartNew(version, includeVersionChanges, nextCurrentVersion);
 		}
 
 		public List<Dictionary<string, object>> CurrentChanges()
