@@ -105,12 +105,12 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.ChangeCommand
             var enumerator = _changeCommandProvider.EnumerateAllObjects(useLongOperationQueue, columnsToRead)
                                                    .Select(dataObject => new SQLiteDataObject(dataObject.AsDictionary(), this, false, true, true) {IsTrackUnsavedChangesEnable = true});
 
-            // Stored rows come first and deferred commands follow. The lock is held only while the
-            // deferred part is enumerated, and it stays held until the caller finishes or disposes
-            // the enumerator.
+            // Stored rows come first and deferred commands follow. The deferred part is copied
+            // under the lock and returned after the lock is released.
             foreach (var item in enumerator)
                 yield return item;
 
+            List<IDataObject> deferredItems;
             lock (_deferrableUpdateCreations)
             {
                 // The wrapper object is created once and cached, so later enumerations return the
@@ -119,9 +119,11 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.ChangeCommand
                                                                                                     item.cachedSQLObject
                                                                                                         ?? (item.cachedSQLObject
                                                                                                             = new SQLiteDataObject(item.content, this, false, false, true) {IsTrackUnsavedChangesEnable = true}));
-                foreach (var item in deferredEnumerator)
-                    yield return item;
+                deferredItems = deferredEnumerator.ToList();
             }
+
+            foreach (var item in deferredItems)
+                yield return item;
         }
 
         public IList<IDataObject> GetCommandsForMacroCommand(long macroCommandId)
@@ -134,12 +136,15 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.ChangeCommand
                 commandList.Add(new SQLiteDataObject(item.AsDictionary(), this, false, true, true));
             }
 
-            // This loop reads the deferred list without taking its lock.
-            foreach (var item in _deferrableUpdateCreations)
+            // This loop reads the deferred list under its lock.
+            lock (_deferrableUpdateCreations)
             {
-                if (item.content["ChangeMacroCommandID"].ToInt64() == macroCommandId)
+                foreach (var item in _deferrableUpdateCreations)
                 {
-                    commandList.Add(item.cachedSQLObject ?? (item.cachedSQLObject = new SQLiteDataObject(item.content, this, false, false, true)));
+                    if (item.content["ChangeMacroCommandID"].ToInt64() == macroCommandId)
+                    {
+                        commandList.Add(item.cachedSQLObject ?? (item.cachedSQLObject = new SQLiteDataObject(item.content, this, false, false, true)));
+                    }
                 }
             }
 
@@ -264,9 +269,13 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.ChangeCommand
             var valuesString = (string)newValues != "{}" ? (string)newValues : (string)oldValues; 
             if (valuesString != "{}")
             {
-                // The converter needs the table name to read that table's values correctly.
-                valuesDataConverter.TableName = tableName;
-                var fieldList = JsonConvert.DeserializeObject<Dictionary<string, object>>(valuesString, valuesDataConverter);
+                Dictionary<string, object> fieldList;
+                lock (valuesDataConverter)
+                {
+                    // The converter needs the table name to read that table's values correctly.
+                    valuesDataConverter.TableName = tableName;
+                    fieldList = JsonConvert.DeserializeObject<Dictionary<string, object>>(valuesString, valuesDataConverter);
+                }
 
                 if (fieldList != null && fieldList.ContainsKey("ID"))
                     objectMaybe= fieldList["ID"].ToInt64();
