@@ -152,7 +152,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider.CustomTables
 
                 using (var command = new SQLiteCommand(conn))
                 {
-                    command.CommandText = string.Format("CREATE TEMPORARY TABLE {0} AS SELECT * FROM {1} ORDER BY {2} ASC",
+                    command.CommandText = string.Format("CREATE TEMPORARY TABLE {0} AS SELECT * FROM {1} ORDER BY {2} COLLATE localized_caseinsensitive ASC",
                         sortedTempTableName, _backupTableName, SortedColumnTitle);
                     command.ExecuteNonQuery();
 
