@@ -36,6 +36,9 @@ public class MediaTests
 		var cloud = m.GetCloudMediaProvider();
 		Assert.Equal(new[] { (file, CloudMediaType.MediaFile), (original, CloudMediaType.MediaFileOriginal) },
 			cloud.EnumerateAllObjects().Select(c => (c.MediaFileID, c.TypeID)).OrderBy(c => c.TypeID));
+		// Original rows are listed by their own ID.
+		long copy = originals.CreateObjectWithData(D("MediaFileID", file, "FileHash", "def"));
+		Assert.Equal(new[] { original, copy }, cloud.GetAllExistedNotEmptyMediaIDs(tree.Folder, CloudMediaType.MediaFileOriginal, null));
 
 		Edit(files, file, "FileCaption", "Wedding");
 		Assert.Equal("Wedding", files.GetObject(file)["FileCaption"]);

@@ -38,7 +38,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
         public IEnumerable<CloudMedia> EnumerateAllObjects(
             bool useLongOperationQueue = false)
         {
-            return new NonBlockingObjectEnumerable<CloudMedia>(this, useLongOperationQueue: false);
+            return new NonBlockingObjectEnumerable<CloudMedia>(this, useLongOperationQueue: useLongOperationQueue);
         }
 
         public string TableName => cTableName;
@@ -332,7 +332,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                         // Original media resolve their file name through MediaFileOriginal and
                         // then MediaFile. The extra mfo.MediaFileID argument is passed to the
                         // existence check.
-                        cmdText = "SELECT mf.ID, " +
+                        cmdText = "SELECT mfo.ID, " +
                             "IS_FILE_NOT_EMPTY_AND_EXIST(mf.FileName, @path, mfo.MediaFileID), " +
                             $"cm.State FROM {TableName} cm LEFT JOIN MediaFileOriginal mfo ON " +
                             "mfo.ID = cm.MediaFileID LEFT JOIN MediaFile mf ON " +
