@@ -291,7 +291,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                         {
                             while (reader.Read())
                             {
-                                string res = reader.GetString(0);
+                                string res = (!reader.IsDBNull(0) ? reader.GetString(0) : string.Empty);
                                 // Rows with an empty guest ID are left out of the result.
                                 if (!string.IsNullOrEmpty(res))
                                 {
