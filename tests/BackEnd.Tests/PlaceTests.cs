@@ -37,6 +37,12 @@ public class PlaceTests
 		Assert.Equal(new[] { mary }, report[0].personIds);
 		Assert.Equal((boston, "church", false), (report[1].id, report[1].factText, report[1].factIsPrivate));
 		Assert.Equal(new[] { john, mary }, report[1].personIds);
+
+		// A saved edit not yet committed is in the report.
+		var death = facts.GetObject(Fact(m, mary, 3L));
+		death["PlaceID"] = boston;
+		death.Save();
+		Assert.Equal(3, ((IPlaceProviderForReports)places).GetPlaceDataForPlaceUsageReport(new[] { mary }).Count());
 	}
 
 	[Fact]

@@ -215,6 +215,9 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                         if (connection == null)
                             return;
 
+                        DatabaseManager.FactProvider.Commit();
+                        DatabaseManager.RelationshipProvider.Commit();
+
                         using (SQLiteCommand cmd = connection.CreateCommand())
                         {
                             // The table name is generated, so it is inserted as text; SQL
