@@ -37,6 +37,10 @@ public class SortedViewTests
 
 		await sorted.SetFilteredIds(new List<long> { bob, ada });
 		Assert.Equal(new[] { ada, bob }, sorted.GetOrderedIDs());
+		// A record outside the list moves no row.
+		Rename(m, ann, "Ann /Mid/");
+		sorted.UpdateRecord(ann);
+		Assert.Equal((0L, 1L), (sorted.GetIndexByObjectId(ada), sorted.GetIndexByObjectId(bob)));
 		await sorted.SetFilteredIds(new List<long> { bob, ada }, FilterMode.Exclude);
 		Assert.Equal(new[] { ann }, sorted.GetOrderedIDs());
 		await sorted.SetFilteredIds(new List<long>());

@@ -1023,7 +1023,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
                     var currentIndexOnSortedList = GetIndexByObjectId(recordId) + 1;
                     // if the current index was < 0 (no record was yet in sorted list) then perhaps the temp table is not present or even created
-                    if (currentIndexOnSortedList < 0)
+                    if (currentIndexOnSortedList <= 0)
                     {
                         return;
                     }
