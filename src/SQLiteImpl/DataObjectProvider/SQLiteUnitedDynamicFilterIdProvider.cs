@@ -457,7 +457,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
                 // connection is still usable.
                 ExecuteCommandSync(delegate (SQLiteConnection conn)
                     {
-                        if (conn == null) return;
+                        if (conn == null || _tableName == null) return;
                         using(var command = conn.CreateCommand())
                         {
                             command.CommandText = $"DROP TABLE {_tableName}";
