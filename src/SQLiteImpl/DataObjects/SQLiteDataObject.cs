@@ -81,9 +81,9 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjects
             {
                 if (value == _isTrackUnsavedChangesEnable) return;
 
-                // Turning tracking off drops the snapshot. Turning it back on takes a fresh
-                // snapshot at the next edit.
-                if (false == value)
+                // Turning tracking off drops the snapshot unless the row is matched by field
+                // values. Turning it back on takes a fresh snapshot at the next edit.
+                if (false == value && _unboxedValue_Id.HasValue && _IDIsUnique)
                 {
                     _contentBeforeSave = null;
                 }
@@ -118,7 +118,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjects
             {
                 // The snapshot is taken only once per save cycle, so it keeps the values read from
                 // storage, not those of later edits.
-                if (IsTrackUnsavedChangesEnable && _contentBeforeSave is null)
+                if ((IsTrackUnsavedChangesEnable || !(_unboxedValue_Id.HasValue && _IDIsUnique)) && _contentBeforeSave is null)
                 {
                     _contentBeforeSave = new ConcurrentDictionary<string, object>(_content);
                 }
