@@ -85,6 +85,9 @@ public class SyncTests
 		Assert.Equal("AMT-R2", sm.RelationshipProvider.GetRelationshipForFtmID("7").AmtID);
 		Assert.Null(sm.RelationshipProvider.GetRelationshipForAmtID("AMT-R1"));
 		Assert.False(sm.RelationshipProvider.UpdateRelationshipWithBadAmtId("AMT-R2", "7"));
+		// A relationship without its online id yet is read back.
+		sm.RelationshipProvider.AddRelationship(new Relationship { FtmID = "8", PersonID = 3, OtherID = 4, OwnerID = 3, CreatedTime = Now, ModifiedTime = Now });
+		Assert.Null(sm.RelationshipProvider.GetRelationshipForFtmID("8").AmtID);
 	}
 
 	[Fact]

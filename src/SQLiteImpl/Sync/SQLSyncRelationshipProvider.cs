@@ -418,8 +418,8 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
             Relationship rel = new Relationship
             {
                 ID = sqlReader.GetInt64(0),
-                FtmID = sqlReader.GetString(1),
-                AmtID = sqlReader.GetString(2),
+                FtmID = sqlReader.IsDBNull(1) ? null : sqlReader.GetString(1),
+                AmtID = sqlReader.IsDBNull(2) ? null : sqlReader.GetString(2),
                 PersonID = sqlReader.GetInt64(3),
                 OtherID = sqlReader.GetInt64(4),
                 OwnerID = sqlReader.GetInt64(5),
