@@ -237,7 +237,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
                                 settings.Add(new Setting
                                 {
                                     Name = selectReader.GetString(0),
-                                    StringValue = stringValue == null ? null : stringValue.ToString()
+                                    StringValue = stringValue == null || stringValue is DBNull ? null : stringValue.ToString()
                                 });
                             }
                             while (selectReader.Read());
