@@ -175,9 +175,9 @@ namespace FTM.Data.DF.SQLiteSimpleDB
                 //examples ( 3.7.X uses `` not ['] and Android uses no quotes ):
                 //^_persons    CREATE TABLE '_persons' ( rowid INTEGER)
                 //FTM4.24 ?    CREATE TABLE _persons( xref TEXT PRIMARY KEY  UNIQUE , gedcom TEXT, xrefAsInt INTEGER, ftmFlags INTEGER)
-                Regex sqlTable = new Regex(@"CREATE\s+TABLE\s+['`](\S+)['`]\s+\(\s*(.+)\s*\)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                Regex sqlTable = new Regex(@"CREATE\s+TABLE\s+['`]?(\S+?)['`]?\s*\(\s*(.+)\s*\)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
                 Regex sqlColumn = new Regex(@"^\s*['`]?(\S+?)['`]?\s+\.*", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-                // Only a quoted table name matches sqlTable. Unless there is exactly one match,
+                // The table name may be quoted or not. Unless there is exactly one match,
                 // the table is left unchanged.
                 MatchCollection matches = sqlTable.Matches(createStrFromDb);
                 if (matches.Count == 1 && matches[0].Groups.Count == 3)//Collection should contain one match with two groups

@@ -57,6 +57,10 @@ public class SimpleDatabaseTests
 		db.CheckTableDescription("p_s", new[] { Xref, Gedcom });
 		db.Query("INSERT INTO p_s VALUES('I2', 'g2')");
 		Assert.Equal(new[] { "I2 g2" }, Rows(db, "SELECT xref, gedcom FROM p_s"));
+		// A table whose stored name has no quotes gets its missing columns too.
+		db.Query("CREATE TABLE plain(xref TEXT)");
+		db.CheckTableDescription("plain", new[] { Xref, Gedcom });
+		db.Query("INSERT INTO plain VALUES('I3', 'g3')");
 	});
 
 	[Fact]
