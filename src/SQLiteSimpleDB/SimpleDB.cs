@@ -221,8 +221,8 @@ namespace FTM.Data.DF.SQLiteSimpleDB
         }
 
         /// <summary>
-        /// The caller must dispose the response. _connMutex is held only while the statement
-        /// starts, not while rows are read.
+        /// The caller must dispose the response. _connMutex is held until then, so rows are read
+        /// while no other query runs.
         /// </summary>
         public SimpleDBResponse QueryResponse(string qStr)
         {

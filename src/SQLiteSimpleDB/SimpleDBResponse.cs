@@ -78,13 +78,14 @@ namespace FTM.Data.DF.SQLiteSimpleDB
                 _cmd = new SQLiteCommand(qStr, con);
                 _reader = _cmd.ExecuteReader();
             }
-            finally
+            catch
             {
-                // The lock is released as soon as the reader exists, so reading rows is not
-                // serialized with other queries.
+                // The lock is held until Dispose, so reading rows is serialized with other
+                // queries; it is released here only if the statement fails.
                 if (_lockWasTaken)
                     System.Threading.Monitor.Exit(_lockObj);
                 _lockWasTaken = false;
+                throw;
             }
         }
 
