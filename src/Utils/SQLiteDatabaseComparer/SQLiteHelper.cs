@@ -69,7 +69,7 @@ namespace FTM.Data.DF.Utils.SQLiteDatabaseComparer
             {
                 // LIMIT 0 returns no rows, but the reader still reports the column names and
                 // types.
-                cmd.CommandText = $"SELECT * FROM {dbName}.{tableName} LIMIT 0";
+                cmd.CommandText = $"SELECT * FROM {dbName}.\"{tableName.Replace("\"", "\"\"")}\" LIMIT 0";
                 using (var reader = cmd.ExecuteReader())
                 {
                     for (int i = 0; i < reader.FieldCount; i++)
