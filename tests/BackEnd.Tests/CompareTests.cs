@@ -73,17 +73,21 @@ public class CompareTests
 		using var m = tree.Open();
 		long ada = Person(m, "Ada /Lovelace/"), birth = Fact(m, ada, 2L);
 		Sql(m, "INSERT INTO Note(ID, NoteText) VALUES(1, NULL), (2, CAST(x'610000' AS TEXT))");
+		Sql(m, "CREATE TABLE Extra(ID INTEGER, V TEXT); INSERT INTO Extra VALUES(7, 'a')");
 		m.FullBackupTo(tree.PathOf("copy.db"));
 		using (var copy = tree.Open("copy.db", createNewIfAbsend: false))
 		{
+			// The copy's table has no ID column: its rows are paired by rowid.
+			Sql(copy, "DROP TABLE Extra; CREATE TABLE Extra(V TEXT); INSERT INTO Extra VALUES('b')");
 			Edit(copy.GetPersonProvider(), ada, "Title", "Dr");
 			Edit(copy.GetFactProvider(), birth, "Date", "1850");
 			Sql(copy, "UPDATE Note SET NoteText = 'new'");
 		}
-		var report = Report(m.CompareWithFile(tree.PathOf("copy.db"), null, new[] { "Person", "Fact", "Note" }, null, noteTableSkipZeroTextContent: true));
+		var report = Report(m.CompareWithFile(tree.PathOf("copy.db"), null, new[] { "Person", "Fact", "Note", "Extra" }, null, noteTableSkipZeroTextContent: true));
 		Assert.Contains($"4 Person Title {ada} null|\"Dr\"", report);
 		Assert.Contains($"4 Fact Date {birth} null|\"1850\"", report);
 		Assert.Contains("4 Note NoteText 1 null|\"new\"", report);
+		Assert.Contains("4 Extra V 1 \"a\"|\"b\"", report);
 		Assert.DoesNotContain(report, r => r.StartsWith("4 Note NoteText 2"));
 	}
 }

@@ -44,8 +44,8 @@ namespace FTM.Data.DF.Utils
                     case TableRowDifferenceItem row when IsTableCompared(row.TableName):
                         var table = SqLiteHelper.QuoteIdentifier(row.TableName);
                         if (!keys.TryGetValue(row.TableName, out var key))
-                            keys[row.TableName] = key = SqLiteHelper.GetColumns(conn, "main", row.TableName)
-                                .Any(c => string.Equals(c.name, "ID", StringComparison.OrdinalIgnoreCase)) ? "ID" : "RowID";
+                            keys[row.TableName] = key = new[] { "main", "second" }.All(db => SqLiteHelper.GetColumns(conn, db, row.TableName)
+                                .Any(c => string.Equals(c.name, "ID", StringComparison.OrdinalIgnoreCase))) ? "ID" : "RowID";
                         if (row.DifferenceType != DifferenceType.NotEqual)
                         {
                             var isOriginal = row.DifferenceType == DifferenceType.MissedInSecond;

@@ -137,9 +137,10 @@ namespace FTM.Data.DF.Utils.SQLiteDatabaseComparer
                 // type agree in both files.
                 var nameComparer = EqualityComparerFactory.Create<(string name, string type)>(x => 7*x.name.GetHashCode() + 13*x.type.GetHashCode(), (x, y) => x.name == y.name && x.type == y.type);
 
-                // Rows are paired by ID when the original table has an ID column (any case),
+                // Rows are paired by ID when both tables have an ID column (any case),
                 // otherwise by SQLite rowid.
-                var useRowId = originalColumns.All(item => !string.Equals(item.name, "ID", StringComparison.OrdinalIgnoreCase)); 
+                var useRowId = originalColumns.All(item => !string.Equals(item.name, "ID", StringComparison.OrdinalIgnoreCase))
+                    || secondColumns.All(item => !string.Equals(item.name, "ID", StringComparison.OrdinalIgnoreCase)); 
                 
                 foreach (var column in originalColumns.Intersect(secondColumns, nameComparer))
                 {

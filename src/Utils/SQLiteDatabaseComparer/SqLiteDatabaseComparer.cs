@@ -150,9 +150,10 @@ namespace FTM.Data.DF.Utils.SQLiteDatabaseComparer
                     x => (x.name.GetHashCode() * 7 + x.type.GetHashCode() * 13),
                     (x, y) => x.name == y.name && x.type == y.type);
 
-                // A table with no ID column in main has its rows paired by SQLite's rowid instead,
-                // for example a table holding only Name.
-                var useRowId = originalColumns.All(item => !item.name.Equals("ID", StringComparison.OrdinalIgnoreCase));
+                // A table with no ID column in one of the files has its rows paired by SQLite's
+                // rowid instead, for example a table holding only Name.
+                var useRowId = originalColumns.All(item => !item.name.Equals("ID", StringComparison.OrdinalIgnoreCase))
+                    || secondColumns.All(item => !item.name.Equals("ID", StringComparison.OrdinalIgnoreCase));
                 foreach (var column in originalColumns.Intersect(secondColumns, tupleComparer))
                 {
                     // For the ID column itself, the two sets of IDs are compared instead of
