@@ -109,7 +109,7 @@ namespace FTM.Data.DF.Utils.SQLiteDatabaseComparer
                 foreach (var redundant in secondColumns.Except(originalColumns, nameComparer))
                 {
                     var (name, type) = redundant;
-                    yield return new TableStructureDifferenceItem(tableName, name, type, null, DifferenceType.MissedInOriginal);
+                    yield return new TableStructureDifferenceItem(tableName, name, null, type, DifferenceType.MissedInOriginal);
                 }
 
                 // Item2 is the original type and Item3 the second type.

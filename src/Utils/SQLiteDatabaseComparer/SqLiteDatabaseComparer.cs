@@ -114,8 +114,8 @@ namespace FTM.Data.DF.Utils.SQLiteDatabaseComparer
                     yield return new TableStructureDifferenceItem(
                         tableName: tableName,
                         columnName: name,
-                        originalColumnType: type,
-                        secondColumnType: null,
+                        originalColumnType: null,
+                        secondColumnType: type,
                         difference: DifferenceType.MissedInOriginal);
                 }
 
