@@ -12,7 +12,7 @@ namespace FTM.Data.DF.Utils
     /// <summary>
     /// Dictionary whose entries live in a SQLite table rather than in memory. Every member runs SQL
     /// through the database queue, and each value is stored as serialized bytes. Dispose drops the
-    /// table and deletes the database file.
+    /// table and deletes the database file once no table remains in it.
     /// </summary>
     public class SQLiteDictionary<TValue> : IDictionary<string, TValue>, IDisposable
     {
@@ -115,7 +115,7 @@ namespace FTM.Data.DF.Utils
         public SQLiteDictionary(string dbPath, string password) : this(new DatabaseQueue(dbPath, password))
         {
             // The chained constructor has already created the table by this point. Dispose later
-            // deletes the file at dbPath as well.
+            // deletes the file at dbPath as well, once no table remains in it.
             _dictDbFilePath = dbPath;
         }
 
@@ -327,16 +327,24 @@ namespace FTM.Data.DF.Utils
         public void Dispose()
         {
             // A second Dispose call returns here. The table is dropped while the queue still
-            // works, the queue is disposed next, and the file is deleted last, once nothing uses
-            // it.
+            // works, the queue is disposed next, and the file is deleted last, only when no other
+            // table remains in it.
             if (_databaseQueue == null || _databaseQueue.IsDisposed)
                 return;
 
             DropDictionaryTable();
+            bool fileInUse = false;
+            _databaseQueue.ExecuteSync(conn =>
+            {
+                var sql = "SELECT COUNT() FROM sqlite_master WHERE type = 'table'";
+                using (var cache = _commandCache.GetCommand(sql))
+                    fileInUse = IntegralUnboxing.ToInt32(cache.Object.ExecuteScalar()) > 0;
+            });
             _databaseQueue?.Dispose();
             _databaseQueue = null;
 
-            File.Delete(_dictDbFilePath);
+            if (!fileInUse)
+                File.Delete(_dictDbFilePath);
         }
 
         private readonly string _dictDbFilePath;

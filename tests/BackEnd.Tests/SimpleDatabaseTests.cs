@@ -89,6 +89,9 @@ public class SimpleDatabaseTests
 		{
 			dict["k"] = "v";
 			Assert.True(File.Exists(path));
+			// A second dictionary on the same file keeps it while its table remains.
+			new SQLiteDictionary<string>(path, null).Dispose();
+			Assert.True(File.Exists(path));
 		}
 		Assert.False(File.Exists(path));
 	}
