@@ -3059,8 +3059,9 @@ namespace FTM.Data.DF.SQLiteImpl
 			}
 			catch (SQLiteException e)
 			{
-				// Only SQLiteException is wrapped. Other failures escape unchanged, and the
-				// partial file is not deleted.
+				// Only SQLiteException is wrapped, after the destination is closed. Other failures
+				// escape unchanged, and the partial file is not deleted.
+				dbMgr?.Dispose();
 				throw new DataIsNotAvailableException(null, e);
 			}
 		}

@@ -360,13 +360,21 @@ namespace FTM.Data.DF.Utils
                 return;
 
             DropDictionaryTable();
+            bool fileInUse = false;
+            _databaseQueue.ExecuteSync(conn =>
+            {
+                var sql = "SELECT COUNT() FROM sqlite_master WHERE type = 'table'";
+                using (var cmd = _commandCache.GetCommand(sql))
+                    fileInUse = IntegralUnboxing.ToInt32(cmd.Object.ExecuteScalar()) > 0;
+            });
 
             _databaseQueue?.Dispose();
             _databaseQueue = null;
 
             // The file is deleted only after the queue is disposed, so the database is closed
-            // first.
-            File.Delete(_dictDbFilePath);
+            // first, and only when no other dictionary's table remains in it.
+            if (!fileInUse)
+                File.Delete(_dictDbFilePath);
         }
     }
 

@@ -49,6 +49,11 @@ public class PeopleTests
 			.GetSortedListIDFamNamesAndSexByCustomSexOrder(new[] { "1", "0" }, new[] { new SortDescriptor("FullName", false) }).Select(p => (p.Item1, p.Item4)));
 		// John has died and Mary was born more than 110 years ago.
 		Assert.Equal(new[] { child }, people.GetIsLivingPersonIds());
+		// A person with no family name is passed on as null, and the walk goes on.
+		Person(m);
+		var familyNames = new List<string>();
+		people.ProcessPersonFamilyName(familyNames.Add, null);
+		Assert.Equal(new[] { null, "Jones", "Smith", "Smith" }, familyNames.OrderBy(n => n));
 	}
 
 	[Fact]

@@ -285,7 +285,7 @@ namespace FTM.Data.DF.SQLiteImpl.DataObjectProvider
 
             Action<SQLiteDataReader> handlerAction = delegate (SQLiteDataReader sqReader)
             {
-                string famName = sqReader.GetString(0);
+                string famName = sqReader.GetStringOrNull(0);
                 action(famName);
             };
 

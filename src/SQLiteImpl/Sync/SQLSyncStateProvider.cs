@@ -418,7 +418,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
                         // restore copy.
                         if (reader != null && reader.HasRows && reader.Read())
                         {
-                            var lastSyncTimestamp = reader.GetDateTime(13);
+                            var lastSyncTimestamp = reader.GetDateTime(12);
 
                             // The reader is closed before the same rows are rewritten below.
                             reader.Close();
@@ -565,7 +565,7 @@ namespace FTM.Data.DF.SQLiteImpl.Sync
                         command.Object.ExecuteNonQuery();
                     }
 
-                    if (IsJournalAllowed())
+                    if (IsJournalAllowed(table))
                     {
                         foreach (var id in journalIdList)
                         {

@@ -218,12 +218,11 @@ namespace FTM.Data.DF.Utils.SQLiteDatabaseComparer
             var idColumn = useRowId ? "RowID" : "ID";
             using (var cmd = _connection.CreateCommand())
             {
-                // <> is NULL when either side is NULL, so a value changing to or from NULL is not
-                // reported.
+                // IS NOT, unlike <>, also reports a change between NULL and a value.
                 cmd.CommandText = "SELECT orig." + idColumn + ", orig." + column + ", sec." + column +
                                   " FROM main." + tableName + " orig " +
                                   "inner join second." + tableName + " sec on orig." + idColumn + " = sec." + idColumn + " " +
-                                  "WHERE orig." + column + " <> sec." + column;
+                                  "WHERE orig." + column + " IS NOT sec." + column;
                 using (var reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())
